@@ -1,0 +1,1410 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace lanlaNix.ByteCodes
+{
+
+
+
+internal sealed class C268 : IDisposable
+{
+    internal C256 f660;
+    internal I254[] f661;
+    internal C181 f662;
+    internal readonly bool f663;
+    internal readonly C269 f664;
+    internal volatile C19[] f665 = new C19[0];
+    internal volatile byte f666 = 0;
+    internal C268(C256 p1, Int64 p2, bool p3)
+    {
+        f663 = p3;
+        f660 = p1;
+        f661 = p1.m464();
+        f664 = new lanlaNix.ByteCodes.C269(p2, "DatabaseConfig.CacheLength");
+        f662 = new lanlaNix.ByteCodes.C181(p2);
+        f664.m484(f662);
+    }
+
+    public void Dispose()
+    {
+        f660 = C34.m128<C256>(f660);
+        f661 = null;
+        f662 = null;
+        f665 = null;
+    }
+
+    internal C19[] m477()
+    {
+        return f665;
+    }
+
+    internal C256 m478()
+    {
+        return f660;
+    }
+
+    private C263 m479(C72 p1)
+    {
+        // A negative length marks an invalid record id and raises an internal error rather than
+        // reading.
+        if (p1.f210 < 0)
+        {
+            return C281.m514<C263>();
+        }
+        var os = new C263(p1, (I259)null);
+        return m479(os);
+    }
+    private C263 m479(C263 p1)
+    {
+        var ioper = p1.m81();
+        var wp = f661[m480()];
+        // Each reader is locked while in use, because two threads can be given the same slot.
+        lock (wp)
+        {
+            wp.m294(ioper.f209, p1.m28(), 0, ioper.f210);
+        }
+        p1.f646 = f663;
+        return p1;
+    }
+
+    private int m480()
+    {
+        // Incrementing a byte wraps from 255 to 0, so the reader index cycles through f661. For
+        // example, with 3 readers the values 1, 2, 3, 4 map to slots 1, 2, 0, 1.
+        var a = (byte)(++f666);
+        return a % f661.Length;
+    }
+
+    internal void m481(C19 p1, List<C40<C72, C263>> p2, C270.C275 p3)
+    {
+        // The capacity has one slot more than the number of records, so a map of Count entries
+        // never needs to grow.
+        var s = new Dictionary<C72, C263>(p2.Count + 1);
+        lock (f662)
+        {
+            foreach (var x in p2)
+            {
+                C263 a;
+                // For a C267 record a fresh C265 is placed in the snapshot. Every other record
+                // keeps the value cached before this commit, so that older snapshots can still
+                // read the previous version.
+                if (x.f138.f647 is C267)
+                {
+                    a = new C265(x.f137);
+                }
+                else
+                {
+                    a = m483(x.f137);
+                }
+                a.f647 = C266.f653;
+                s.Add(x.f137, a);
+            }
+            // The old values are pushed into the snapshot chain before the cache is overwritten,
+            // so a concurrent reader sees either the old snapshot value or the new cached one, and
+            // never a gap.
+            p3.m500(s);
+            // The m4 here and the m5(p1.Length) in m482 form a pair: each commit adds one m4, and
+            // each flushed batch releases one through m5.
+            f662.m4();
+            f665 = C177.m347<C19>(f665, new C19[] { p1 });
+            foreach (var x in p2)
+            {
+                f662.m351(x.f137, x.f138);
+            }
+        }
+    }
+
+    internal void m482(C19[] p1)
+    {
+        for (int i = 0; i < p1.Length; i++)    //check first
+        {
+            // Every batch being released must be the same object, in the same position, as the
+            // head of the queue; any mismatch means the queue order has broken and raises an
+            // internal error.
+            if (p1[i] != f665[i])
+            {
+                C281.m514();
+            }
+        }
+        lock (f662)
+        {
+            f665 = C177.m346<C19>(f665, p1.Length);
+            f662.m5(p1.Length);
+        }
+    }
+    internal C263 m483(C72 p1)
+    {
+
+        C263 c;
+        lock (f662)
+        {
+            // On a cache miss the lock is dropped while storage is read, so other keys are not
+            // held up. m350 then sees any entry that another thread inserted in the meantime and
+            // keeps whichever one was stored first.
+            c = f662.m37(p1);
+            if (c != null) { return c; }
+            // m4 and the m5(1) below form a pair that holds the cache entry from being evicted
+            // during the unlocked read.
+            f662.m4();
+        }
+        c = m479(p1);
+        lock (f662)
+        {
+            c.f647 = C266.f652;
+            c = f662.m350(p1, c);
+            f662.m5(1);
+            return c;
+        }
+    }
+
+    internal sealed class C269
+    {
+        private Int64 f667;//CacheLength
+        private String f668;//DatabaseConfig.CacheLength
+        public C269(Int64 p1, String p2)
+        {
+            f667 = p1;
+            f668 = p2;
+        }
+
+        public void m484(I42 p1)
+        {
+            C44.m131(p1, f668, f667, null);
+        }
+    }
+
+}
+internal sealed class C270 : IDisposable
+{
+
+    internal volatile C275 f669;
+    private C33 f670;
+    private C272 f671;
+
+    internal C268 f672;
+    private C158 f673 = new C158();
+
+    internal int f677 = 0;
+    internal volatile Exception f678 = null;
+    private object f674 = new object();
+    internal object f675 = new object();
+    private object f676 = new object();
+
+    public C270(C256 p1, C33 p2)
+    {
+        f670 = p2;
+        f672 = new C268(p1, p2.m125().CacheLength, p2.f124);
+        lock (f676)
+        {
+            f669 = new C275(null, this);
+            f669.m496();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (f674)
+        {
+            // Any later commit attempt will throw this shutdown exception, unless an earlier
+            // commit failure has already been stored.
+            if (f678 == null)
+            {
+                f678 = new lanlaNix.E.DatabaseShutdownException("CD");
+            }
+            f672 = C34.m128<C268>(f672);
+            lock (f676)
+            {
+                f669.m497();
+            }
+            f673 = C34.m128<C158>(f673);
+            f669 = null;
+            f670 = null;
+            f675 = null;
+            f674 = null;
+            f676 = null;
+        }
+    }
+
+
+    private void m485()
+    {
+        lock (f676)
+        {
+            var a = f669;
+            // The new generation is referenced before the old one is released, so there is always
+            // a current snapshot that has a nonzero count.
+            f669 = new C275(f669, this);
+            f669.m496();
+            a.m497();
+        }
+    }
+
+    public C272 m486(lanlaNix.LocalServer.Replication.Socket p1)
+    {
+        return new C272(this, p1);
+    }
+
+    private static void Invoke(D3<C19> act)
+    {
+        if (act != null)
+        {
+            act.Invoke();
+        }
+    }
+
+    internal sealed class C272 : IDisposable
+    {
+        private C174 f679 = null;
+        internal Int64 f680 = 0;
+        internal bool f681 = false;
+        internal C276 f682;
+        private List<C72> f683 = null;
+        private Dictionary<C72, C263> f684 = new Dictionary<C72, C263>();
+        private C275 f685;
+        private C270 f686;
+
+        internal readonly lanlaNix.LocalServer.Replication.Socket f687;
+        private bool f688 = false;
+
+        internal C272(C270 p1, lanlaNix.LocalServer.Replication.Socket p2)
+        {
+            f686 = p1;
+            f687 = p2;
+            lock (p1.f676)
+            {
+                f685 = p1.f669;
+                // Each transaction pins the snapshot that was current when it started, and
+                // releases it in Dispose.
+                f685.m496();
+            }
+            C170.m71(ref p1.f677, 1);
+            f682 = new C276(this);
+        }
+
+        internal void m487(C72 p1)
+        {
+            if (f683 == null)
+            {
+                f683 = new List<C72>();
+            }
+            f683.Add(p1);
+        }
+
+        internal C174 m488()
+        {
+            if (f679 == null)
+            {
+                f679 = C46.m134(f686.f670.m125().SwapMemoryBuffer);
+            }
+            return f679;
+        }
+
+        ~C272()
+        {
+            // The finalizer only logs when a transaction was never disposed; it checks first
+            // whether the engine had already shut down.
+            var m = f686 != null && f686.f678 != null;
+            Dispose(false);
+            C280.f709.m511(f687.ID + " " + (m ? " CD " : ""));
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        private void Dispose(bool inuser)
+        {
+            // After shutdown, or once the snapshot is released, only the counters and references
+            // are cleared; no rollback is attempted.
+            if (f685 != null && f686.f678 == null)
+            {
+                if (!f688) { m491(); }
+                if (f685 != null)
+                {
+                    lock (f686.f676)
+                    {
+                        f685.m497();
+                        f685 = null;
+                    }
+                }
+                if (inuser) { System.GC.SuppressFinalize(this); }
+            }
+            if (f686 != null) { C170.m71(ref f686.f677, -1); }
+            f686 = null;
+            f685 = null;
+            f684 = null;
+            f679 = null;
+            f682 = null;
+        }
+
+        internal C270 m489()
+        {
+            return f686;
+        }
+
+        internal C19 m490()
+        {
+            return new C19(f687);
+        }
+
+        internal void m491()
+        {
+            f688 = true;
+            // Rollback does nothing when f124 is off.
+            if (!f686.f670.f124)
+            {
+                return;
+            }
+            D3<C19> ts = null;
+            if (f684.Count() > 0)
+            {
+                lock (f686.f675)
+                {
+                    if (f686.f678 != null) { throw f686.f678; }
+                    f686.f671 = this;
+                    try
+                    {
+                        // A rollback writes only the coordinator records (C267) as freed.
+                        var s = m490(); ts = m492(false, s);
+                    }
+                    catch (Exception e)
+                    {
+                        f686.f678 = e; throw;
+                    }
+                    finally
+                    {
+                        f686.f671 = null;
+                    }
+                }
+            }
+            Invoke(ts);
+            f684 = null;// to throw exception
+        }
+        //the caller can't catch Exception
+        public E131 m101(C19 p1, C270.D271 p2, D1 p3)
+        {
+            // When f124 is off, commit is rejected with f330 and nothing is written.
+            if (!f686.f670.f124)
+            {
+                return E131.f330;
+            }
+            f688 = true;
+            D3<C19> ts = null;
+            lock (f686.f675)
+            {
+                // Once any commit has failed, the stored exception is thrown again for every later
+                // commit, so the engine stops accepting writes after its first failure.
+                if (f686.f678 != null) { throw f686.f678; }
+                try
+                {
+
+                    if (f683 != null)
+                    {
+                        foreach (var x in f683)
+                        {
+                            // Conflict check: a key this transaction read or touched counts as a
+                            // conflict if the snapshot chain from its start already holds a newer
+                            // committed record for it; on a conflict the transaction is rolled
+                            // back and f328 is returned.
+                            if (f685.m501(x))
+                            {
+                                m491();
+                                return E131.f328;
+                            }
+                        }
+                    }
+                    if (f684.Count() > 0)
+                    {
+                        foreach (var x in f684)
+                        {
+                            // Records of kind C267 are left out of the conflict check; only the
+                            // other changed records are compared against the snapshot.
+                            if (!(x.Value.f647 is C267))
+                            {
+                                if (f685.m501(x.Key))
+                                {
+                                    m491();
+                                    return E131.f328;
+                                }
+                            }
+                        }
+                    }
+                    if (f681)
+                    {
+                        // The id is taken only when f681 is set and all conflict checks have
+                        // passed.
+                        f680 = m489().f670.m123().m170(255, 1);
+                    }
+                    f686.f671 = this;
+                    if (p3 != null)
+                    {
+                        try
+                        {
+                            p3.Invoke();
+                            p3 = null;
+                        }
+                        catch (Exception e)
+                        {
+                            // The callback's exception is not rethrown: its message is stored on
+                            // the batch, the transaction is rolled back and f330 is returned.
+                            p1.f75 = e.Message;//for unity
+                            m491();
+                            return E131.f330;
+                        }
+                    }
+                    if (p2 != null)
+                    {
+                        try
+                        {
+                            var rt = p2.Invoke();
+                            p2 = null;
+                            // Any result other than f329 from the callback aborts the commit; the
+                            // transaction is rolled back and that result is passed back to the
+                            // caller.
+                            if (rt != E131.f329)
+                            {
+                                m491();
+                                return rt;
+                            }
+                            foreach (var v in f684)
+                            {
+                                v.Value.m474(m488());
+                            }
+                        }
+                        catch (lanlaNix.E.OverLimitedException e) //continue,Coordinator
+                        {
+                            p1.f75 = e.Message;
+                            m491();
+                            return E131.f331;
+                        }
+                    }
+                    ts = m492(true, p1);
+                }
+                catch (Exception e)
+                {
+                    // Any exception escaping the commit is stored in f678 before it is rethrown,
+                    // which blocks all further commits and flushes.
+                    f686.f678 = e; throw;
+                }
+                finally
+                {
+                    f686.f671 = null;
+                }
+            }
+            // The flush delegate is invoked outside the commit lock, so storage I/O does not hold
+            // up other transactions that are starting a commit.
+            Invoke(ts);
+            // Setting the pending map to null makes any later use of this transaction fail with an
+            // exception instead of silently writing again.
+            f684 = null;// to throw exception
+            return E131.f329;
+        }
+        private D3<C19> m492(bool p1, C19 p2)
+        {
+            if (p1 && f684.Count() > 0)
+            {
+                foreach (var x in f684)
+                {
+                    p2.f80.Add(x.Key, x.Value);
+                }
+            }
+
+            var fdecl = new List<C72>();
+            // The pending set is copied and then cleared, so the writer called below can add fresh
+            // entries to f684 without changing the collection being enumerated.
+            var tempTry = new Dictionary<C72, C263>(f684);
+            f684.Clear();
+
+            // Writing a batch can add more records to f684 while it runs, so the loop repeats
+            // until a pass leaves no unwritten entry (f645 still false); a pass that adds nothing
+            // ends the loop.
+            while (tempTry.Count() > 0)
+            {
+                foreach (var x in tempTry)
+                {
+                    x.Value.f645 = true;
+                    if (p1)
+                    {
+                        if (x.Value is C264)
+                        {
+                            //auto load by database config
+                            fdecl.Add(x.Key);
+                        }
+                    }
+                    else
+                    {
+                        if (x.Value.f647 is C267)
+                        {
+                            //coordinator
+                            fdecl.Add(x.Key);
+                        }
+                    }
+                }
+                f686.f670.m124().m108(this, p1, tempTry);
+                // From the second pass on, records are always written as a full commit, whatever
+                // p1 was on entry.
+                p1 = true;//call write again
+                if (f684.Count() > 0)
+                {
+                    foreach (var x in tempTry)
+                    {
+                        C263 oif;
+                        // A record marked f656 in this pass passes that mark on to a record of the
+                        // same key that was added later with state f657, so the later one is
+                        // handled like the earlier one.
+                        if (x.Value.f647 == C266.f656
+                            && f684.TryGetValue(x.Key, out oif)
+                            && C266.f657 == oif.f647
+                            )
+                        {
+                            oif.f647 = C266.f656;
+                        }
+                    }
+                }
+                tempTry.Clear();
+                if (f684.Count() > 0)
+                {
+                    foreach (var v in f684)
+                    {
+                        if (!v.Value.f645)
+                        {
+                            tempTry.Add(v.Key, v.Value);
+                        }
+                    }
+                }
+            }
+
+            // Keys that were freed or deleted are recorded in the transaction's starting snapshot.
+            // They are handed on to the storage layer only when every snapshot that might still
+            // read them has been released.
+            f685.m499(fdecl);
+            fdecl = null;
+            f686.f670.m123().m72(this);
+            if (f684.Count() > 0)
+            {
+                foreach (var v in f684)
+                {
+                    p2.f80.Add(v.Key, v.Value);
+                }
+            }
+            // When f124 is off, any pending records at this point mean the internal state is
+            // inconsistent.
+            if (!f686.f670.f124 && p2.f80.Count() > 0)
+            {
+                C281.m514("!EMST");
+            }
+            return m493(p2);
+        }
+        private D3<C19> m493(C19 p1)
+        {
+            bool loadBuffer = f686.f670.f124;
+            bool copyFromCache = !loadBuffer;
+            f684.Clear();
+            var sorted = new List<C40<C72, C263>>(64);
+            if (p1.f80.Count() > 0)
+            {
+                foreach (var x in p1.f80)
+                {
+                    if (loadBuffer)
+                    {
+                        x.Value.m474(m488());
+                    }
+                    sorted.Add(C39.m129<C72, C263>(x));
+                }
+            }
+            // Records are sorted by key so every commit reaches the cache and storage in the same
+            // key order, whatever order the dictionary enumerated them in.
+            sorted.Sort((a, b) => C72.f211(a.f137, b.f137));
+            if (copyFromCache)
+            {
+                foreach (var x in sorted)
+                {
+                    C263 cached = f686.f672.m483(x.f137);
+                    int min = Math.Min(cached.m28().Length, x.f138.m28().Length);
+                    // Only the shorter of the two lengths is copied, so a cached record longer
+                    // than the new buffer can never overrun it.
+                    Buffer.BlockCopy(cached.m28(), 0, x.f138.m28(), 0, min);
+                    x.f138.m474(null).m72(x.f138);
+                }
+            }
+            if (p1.f80.Count() > 0)
+            {
+                lock (f686.f676)
+                {
+                    var current = f686.f669;
+                    f686.f672.m481(p1, sorted, current);
+                }
+                if (p1.f79)
+                {
+                    f686.f670.m122().m185(this);
+                }
+            }
+            if (p1.f80.Count() == 0)
+            {
+                return null;
+            }
+            // The flush delegate writes every queued batch under f674. A batch already flushed by
+            // an earlier call (f76 true) returns right away, so running the delegate twice is
+            // harmless.
+            D3<C19> ia = delegate()
+            {
+                lock (f686.f674)
+                {
+                    if (p1.f76)
+                    {
+                        return p1;
+                    }
+                    if (f686.f678 != null)
+                    {
+                        throw f686.f678;
+                    }
+                    try
+                    {
+                        var os = f686.f672.m477();
+                        var srTodoia = new List<C19>();
+                        foreach (var v in os)
+                        {
+                            // A batch that is flagged f79, has DestAddress equal to
+                            // Int64.MaxValue, or carries a Tag is written on its own. Any run of
+                            // batches collected before it is written first, so the original order
+                            // is kept.
+                            if (v.f79 || v.f78.DestAddress.Equals(Int64.MaxValue) || v.f78.Tag != null)
+                            {
+                                if (srTodoia.Count() > 0)
+                                {
+                                    var fo = C23.m76(srTodoia.ToArray());
+                                    f686.f672.m478().m466(fo);
+                                }
+                                srTodoia.Clear();
+                                f686.f672.m478().m466(v);
+                            }
+                            else
+                            {
+                                //-- invoke for database
+                                if (srTodoia.Count() > 0 && !v.f78.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].f78.DestAddress))
+                                {
+                                    var fo = C23.m76(srTodoia.ToArray());
+                                    f686.f672.m478().m466(fo);
+                                    srTodoia.Clear();
+                                    srTodoia.Add(v);
+                                }
+                                else
+                                {
+                                    srTodoia.Add(v);
+                                }
+                            }
+                        }
+                        if (srTodoia.Count() > 0)
+                        {
+                            var fo = C23.m76(srTodoia.ToArray());
+                            f686.f672.m478().m466(fo);
+                        }
+                        // The flushed prefix is removed from the queue only after all of it has
+                        // been written. A new snapshot generation is then started so that readers
+                        // stop holding the older one.
+                        f686.f672.m482(os);
+                        f686.m485();
+                        foreach (var f in os)
+                        {
+                            f.f76 = true;
+                        }
+                        return p1;
+                    }
+                    catch (Exception e)
+                    {
+                        f686.f678 = e; throw;
+                    }
+                }
+            };
+            return f686.f673.m55(ia);
+        }
+        internal C263 m176(int p1, I258 p2)
+        {
+            p1 = C62.m172(p1);
+            C266 es = C266.f657;
+            C72 ioper = f686.f670.m124().m176(p1);
+            // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
+            // it, and the record is marked f658 rather than f657.
+            if (ioper.m187())
+            {
+                es = C266.f658;
+                do
+                {
+                    ioper = f686.f670.m123().m169(p1);
+                }
+                while (!f686.f672.m478().m463(ioper));
+            }
+            var a = new C263(ioper, p2);
+            a.f647 = es;
+            f684.Add(ioper, a);
+            return a;
+        }
+
+        internal void m177(C72 p1)
+        {
+            var s = C266.f654;
+            C263 a;
+            if (f684.TryGetValue(p1, out a))
+            {
+                // Deleting the same key twice inside one transaction raises an internal error.
+                if (a is C264)
+                {
+                    C281.m514();
+                }
+                s = a.f647;
+            }
+            var b = new C264(p1);
+            b.f647 = s;
+            f684[p1] = b;
+        }
+        internal void m108(C72 p1, I258 p2)
+        {
+            C263 oif;
+            if (f684.TryGetValue(p1, out oif))
+            {
+                oif.m472(p2);
+            }
+            else
+            {
+                var v = new C263(p1, p2);
+                v.f647 = C266.f655;
+                f684.Add(p1, v);
+            }
+        }
+
+        internal C263 m37(C72 p1)
+        {
+            C263 c;
+            if (f684.Count() > 0 && f684.TryGetValue(p1, out c))
+            {
+                return c;
+            }
+            // The committing transaction reads straight from the shared cache, because its own
+            // snapshot may already be out of date. Any other transaction reads through the
+            // snapshot it pinned.
+            return f686.f671 == this ? f686.f672.m483(p1) : f685.m37(p1);
+        }
+    }
+    internal sealed class C275
+    {
+        private volatile Dictionary<C72, C263> f691;
+        private C275 f692;
+        private C270 f693;
+        private List<C72> f694 = null;
+        private int f695;
+        internal D1 f696;
+        public C275(C275 p1, C270 p2)
+        {
+            f692 = p1;
+            f693 = p2;
+            if (p1 != null)
+            {//2nd < 1st
+                p1.f696 = m498;
+            }
+        }
+
+        internal int m496()
+        {
+            int af = C170.m71(ref f695, 1);
+            return af;
+        }
+        internal int m497()
+        {
+            int af = C170.m71(ref f695, -1);
+            // A negative count means a snapshot was released more times than it was taken.
+            if (af < 0)
+            {
+                C281.m514();
+            }
+            if (af == 0)
+            {
+                if (f696 != null) { f696.Invoke(); }
+                f696 = null;
+                f693 = null;
+                f692 = null;
+                f691 = null;
+                f694 = null;
+            }
+            return af;
+        }
+
+        /// <summary>
+        /// This skips the released predecessor. Its freed-key list moves down to the next older
+        /// snapshot, and when there is none, to storage.
+        /// </summary>
+        private void m498()
+        {
+            C275 c275 = f692;
+            f692 = c275.f692;
+            if (f692 != null)
+            {
+                f692.f696 = m498;
+                f692.m499(c275.f694);
+            }
+            else
+            {
+                if (c275.f694 != null)
+                {
+                    f693.f670.m124().m177(c275.f694);
+                }
+            }
+        }
+        internal void m499(List<C72> p1)
+        {
+            lock (this) {
+                if (p1 != null && p1.Count() > 0)
+                {
+                    if (f694 == null)
+                    {
+                        f694 = new List<C72>();
+                    }
+                    f694.AddRange(p1);
+                }
+            }
+        }
+
+        internal C263 m37(C72 p1)
+        {
+            C263 c263 = f693.f672.m483(p1);
+            C263 is263;
+            if (f691 != null && f691.TryGetValue(p1, out is263))
+            {
+                c263 = is263;
+            }
+            return c263;
+        }
+
+        internal void m500(Dictionary<C72, C263> p1)
+        {
+            if (p1 != null && p1.Count() > 0)
+            {
+                var n = new Dictionary<C72, C263>(
+                        ((f691 == null ? p1.Count() : p1.Count() + f691.Count()) * (byte)2)
+                    );
+                if (f691 != null)
+                {
+                    foreach (var item in f691)
+                    {
+                        n.Add(item.Key, item.Value);
+                    }
+                }
+                var oldp1 = p1;
+                p1 = new Dictionary<C72, C263>(p1.Count());
+                foreach (var item in oldp1)
+                {
+                    // For each key the value already held is kept, so the snapshot always keeps
+                    // the earliest pre-commit version. Only the keys newly added are passed on to
+                    // older generations.
+                    if (!n.ContainsKey(item.Key))
+                    {
+                        n.Add(item.Key, item.Value);
+                        p1.Add(item.Key, item.Value);
+                    }
+                }
+                f691 = n;
+                if (f692 != null)
+                {
+                    f692.m500(p1);
+                }
+            }
+        }
+
+        internal bool m501(C72 p1)
+        {
+            if (f691 == null)
+            {
+                return false;
+            }
+            return f691.ContainsKey(p1);
+        }
+    }
+    public delegate E131 D271();
+}
+
+internal sealed class C276
+{
+    internal readonly C270.C272 f697;
+    internal static I259 m502(C263 p1, C174 p2)
+    {
+        var bytes = new byte[p2.p20];
+        Buffer.BlockCopy(p2.m28(), 0, bytes, 0, bytes.Length);
+        var aof = new C277(bytes);
+        return aof.m174(p1, null);
+    }
+    public C276(C270.C272 p1)
+    {
+        f697 = p1;
+    }
+
+    public C72 m53(int p1, byte[] p2, int p3, int p4)
+    {
+        // The payload may not be longer than the space reserved for it.
+        if (p4 > p1)
+        {
+            C281.m514();
+        }
+        if (p2 == null)
+        {
+            return f697.m176(p1, C261.f642).m81();
+        }
+        var bytes = new byte[p4];
+        Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
+        var os = new C277(bytes);
+        return f697.m176(p1, os).m81();
+    }
+    public void m108(C72 p1, byte[] p2, int p3, int p4)
+    {
+        if (p4 > p1.f210)
+        {
+            //buffer can't just resize
+            C281.m514();
+        }
+        var bytes = new byte[p4];
+        Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
+        var os = new C277(bytes);
+        f697.m108(p1, os);
+    }
+
+    public void m177(C72 p1)
+    {
+        f697.m177(p1);
+    }
+    public C277 m503(C72 p1)
+    {
+        return (C277)f697.m37(p1).m473(C277.C278.f702);
+    }
+    public byte[] m28(C72 p1)
+    {
+        return m503(p1).m28();
+    }
+
+    internal V m504<V>(C72 p1, C102<V> p2) where V : class
+    {
+        var s = new C174(m28(p1));
+        return (V)p2.m162(s);
+    }
+
+    public C72 m505<V>(V p1, C102<V> p2, C94 p3, int p4) where V : class
+    {
+        var b = f697.m488();
+        b.p19 = 0;
+        var s = b;
+        p2.m161(s, p1, p3);
+        var length = s.p20;
+        // A positive p4 sets the minimum length to reserve. Otherwise the length is rounded up by
+        // C62.m173.
+        if (p4 > 0)
+        {
+            if (p4 > length)
+            {
+                length = p4;
+            }
+        }
+        else
+        {
+            length = C62.m173(length);
+        }
+        return m53(length, s.m28(), 0, s.p20);
+    }
+    //update
+    internal C72 m507<V>(C72 p1, V p2, C102<V> p3, C94 p4) where V : class
+    {
+        if (p1.m187())
+        {
+            return C281.m514<C72>();
+        }
+        var b = f697.m488();
+        b.p19 = 0;
+        var s = b;
+        p3.m161(s, p2, p4);
+        // The record is overwritten in place only when its reserved length is large enough.
+        // Otherwise the old record is deleted and a larger one is allocated, which gives it a new
+        // id.
+        if (s.p20 <= p1.f210)
+        {
+            m108(p1, s.m28(), 0, s.p20);
+            return p1;
+        }
+        else
+        {
+            m177(p1);
+            var length = C62.m173(s.p20);
+            return m53(length, s.m28(), 0, s.p20);
+        }
+    }
+    internal sealed class C277 : I258
+    {
+        private byte[] f698;
+        public bool f699 = false;
+        public object[] f701 = null;
+        public C277(byte[] p1)
+        {
+            f698 = p1;
+        }
+
+        public byte[] m28()
+        {
+            return f698;
+        }
+
+        public I259 m174(C263 p1, C174 p2)
+        {
+            return new C279(this, p1.m81());
+        }
+
+        private sealed class C279 : I259
+        {
+            private C277 f703;
+            private C72 f704;
+            public C279(C277 p1, C72 p2)
+            {
+                f703 = p1;
+                f704 = p2;
+            }
+
+            public void m72(I253 p1)
+            {
+                // Writes are capped at the record's reserved length; a longer buffer is cut short.
+                int min = Math.Min(f703.f698.Length, f704.f210);
+                p1.m80(f704.f209, f703.f698, 0, min);
+            }
+        }
+        public sealed class C278 : I260
+        {
+            internal static readonly C278 f702 = new C278();
+            public I258 m168(C263 p1)
+            {
+                return new C277(p1.m28());
+            }
+        }
+
+    }
+}
+}
+namespace lanlaNix.E
+{
+public class BoxException : Exception
+{
+    internal BoxException(string p1)
+        : base(p1)
+    { }
+
+    internal BoxException(string p1, Exception p2)
+        : base(p1, p2)
+    { }
+}
+public sealed class OverLimitedException : BoxException
+{
+    internal OverLimitedException(string p1)
+        : base(p1)
+    { }
+}
+
+public class BoxDBVersionException : BoxException
+{
+    internal BoxDBVersionException(string p1)
+        : base(p1)
+    { }
+
+}
+
+
+public class UnexpectedException : BoxException
+{
+    internal UnexpectedException(string p1, Exception p2)
+        : base(p1, p2)
+    { }
+}
+
+
+public class CommitException : BoxException
+{
+    internal CommitException(string p1)
+        : base(p1)
+    { }
+}
+
+
+public class DatabaseShutdownException : BoxException
+{
+    internal DatabaseShutdownException(string p1)
+        : base(p1)
+    { }
+}
+//for update slave please use commit
+public class UpdateException : BoxException
+{
+    public LocalServer.IDatabase Database;
+    public UpdateException(LocalServer.IDatabase _database, string msg) :
+        base(msg + ". try catch this UpdateException or GetInstance again use the previous setting")
+    {
+        Database = _database;
+    }
+}
+}
+namespace lanlaNix.ByteCodes
+{
+internal class C280
+{
+    internal static C280 m508(String p1)
+    {
+        return new C280(p1);
+    }
+    internal readonly String f705;
+    public C280(String p1)
+    {
+        f705 = p1;
+    }
+    public void m509(params object[] p1)
+    {
+        m509<object>(p1);
+    }
+    public T m509<T>(params object[] p1)
+    {
+        return C281.m514<T>(m510(p1));
+    }
+    public String m510(params object[] p1)
+    {
+        return LocalServer.BoxSystem.MessageFormat(f705, p1);
+    }
+    public void m511(params object[] p1)
+    {
+        m512(f705, p1);
+    }
+    public static void m512(String p1, params object[] p2)
+    {
+        if (LocalServer.BoxSystem.Performance.Enable)
+        {
+            try
+            {
+                // With no arguments the text is printed exactly as given, so braces in it are
+                // never parsed as format placeholders.
+                if (p2 == null || p2.Length < 1)
+                {
+                    LocalServer.BoxSystem.Performance.Print(p1);
+                }
+                else
+                {
+                    LocalServer.BoxSystem.Performance.Print(
+                        LocalServer.BoxSystem.MessageFormat(p1, p2));
+                }
+            }
+            catch
+            { }
+        }
+    }
+
+    public override string ToString()
+    {
+        return f705;
+    }
+    internal static readonly C280 f706 = m508("Copyright(c) John Sample. All rights reserved.");
+    internal static readonly C280 f707 = m508(@"' {0} '  #from <table> where <condition> order by <field1> desc,<field2> limit <0, 1>  #Condition  == != < <= > >= & | , #IFunction=[F1,F2,F3]");
+    internal static C280 f708 = m508("StreamQueueFileFormatError {0}");
+    internal static readonly C280 f709 = m508("Warning Call Dispose {0}");
+    internal static readonly C280 f710 = m508("This is < {0} Type > Database , if you want to change , please backup and delete all < {1} >");
+    internal static readonly C280 f711 = m508("TryingRepair {0}");
+    internal static readonly C280 f712 = m508("NotSafetyCloseBefore");
+    internal static readonly C280 f713 = m508("SwapFileIsBroken {0}");
+    internal static readonly C280 f714 = m508("Over AllocatedSpace,  defined {0} {1}");
+    internal static readonly C280 f715 = m508("IndexTypeNotMatch {0}");
+    internal static readonly C280 f716 = m508("NotField '{0}'");
+    internal static readonly C280 f717 = m508("CannotFindField '{0}',  Fields: {1}");
+    internal static readonly C280 f718 = m508("SessionIsClosed");
+    internal static readonly C280 f719 = m508("UpdateIncrementContract {0}");
+    internal static readonly C280 f720 = m508("KeyOnlyTable {0}");
+    internal static readonly C280 f721 = m508("CannotFindTable {0}");
+    internal static readonly C280 f722 = m508("CantFindBinaryExpressionExecutor {0} {1} {2}");
+    internal static readonly C280 f723 = m508("UnexpectedExpressionFlow Expect {0} Got {1}");
+    internal static readonly C280 f724 = m508("Rollback or Commit is Called");
+    internal static readonly C280 f725 = m508("UpdateInsideSelecting ( use DB.ToList() or ToArray()  Copy Data First)");
+    internal static readonly C280 f726 = m508("ThisNotMasterDB ( masterId over zero is Maser, under is Slave )");
+    internal static C280 f727 = m508("DatabaseClosed");
+    internal static readonly C280 f728 = m508("{0}  Def ( {1} , {2} ), Used {3} , {4} ");
+    internal static readonly C280 f729 = m508("Table,Index,Field Name Must (IsLetterOrDigit) {0} ");
+    internal static readonly C280 f730 = m508("NotPrimitiveType {0}");
+    internal static readonly C280 f731 = m508("TableIndexExisted {0}");
+    internal static readonly C280 f732 = m508("FieldTypeInvalid {0}:{1}");
+    internal static readonly C280 f733 = m508("TableNotFound {0}");
+    internal static readonly C280 f734 = m508("TableNameMaxLength " + LocalServer.GlobalDatabaseConfig.C.MaxTableNameLength);
+    internal static C280 f735 = m508("IndexingMessage {0}");
+    internal static readonly C280 f736 = m508(
+        "OverLimitedLength, EnsureTableOrIndex(ColumnName(Size)) StringID default is 32. {0},{1}");
+    internal static readonly C280 f737 = m508("NotSupportedType {0}");
+    internal static readonly C280 f738 = m508("ColumnSizeLessThenOne");
+    internal static C280 f739 = m508("TraceEnabled, Set 'BoxSystem.Performance.Print=null' can disable it");
+
+}
+internal abstract class C281
+{
+    internal static void m514(String p1 = null, Exception p2 = null)
+    {
+        m514<object>(p1, p2);
+    }
+
+    internal static T m514<T>(String p1 = null, Exception p2 = null)
+    {
+        // All internal consistency failures surface as UnexpectedException, with the message
+        // prefixed by "DB:".
+        throw new lanlaNix.E.UnexpectedException("DB:" + (p1), p2);
+    }
+}
+}
+namespace lanlaNix.ByteCodes
+{
+internal delegate void D1();
+internal delegate TResult D3<TResult>();
+internal delegate TResult D4<A, TResult>(A a);
+internal delegate void D41(I42 self, C43 args, string msg);
+
+internal enum E105 : int
+{
+    f256 = 0,
+    f257 = 0b10000001,
+    f258 = 0b10000010,
+    f259 = 0b10000011,
+    f260 = 0b10000100,
+    f261 = 0b10000101,
+    f262 = 0b10000110,
+    f263 = 0b10000111,
+    f264 = 0b10001000,
+    f265 = 0b10001001,
+    f266 = 0b10001010,
+    f267 = 0b10001011,
+    f268 = 0b10001100,
+    f269 = 0b10001101,
+    f270 = 0b10001110,
+    f271 = 0b10001111,
+    f272 = 0b10010101,
+    f273 = 0b10010110,
+    f274 = 0b10010111,
+    f275 = 0b10011000,
+    f276 = 0b10011001,
+    f277 = 0b10011010,
+    f278 = 0b10011011,
+    f279 = 0b10011100,
+    f280 = 0b10011101,
+    f281 = 0b10011110,
+    f282 = 0b10011111,
+    f283 = 0b10100000,
+    f284 = 0b10100001,
+    f285 = 0b10100010,
+    f286 = 0b10100011,
+    f287 = 0b10101001,
+    f288 = 0b10101010,
+    f289 = 0b10101011,
+    f290 = 0b10101100,
+    f291 = 0b10101101,
+    f292 = 0b10101110,
+    f293 = 0b10101111,
+    f294 = 0b10110000,
+    f295 = 0b10110001,
+    f296 = 0b10110010,
+    f297 = 0b10110011,
+    f298 = 0b10110100,
+    f299 = 0b10110101,
+    f300 = 0b10110110,
+    f301 = 0b10110111,
+    f302 = 0b10111101,
+    f303 = 0b10111110,
+    f304 = 0b10111111,
+    f305 = 0b11000000,
+    f306 = 0b11000001,
+    f307 = 0b11000010,
+    f308 = 0b11000100,
+    f309 = 0b11000101,
+    f310 = 0b11000110,
+}
+internal enum E131 : int
+{
+    f328 = 0,
+    f329 = 0b1,
+    f330 = 0b10,
+    f331 = 0b11,
+}
+
+internal enum E195 : int
+{
+    f454 = 0b0,
+    f455 = 0b1,
+    f456 = 0b10,
+    f457 = 0b11,
+    f458 = 0b100,
+    f459 = 0b101,
+    f460 = 0b110,
+    f461 = 0b111,
+    f462 = 0b1000,
+    f463 = 0b1001,
+    f464 = 0b1010,
+    f465 = 0b1011,
+    f466 = 0b1100,
+    f467 = 0b1101,
+    f468 = 0b1110,
+    f469 = 0b1111,
+    f470 = 0b10000,
+    f471 = 0b10001,
+    f472 = 0b10010,
+    f473 = 0b10011,
+    f474 = 0b10100,
+    f475 = 0b10101,
+    f476 = 0b10110,
+    f477 = 0b10111,
+    f478 = 0b11000,
+    f479 = 0b11001,
+    f480 = 0b11010,
+    f481 = 0b11011,
+}
+
+
+internal enum E197 : int
+{
+    f482 = 0b0,
+    f483 = 0b010010,
+    f484 = 0b010011,
+    f485 = 0b010100,
+    f486 = 0b010101,
+    f487 = 0b010110,
+    f488 = 0b010111,
+    f489 = 0b011000,
+    f490 = 0b011001,
+    f491 = 0b011010,
+    f492 = 0b011011,
+}
+
+//IWrite
+internal interface I171 : IDisposable
+{
+    int p19 { get; set; }
+}
+
+internal interface I253
+{
+    void m80(Int64 p1, byte[] p2, int p3, int p4);
+}
+internal interface I254
+{
+    int m294(Int64 p1, byte[] p2, int p3, int p4);
+}
+
+internal interface I258
+{
+    I259 m174(C263 p1, C174 p2);
+}
+internal interface I259
+{
+    void m72(I253 p1);
+}
+internal interface I260
+{
+    I258 m168(C263 p1);
+}
+
+//for print message
+internal interface I42
+{
+    void m130(D41 p1);
+}
+
+}
