@@ -1,4 +1,4 @@
-using lanlaNix.LocalServer.BoxSystem;
+using static lanlaNix.LocalServer.BoxSystem;
 
 namespace lanlaNix.ByteCodes
 {

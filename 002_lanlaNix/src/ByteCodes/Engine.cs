@@ -1,0 +1,629 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using lanlaNix.LocalServer;
+using lanlaNix.LocalServer.IO;
+using lanlaNix.LocalServer.Replication;
+
+namespace lanlaNix.ByteCodes
+{
+    /// <summary>
+    /// A record's place in the file. Position 0 holds the header, so no record starts there.
+    /// </summary>
+    internal class Locator : IEquatable<Locator>
+    {
+        public readonly long Position;
+        public readonly int Length;
+
+        protected Locator(long position, int length)
+        {
+            Position = position;
+            Length = length;
+        }
+
+        public long Address
+        {
+            get { return Position; }
+        }
+
+        public static readonly Locator Empty = new C72(0, 0);
+
+        public static readonly Locator Skip = new C72(long.MaxValue, 0);
+
+        public static Locator Create(long position, int length)
+        {
+            return new C72(position, length);
+        }
+
+        public bool Equals(Locator other)
+        {
+            return (object)other != null && other.Position == Position && other.Length == Length;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as Locator);
+        }
+
+        public override int GetHashCode()
+        {
+            return Position.GetHashCode() ^ Length;
+        }
+    }
+
+    internal sealed class C72 : Locator
+    {
+        internal C72(long p1, int p2) : base(p1, p2)
+        {
+        }
+
+        internal long f209
+        {
+            get { return Position; }
+        }
+
+        internal int f210
+        {
+            get { return Length; }
+        }
+
+        internal bool m187()
+        {
+            return Position == 0 && Length == 0;
+        }
+
+        internal static readonly Comparison<C72> f211 = (a, b) => a.Position != b.Position ? a.Position.CompareTo(b.Position) : a.Length.CompareTo(b.Length);
+    }
+
+    /// <summary>
+    /// One record in the cache or in a pending batch: its place, its payload and its state.
+    /// </summary>
+    internal class C263 : I253, I259
+    {
+        private readonly C72 f;
+        private I258 payload;
+        private I259 writer;
+        private byte[] bytes;
+        internal bool f645;
+        internal bool f646;
+        internal C266 f647;
+
+        public C263(C72 p1, I259 p2)
+        {
+            f = p1;
+            writer = p2;
+        }
+
+        public C263(C72 p1, I258 p2)
+        {
+            f = p1;
+            payload = p2;
+        }
+
+        public C72 m81()
+        {
+            return f;
+        }
+
+        public byte[] m28()
+        {
+            if (bytes == null)
+            {
+                var c = payload as C276.C277;
+                bytes = c != null ? c.m28() : new byte[Math.Max(0, f.f210)];
+            }
+            return bytes;
+        }
+
+        public void m472(I258 p1)
+        {
+            payload = p1;
+            writer = null;
+            bytes = null;
+        }
+
+        public virtual I258 m473(I260 p1)
+        {
+            return payload ?? p1.m168(this);
+        }
+
+        public virtual I259 m474(C174 p1)
+        {
+            if (payload != null)
+            {
+                writer = payload.m174(this, p1);
+            }
+            return writer ?? this;
+        }
+
+        public virtual void m72(I253 p1)
+        {
+            var b = m28();
+            p1.m80(f.f209, b, 0, Math.Min(b.Length, f.f210));
+        }
+
+        public void m80(long p1, byte[] p2, int p3, int p4)
+        {
+            Buffer.BlockCopy(p2, p3, m28(), (int)(p1 - f.f209), p4);
+        }
+    }
+
+    /// <summary>
+    /// A deleted record: its space is cleared when written, and reading it is an error.
+    /// </summary>
+    internal sealed class C264 : C263
+    {
+        public C264(C72 p1) : base(p1, (I259)null)
+        {
+        }
+
+        public override I258 m473(I260 p1)
+        {
+            return C281.m514<I258>("Deleted " + m81().f209);
+        }
+
+        public override I259 m474(C174 p1)
+        {
+            return this;
+        }
+
+        public override void m72(I253 p1)
+        {
+            p1.m80(m81().f209, new byte[m81().f210], 0, m81().f210);
+        }
+    }
+
+    /// <summary>
+    /// What an older snapshot sees at a place that was allocated after it began: nothing.
+    /// </summary>
+    internal sealed class C265 : C263
+    {
+        public C265(C72 p1) : base(p1, (I259)null)
+        {
+        }
+    }
+
+    internal class C266
+    {
+        internal static readonly C266 f652 = new C266();
+        internal static readonly C266 f653 = new C266();
+        internal static readonly C266 f654 = new C266();
+        internal static readonly C266 f655 = new C266();
+        internal static readonly C266 f656 = new C267();
+        internal static readonly C266 f657 = new C267();
+        internal static readonly C266 f658 = new C267();
+    }
+
+    /// <summary>
+    /// States of records allocated by the transaction itself.
+    /// </summary>
+    internal sealed class C267 : C266
+    {
+    }
+
+    internal sealed class C261
+    {
+        internal static readonly I258 f642 = new C276.C277(new byte[0]);
+    }
+
+    internal sealed class C269
+    {
+        private readonly long f1;
+        private readonly string f2;
+
+        public C269(long p1, string p2)
+        {
+            f1 = p1;
+            f2 = p2;
+        }
+
+        public static implicit operator C268.C269(C269 p1)
+        {
+            return new C268.C269(p1.f1, p1.f2);
+        }
+    }
+
+    /// <summary>
+    /// The record cache. Pinned while batches wait for their flush; once unpinned and over its
+    /// capacity it is emptied.
+    /// </summary>
+    internal sealed class C181 : IPerformanceSource
+    {
+        private readonly long capacity;
+        private readonly Dictionary<C72, C263> map = new Dictionary<C72, C263>();
+        private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();
+        private long size;
+        private int pins;
+
+        public C181(long p1)
+        {
+            capacity = p1;
+        }
+
+        public void m4()
+        {
+            pins++;
+        }
+
+        public void m5(int p1)
+        {
+            pins -= p1;
+            if (pins <= 0 && size > capacity)
+            {
+                var data = new PerformanceData { Count = map.Count, Size = size };
+                map.Clear();
+                size = 0;
+                foreach (var h in handlers)
+                {
+                    h(this, data, "Clear");
+                }
+            }
+        }
+
+        public C263 m37(C72 p1)
+        {
+            C263 c;
+            map.TryGetValue(p1, out c);
+            return c;
+        }
+
+        public C263 m350(C72 p1, C263 p2)
+        {
+            C263 c;
+            if (map.TryGetValue(p1, out c))
+            {
+                return c;
+            }
+            map.Add(p1, p2);
+            size += p1.f210;
+            return p2;
+        }
+
+        public void m351(C72 p1, C263 p2)
+        {
+            if (!map.ContainsKey(p1))
+            {
+                size += p1.f210;
+            }
+            map[p1] = p2;
+        }
+
+        public void AddHandler(PerformanceHandler handler)
+        {
+            handlers.Add(handler);
+        }
+
+        public void m130(D41 p1)
+        {
+            AddHandler((target, data, message) => p1(this, new C43 { f = data }, message));
+        }
+    }
+
+    internal class CubeArea
+    {
+        public bool MetadataChanged;
+        public string ErrorMessage;
+        public object LocalCache;
+        public object KeyCache;
+        public object Snapshot;
+    }
+
+    /// <summary>
+    /// A transaction's batch: the records it writes, by place.
+    /// </summary>
+    internal sealed class C19 : CubeArea
+    {
+        internal readonly Socket f78;
+        internal bool f76;
+        internal readonly Dictionary<C72, C263> f80 = new Dictionary<C72, C263>();
+
+        public C19(Socket p1)
+        {
+            f78 = p1;
+        }
+
+        internal string f75
+        {
+            get { return ErrorMessage; }
+            set { ErrorMessage = value; }
+        }
+
+        internal bool f79
+        {
+            get { return MetadataChanged; }
+            set { MetadataChanged = value; }
+        }
+    }
+
+    internal sealed class C23
+    {
+        /// <summary>
+        /// Later batches win where two write the same place.
+        /// </summary>
+        public static C19 m76(C19[] p1)
+        {
+            var merged = new C19(p1[0].f78);
+            foreach (var b in p1)
+            {
+                foreach (var kv in b.f80)
+                {
+                    merged.f80[kv.Key] = kv.Value;
+                }
+                merged.f79 |= b.f79;
+            }
+            return merged;
+        }
+    }
+
+    /// <summary>
+    /// The open file: read slots for the cache and the batch writer.
+    /// </summary>
+    internal class C256 : IDisposable, I253, I254
+    {
+        protected IBStream f;
+        private readonly int readers;
+
+        protected C256(IBStream p1, int p2)
+        {
+            f = p1;
+            readers = Math.Max(1, p2);
+        }
+
+        public I254[] m464()
+        {
+            var a = new I254[readers];
+            for (int i = 0; i < a.Length; i++)
+            {
+                a[i] = this;
+            }
+            return a;
+        }
+
+        public int m294(long p1, byte[] p2, int p3, int p4)
+        {
+            lock (f)
+            {
+                return f.Read(p1, p2, p3, p4);
+            }
+        }
+
+        public void m80(long p1, byte[] p2, int p3, int p4)
+        {
+            f.Write(p1, p2, p3, p4);
+        }
+
+        public void m466(C19 p1)
+        {
+            var list = new List<C263>(p1.f80.Values);
+            list.Sort((a, b) => C72.f211(a.m81(), b.m81()));
+            int max = 0;
+            foreach (var c in list)
+            {
+                max = Math.Max(max, c.m81().f210);
+            }
+            lock (f)
+            {
+                f.BeginWrite(p1.f78.SourceAddress, max);
+                try
+                {
+                    foreach (var c in list)
+                    {
+                        c.m474(null).m72(this);
+                    }
+                }
+                finally
+                {
+                    f.EndWrite();
+                }
+            }
+        }
+
+        public bool m463(C72 p1)
+        {
+            lock (f)
+            {
+                if (p1.f209 + p1.f210 > f.Length)
+                {
+                    f.SetLength(p1.f209 + p1.f210);
+                }
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            f = DisposeTool.Dispose(f);
+        }
+    }
+
+    internal sealed class StartupConfiguration : C256
+    {
+        /// <summary>
+        /// An empty file counts as new, as a truncated side file does.
+        /// </summary>
+        public readonly bool IsFirstLaunch;
+
+        private StartupConfiguration(IBStream stream, int readers) : base(stream, readers)
+        {
+            IsFirstLaunch = stream.Length == 0;
+        }
+
+        public static StartupConfiguration Load(DatabaseConfig config, string name, IBoxRecycler recycler)
+        {
+            return new StartupConfiguration(config.CreateStream(name, StreamAccess.ReadWrite), config.ReadStreamCount);
+        }
+    }
+
+    /// <summary>
+    /// The engine's view of its Database: host flag, config, tables, counters and free space.
+    /// </summary>
+    internal sealed class C33
+    {
+        private readonly Database db;
+        internal readonly bool f124;
+
+        public C33(Database p1)
+        {
+            db = p1;
+            f124 = p1.isHost;
+        }
+
+        public DatabaseConfig m125()
+        {
+            return db.GetConfig();
+        }
+
+        public TableSystem m122()
+        {
+            return db.GetTables();
+        }
+
+        public IncrementSystem m123()
+        {
+            return db.GetIncrements();
+        }
+
+        public HeaderSystem m124()
+        {
+            return db.GetHeaders();
+        }
+    }
+
+    /// <summary>
+    /// Runs flushes one at a time; after Dispose nothing more is flushed.
+    /// </summary>
+    internal sealed class C158 : IDisposable
+    {
+        private bool closed;
+
+        public D3<C19> m55(D3<C19> p1)
+        {
+            return delegate()
+            {
+                lock (this)
+                {
+                    return closed ? null : p1();
+                }
+            };
+        }
+
+        public void Dispose()
+        {
+            lock (this)
+            {
+                closed = true;
+            }
+        }
+    }
+
+    internal sealed class C170
+    {
+        public static int m71(ref int p1, int p2)
+        {
+            return Interlocked.Add(ref p1, p2);
+        }
+    }
+
+    internal sealed class C177
+    {
+        public static T[] m347<T>(T[] p1, T[] p2)
+        {
+            var a = new T[p1.Length + p2.Length];
+            Array.Copy(p1, a, p1.Length);
+            Array.Copy(p2, 0, a, p1.Length, p2.Length);
+            return a;
+        }
+
+        public static T[] m346<T>(T[] p1, int p2)
+        {
+            var a = new T[p1.Length - p2];
+            Array.Copy(p1, p2, a, 0, a.Length);
+            return a;
+        }
+    }
+
+    internal sealed class C40<K, V>
+    {
+        internal K f137;
+        internal V f138;
+    }
+
+    internal sealed class C39
+    {
+        public static C40<K, V> m129<K, V>(KeyValuePair<K, V> p1) where K : class where V : class
+        {
+            var pair = Pair.Of(p1);
+            return new C40<K, V> { f137 = pair.Key, f138 = pair.Value };
+        }
+    }
+
+    internal sealed class C62
+    {
+        /// <summary>
+        /// Space is handed out in 16-byte steps.
+        /// </summary>
+        public static int m172(int p1)
+        {
+            return Math.Max(16, (p1 + 15) & ~15);
+        }
+
+        /// <summary>
+        /// Room to grow: a quarter more, so small updates stay in place.
+        /// </summary>
+        public static int m173(int p1)
+        {
+            return m172(p1 + p1 / 4 + 8);
+        }
+    }
+
+    internal sealed class C44
+    {
+        public static void m131(I42 p1, string p2, long p3, Callback p4)
+        {
+            var source = p1 as IPerformanceSource;
+            if (source != null)
+            {
+                PerformanceWatch.Watch(source, p2, p3, p4);
+            }
+        }
+    }
+
+    internal sealed class C46
+    {
+        public static C174 m134(int p1)
+        {
+            return SwapMemoryBuffer.Create(p1);
+        }
+    }
+
+    internal sealed class C43
+    {
+        internal PerformanceData f;
+    }
+
+    internal interface IPerformanceSource : I42
+    {
+        void AddHandler(PerformanceHandler handler);
+    }
+
+    internal delegate void PerformanceHandler(object target, PerformanceData data, string message);
+
+    internal enum NType
+    {
+        Null = 0,
+        Bool = 1,
+        Byte = 2,
+        Short = 3,
+        Int = 4,
+        Long = 5,
+        Float = 6,
+        Double = 7,
+        String = 8,
+        DateTime = 9,
+        Guid = 10,
+        Bytes = 11,
+        Char = 12,
+        Decimal = 13,
+        Array = 14,
+    }
+}
