@@ -1,0 +1,67 @@
+// Stand-in for Unity's UnityEvent and UnityAction (headless): listeners added at run time, called in order.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        internal readonly List<Delegate> listeners = new List<Delegate>();
+        // Listeners added while Host builds a scene stand for the ones a scene file holds, and are copied by Instantiate.
+        internal readonly List<Delegate> persistent = new List<Delegate>();
+
+        public void RemoveAllListeners() { listeners.Clear(); }
+
+        protected void Add(Delegate d)
+        {
+            listeners.Add(d);
+            if (Host.Building) persistent.Add(d);
+        }
+
+        protected void Remove(Delegate d) { listeners.Remove(d); }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) { Add(call); }
+
+        public void RemoveListener(UnityAction call) { Remove(call); }
+
+        public void Invoke()
+        {
+            foreach (UnityAction d in listeners.ToArray()) d();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) { Add(call); }
+
+        public void RemoveListener(UnityAction<T0> call) { Remove(call); }
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> d in listeners.ToArray()) d(arg0);
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) { Add(call); }
+
+        public void RemoveListener(UnityAction<T0, T1> call) { Remove(call); }
+
+        public void Invoke(T0 arg0, T1 arg1)
+        {
+            foreach (UnityAction<T0, T1> d in listeners.ToArray()) d(arg0, arg1);
+        }
+    }
+}

@@ -1,0 +1,141 @@
+// Stand-in for Unity's static services (headless): Time (advanced by Host), Random, Debug (to the console),
+// Application, SystemInfo, PlayerPrefs (a JSON file in Host.DataPath) and JsonUtility (over fields, by Newtonsoft.Json).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float deltaTime { get; internal set; }
+        public static float unscaledDeltaTime { get; internal set; }
+        public static float time { get; internal set; }
+        public static float unscaledTime { get; internal set; }
+        public static float realtimeSinceStartup { get { return unscaledTime; } }
+        public static int frameCount { get; internal set; }
+        public static float timeScale { get; set; } = 1f;
+    }
+
+    public static class Random
+    {
+        static System.Random rng = new System.Random();
+
+        public static void InitState(int seed) { rng = new System.Random(seed); }
+
+        public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
+
+        public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
+
+        public static float value { get { return (float)rng.NextDouble(); } }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        static void Write(LogType type, string text)
+        {
+            Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
+            Application.Raise(text, type);
+        }
+
+        public static void Log(object message) { Write(LogType.Log, message?.ToString() ?? "Null"); }
+        public static void Log(object message, Object context) { Log(message); }
+        public static void LogWarning(object message) { Write(LogType.Warning, message?.ToString() ?? "Null"); }
+        public static void LogError(object message) { Write(LogType.Error, message?.ToString() ?? "Null"); }
+        public static void LogException(Exception e) { Write(LogType.Exception, e.ToString()); }
+        public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
+        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
+        public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
+    }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        public static event LogCallback logMessageReceived;
+
+        internal static void Raise(string text, LogType type) { logMessageReceived?.Invoke(text, "", type); }
+
+        public static string persistentDataPath { get { return Host.DataPath; } }
+
+        public static string version { get; set; } = "1.0.0";
+
+        public static bool isEditor { get { return false; } }
+    }
+
+    public static class SystemInfo
+    {
+        public static string deviceUniqueIdentifier { get; set; } = "headless-" + Environment.MachineName;
+    }
+
+    public static class PlayerPrefs
+    {
+        static Dictionary<string, object> prefs;
+
+        static string File { get { return Path.Combine(Host.DataPath, "PlayerPrefs.json"); } }
+
+        static Dictionary<string, object> Prefs
+        {
+            get
+            {
+                if (prefs == null)
+                {
+                    prefs = System.IO.File.Exists(File)
+                        ? JsonConvert.DeserializeObject<Dictionary<string, object>>(System.IO.File.ReadAllText(File))
+                        : new Dictionary<string, object>();
+                }
+                return prefs;
+            }
+        }
+
+        internal static void Unload() { prefs = null; }
+
+        public static int GetInt(string key, int defaultValue = 0) { return Prefs.TryGetValue(key, out var v) ? Convert.ToInt32(v) : defaultValue; }
+        public static float GetFloat(string key, float defaultValue = 0) { return Prefs.TryGetValue(key, out var v) ? Convert.ToSingle(v) : defaultValue; }
+        public static string GetString(string key, string defaultValue = "") { return Prefs.TryGetValue(key, out var v) ? v.ToString() : defaultValue; }
+        public static void SetInt(string key, int value) { Prefs[key] = value; }
+        public static void SetFloat(string key, float value) { Prefs[key] = value; }
+        public static void SetString(string key, string value) { Prefs[key] = value; }
+        public static bool HasKey(string key) { return Prefs.ContainsKey(key); }
+        public static void DeleteKey(string key) { Prefs.Remove(key); }
+        public static void DeleteAll() { Prefs.Clear(); }
+        public static void Save() { System.IO.File.WriteAllText(File, JsonConvert.SerializeObject(Prefs)); }
+    }
+
+    public static class JsonUtility
+    {
+        sealed class Fields : DefaultContractResolver
+        {
+            protected override List<MemberInfo> GetSerializableMembers(Type type)
+            {
+                return Object.SerializedFields(type).Cast<MemberInfo>().ToList();
+            }
+
+            protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+            {
+                var p = base.CreateProperty(member, memberSerialization);
+                p.Readable = p.Writable = true;
+                return p;
+            }
+        }
+
+        static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new Fields() };
+
+        public static T FromJson<T>(string json) { return string.IsNullOrEmpty(json) ? default(T) : JsonConvert.DeserializeObject<T>(json, settings); }
+
+        public static object FromJson(string json, Type type) { return JsonConvert.DeserializeObject(json, type, settings); }
+
+        public static void FromJsonOverwrite(string json, object target) { JsonConvert.PopulateObject(json, target, settings); }
+
+        public static string ToJson(object obj, bool prettyPrint = false)
+        {
+            return obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings);
+        }
+    }
+}
