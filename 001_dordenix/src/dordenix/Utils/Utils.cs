@@ -62,7 +62,7 @@ namespace dordenix.Utils {
             }
         }
 
-        public static string TimeFormat(float second, string format = null) {
+        public static string TimeFormat(this float second, string format = null) {
             // Minutes and seconds: 125.7 gives "02:05"; minutes are not capped, so 3700 gives
             // "61:40".
             return string.Format(format ?? "{0:00}:{1:00}", Mathf.FloorToInt(second/60), Mathf.FloorToInt(second%60));

@@ -6,7 +6,7 @@ using Gdx;
 using Gdx.Actions;
 using GdxUnity;
 using dordenix.Mahjong.Data;
-using dordenix.Mahjong.Data.Level;
+using static dordenix.Mahjong.Data.Level;
 using dordenix.Utils;
 using UnityEngine;
 
@@ -370,11 +370,11 @@ namespace dordenix.Mahjong.UI
 						// + 2 would reach 24.
 						if (m2.x + 2 < 24)
 						{
-							m1.Init(m2.x + 2, m2.y, m2.layer);
+							m1.Init(m2.layer, m2.x + 2, m2.y);
 						}
 						else
 						{
-							m1.Init(m2.x - 2, m2.y, m2.layer);
+							m1.Init(m2.layer, m2.x - 2, m2.y);
 						}
 						// Same placement formula as initLevel, with the literal gaps 15, 18, 7 and
 						// 12 instead of the constants.
@@ -435,6 +435,8 @@ namespace dordenix.Mahjong.UI
 
 		private void recordSuit()
 		{
+			// Drops what the last deal left in the pool, so only the board's own suits are dealt.
+			suitNumArray.Clear();
 			suitNumArray.AddRange(mahjongArray.Select(mahjong => mahjong.getSuit()));
 			suitNumArray.Sort();
 		}
@@ -460,7 +462,10 @@ namespace dordenix.Mahjong.UI
 				}
 			}
 
-			return Gdx.Utils.randomAndRemove(suitNumArray);
+			// A pair takes two entries, so a recorded suit goes back on as many tiles as it had.
+			int suit = Gdx.Utils.randomAndRemove(suitNumArray);
+			suitNumArray.Remove(suit);
+			return suit;
 		}
 
 		public void initLevel(List<Layer> currLevelData, List<int> restoreSuit = null)
@@ -474,7 +479,6 @@ namespace dordenix.Mahjong.UI
 					var x = tile.x;
 					var y = tile.y;
 
-					// Init takes (layer, x, y) here, but the shuffle calls Init(x, y, layer).
 					MahjongImage mahjongTile = Instantiate<MahjongImage>(mahjongPrefab).Init(layer, x, y).SetName(mahjongPrefab.name);
 					mahjongArray.add(mahjongTile);
 

@@ -1,0 +1,9 @@
+namespace GdxUnity
+{
+    public enum MoveActionMode
+    {
+        X,
+        Y,
+        XY
+    }
+}

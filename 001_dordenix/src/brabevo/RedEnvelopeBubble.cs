@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace brabevo
+{
+    public class RedEnvelopeBubble : MonoBehaviour
+    {
+    }
+}
