@@ -21,7 +21,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using BizzyBeeGames;
 
-static class Scenes
+public static class Scenes
 {
     static readonly string LevelFile = Path.Combine(AppContext.BaseDirectory, "levels.json");
 
