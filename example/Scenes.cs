@@ -414,7 +414,7 @@ public static class Scenes
         return view;
     }
 
-    static GameObject Go(string name, Transform parent, params Type[] components)
+    public static GameObject Go(string name, Transform parent, params Type[] components)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
@@ -425,7 +425,7 @@ public static class Scenes
         return go;
     }
 
-    static T Add<T>(string name, Transform parent) where T : Component
+    public static T Add<T>(string name, Transform parent) where T : Component
     {
         return Go(name, parent, typeof(T)).GetComponent<T>();
     }

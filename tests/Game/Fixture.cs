@@ -15,6 +15,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 
 namespace Mahjong.Tests.Game
 {
@@ -195,22 +196,6 @@ namespace Mahjong.Tests.Game
             popup.id = id;
             go.SetActive(false);
             return go.GetComponent<T>();
-        }
-
-        static GameObject Go(string name, Transform parent, params Type[] components)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            foreach (var type in components)
-            {
-                go.AddComponent(type);
-            }
-            return go;
-        }
-
-        static T Add<T>(string name, Transform parent) where T : Component
-        {
-            return Go(name, parent, typeof(T)).GetComponent<T>();
         }
 
         // ---- acting on the scene, as a player would ----
