@@ -58,14 +58,12 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public float length { get; set; }
     }
 
     public sealed class AudioSource : Behaviour
     {
         public AudioClip clip;
         public float volume = 1f;
-        public bool loop, mute;
 
         public bool isPlaying { get; private set; }
 

@@ -1,16 +1,14 @@
 // Stand-in for the namespaces UnityEngine.Audio and UnityEngine.Rendering, which the game only imports.
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
+    internal class AudioNamespace
     {
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode
+    internal class RenderingNamespace
     {
-        Off,
-        On
     }
 }

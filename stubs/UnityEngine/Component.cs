@@ -15,13 +15,9 @@ namespace UnityEngine
 
         public override string name { get { return go.name; } set { go.name = value; } }
 
-        public string tag { get { return go.tag; } set { go.tag = value; } }
-
         public T GetComponent<T>() { return go.GetComponent<T>(); }
 
         public Component GetComponent(Type type) { return go.GetComponent(type); }
-
-        public T[] GetComponents<T>() { return go.GetComponents<T>(); }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) { return go.GetComponentInChildren<T>(includeInactive); }
 
@@ -77,8 +73,6 @@ namespace UnityEngine
             routine.done = true;
             routines.Remove(routine);
         }
-
-        public void StopCoroutine(IEnumerator routine) { StopCoroutine(routines.Find(c => c.root == routine)); }
 
         public void StopAllCoroutines()
         {

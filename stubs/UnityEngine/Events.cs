@@ -5,8 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     [Serializable]
     public abstract class UnityEventBase
@@ -14,8 +12,6 @@ namespace UnityEngine.Events
         internal readonly List<Delegate> listeners = new List<Delegate>();
         // Listeners added while Host builds a scene stand for the ones a scene file holds, and are copied by Instantiate.
         internal readonly List<Delegate> persistent = new List<Delegate>();
-
-        public void RemoveAllListeners() { listeners.Clear(); }
 
         protected void Add(Delegate d)
         {
@@ -36,32 +32,6 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (UnityAction d in listeners.ToArray()) d();
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) { Add(call); }
-
-        public void RemoveListener(UnityAction<T0> call) { Remove(call); }
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> d in listeners.ToArray()) d(arg0);
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { Add(call); }
-
-        public void RemoveListener(UnityAction<T0, T1> call) { Remove(call); }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> d in listeners.ToArray()) d(arg0, arg1);
         }
     }
 }

@@ -54,8 +54,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
 
-        public static Object FindObjectOfType(Type type) { return Host.Live(type).FirstOrDefault(); }
-
         public static T[] FindObjectsOfType<T>() where T : Object { return Host.Live(typeof(T)).Cast<T>().ToArray(); }
 
         static Object Clone(Object original, Transform parent, bool worldStays)

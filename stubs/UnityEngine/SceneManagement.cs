@@ -4,7 +4,5 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static AsyncOperation LoadSceneAsync(string sceneName) { return Host.LoadSceneAsync(sceneName); }
-
-        public static void LoadScene(string sceneName) { Host.LoadScene(sceneName); }
     }
 }

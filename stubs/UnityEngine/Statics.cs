@@ -16,7 +16,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
@@ -28,10 +27,6 @@ namespace UnityEngine
         public static void InitState(int seed) { rng = new System.Random(seed); }
 
         public static int Range(int min, int max) { return max <= min ? min : rng.Next(min, max); }
-
-        public static float Range(float min, float max) { return min + (float)rng.NextDouble() * (max - min); }
-
-        public static float value { get { return (float)rng.NextDouble(); } }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -45,13 +40,10 @@ namespace UnityEngine
         }
 
         public static void Log(object message) { Write(LogType.Log, message?.ToString() ?? "Null"); }
-        public static void Log(object message, Object context) { Log(message); }
         public static void LogWarning(object message) { Write(LogType.Warning, message?.ToString() ?? "Null"); }
         public static void LogError(object message) { Write(LogType.Error, message?.ToString() ?? "Null"); }
         public static void LogException(Exception e) { Write(LogType.Exception, e.ToString()); }
         public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
-        public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
     }
 
     public static class Application
@@ -65,8 +57,6 @@ namespace UnityEngine
         public static string persistentDataPath { get { return Host.DataPath; } }
 
         public static string version { get; set; } = "1.0.0";
-
-        public static bool isEditor { get { return false; } }
     }
 
     public static class SystemInfo
@@ -97,14 +87,7 @@ namespace UnityEngine
         internal static void Unload() { prefs = null; }
 
         public static int GetInt(string key, int defaultValue = 0) { return Prefs.TryGetValue(key, out var v) ? Convert.ToInt32(v) : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0) { return Prefs.TryGetValue(key, out var v) ? Convert.ToSingle(v) : defaultValue; }
-        public static string GetString(string key, string defaultValue = "") { return Prefs.TryGetValue(key, out var v) ? v.ToString() : defaultValue; }
         public static void SetInt(string key, int value) { Prefs[key] = value; }
-        public static void SetFloat(string key, float value) { Prefs[key] = value; }
-        public static void SetString(string key, string value) { Prefs[key] = value; }
-        public static bool HasKey(string key) { return Prefs.ContainsKey(key); }
-        public static void DeleteKey(string key) { Prefs.Remove(key); }
-        public static void DeleteAll() { Prefs.Clear(); }
         public static void Save() { System.IO.File.WriteAllText(File, JsonConvert.SerializeObject(Prefs)); }
     }
 
@@ -128,10 +111,6 @@ namespace UnityEngine
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ContractResolver = new Fields() };
 
         public static T FromJson<T>(string json) { return string.IsNullOrEmpty(json) ? default(T) : JsonConvert.DeserializeObject<T>(json, settings); }
-
-        public static object FromJson(string json, Type type) { return JsonConvert.DeserializeObject(json, type, settings); }
-
-        public static void FromJsonOverwrite(string json, object target) { JsonConvert.PopulateObject(json, target, settings); }
 
         public static string ToJson(object obj, bool prettyPrint = false)
         {

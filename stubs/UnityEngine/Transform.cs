@@ -24,8 +24,6 @@ namespace UnityEngine
 
         public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 
-        public int GetSiblingIndex() { return m_Parent == null ? 0 : m_Parent.children.IndexOf(this); }
-
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
@@ -34,8 +32,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
 
@@ -78,12 +74,6 @@ namespace UnityEngine
 
         public Vector3 localEulerAngles { get { return m_LocalEulerAngles; } set { m_LocalEulerAngles = value; } }
 
-        public Vector3 eulerAngles
-        {
-            get { return new Vector3(m_LocalEulerAngles.x, m_LocalEulerAngles.y, rotationZ); }
-            set { m_LocalEulerAngles = new Vector3(value.x, value.y, value.z - (m_Parent == null ? 0 : m_Parent.rotationZ)); }
-        }
-
         float rotationZ { get { return m_LocalEulerAngles.z + (m_Parent == null ? 0 : m_Parent.rotationZ); } }
 
         public Vector3 lossyScale
@@ -112,8 +102,6 @@ namespace UnityEngine
             }
             return p;
         }
-
-        public Vector3 InverseTransformPoint(float x, float y, float z) { return InverseTransformPoint(new Vector3(x, y, z)); }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {

@@ -20,7 +20,6 @@ namespace UnityEngine.UI
     {
         protected static Texture2D s_WhiteTexture = Texture2D.whiteTexture;
         [SerializeField] Color m_Color = Color.white;
-        [SerializeField] bool m_RaycastTarget = true;
         Mesh workerMesh;
 
         public virtual Color color
@@ -33,8 +32,6 @@ namespace UnityEngine.UI
                 SetVerticesDirty();
             }
         }
-
-        public bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
 
         public RectTransform rectTransform { get { return (RectTransform)transform; } }
 
@@ -51,8 +48,6 @@ namespace UnityEngine.UI
 #pragma warning restore 618
         }
 
-        public virtual void SetAllDirty() { SetVerticesDirty(); }
-
         [Obsolete("Use OnPopulateMesh(VertexHelper vh) instead.", false)]
         protected virtual void OnPopulateMesh(Mesh m) { m.Clear(); }
     }
@@ -66,7 +61,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] Sprite m_Sprite;
         public float fillAmount = 1f;
-        public bool preserveAspect;
 
         public Sprite sprite { get { return m_Sprite; } set { m_Sprite = value; } }
 
@@ -93,8 +87,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] bool m_Interactable = true;
 
-        public bool interactable { get { return m_Interactable; } set { m_Interactable = value; } }
-
         public virtual bool IsInteractable()
         {
             for (var t = transform; t != null; t = t.parent)
@@ -120,58 +112,21 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string>
-        {
-        }
-
         [SerializeField] string m_Text = "";
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
-        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } }
-
-        public string text
-        {
-            get { return m_Text; }
-            set
-            {
-                if (m_Text == (value ?? "")) return;
-                m_Text = value ?? "";
-                m_OnValueChanged.Invoke(m_Text);
-            }
-        }
+        public string text { get { return m_Text; } set { m_Text = value ?? ""; } }
     }
 
     public class ScrollRect : UIBehaviour
     {
-        [Serializable]
-        public class ScrollRectEvent : UnityEvent<Vector2>
-        {
-        }
-
-        public RectTransform content, viewport;
+        public RectTransform content;
         public bool horizontal = true, vertical = true;
-        [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
         Vector2 normalized;
-
-        public ScrollRectEvent onValueChanged { get { return m_OnValueChanged; } }
 
         public Vector2 velocity { get; set; }
 
-        public Vector2 normalizedPosition
-        {
-            get { return normalized; }
-            set
-            {
-                normalized = value;
-                m_OnValueChanged.Invoke(value);
-            }
-        }
-
-        public float horizontalNormalizedPosition { get { return normalized.x; } set { normalizedPosition = new Vector2(value, normalized.y); } }
+        public Vector2 normalizedPosition { get { return normalized; } set { normalized = value; } }
 
         public float verticalNormalizedPosition { get { return normalized.y; } set { normalizedPosition = new Vector2(normalized.x, value); } }
-
-        public void StopMovement() { velocity = Vector2.zero; }
     }
 }
