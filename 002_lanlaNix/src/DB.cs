@@ -457,10 +457,10 @@ namespace lanlaNix.LocalServer
                         throw e;
                     }
                 }
+                // Built under the lock, so a Dispose running at the same time cannot set
+                // dbinstance to null first.
+                return new AutoBox(dbinstance, destAddr, dbconfig, this);
             }
-            // Built after the lock is released, so dbinstance is read again here; a Dispose
-            // running at the same time could already have set it to null.
-            return new AutoBox(dbinstance, destAddr, dbconfig, this);
         }
         private class SharedDBServer : LocalDatabaseServer
         {

@@ -162,7 +162,7 @@ namespace lanlaNix.ByteCodes
                                     {
                                         Logger.Info("Delete Ignore " + tb.Name);
                                     }
-                                    cu0 = null;
+                                    cu0 = DisposeTool.Dispose(cu0);
                                 }
                             }
                             if (cu0 != null)
@@ -171,7 +171,7 @@ namespace lanlaNix.ByteCodes
                                 {
                                     Logger.Info("Delete Ignore " + tb.Name);
                                 }
-                                cu0 = null;
+                                cu0 = DisposeTool.Dispose(cu0);
                             }
                             Logger.Info("Deleting Table " + database.Name + "." + tb.Name);
                             using (cu0 = database.Cube(Socket.Empty))
@@ -248,7 +248,7 @@ namespace lanlaNix.ByteCodes
                     if ((count % DropTableBatchCount) == 1)
                     {
                         CommitReply.Get(dstbox.Commit(null)).Assert("");
-                        dstbox = null;
+                        dstbox = DisposeTool.Dispose(dstbox);
                     }
                 }
             }
@@ -267,7 +267,7 @@ namespace lanlaNix.ByteCodes
             if (dstbox != null)
             {
                 CommitReply.Get(dstbox.Commit(null)).Assert("");
-                dstbox = null;
+                dstbox = DisposeTool.Dispose(dstbox);
             }
 
             Logger.Info("Copied " + src.Name + "." + dstTable + ", Totals " + count);

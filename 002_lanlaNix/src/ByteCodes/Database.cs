@@ -39,17 +39,26 @@ namespace lanlaNix.ByteCodes
             increments = new IncrementSystem();
             tables = new TableSystem();
             storageArea = new StorageArea(startup, this);
-            // A new store gets its header, increment and table roots written instead of loaded.
-            if (isFirstLaunch)
+            try
             {
-                CreateFirst();
-                return;
+                // A new store gets its header, increment and table roots written instead of loaded.
+                if (isFirstLaunch)
+                {
+                    CreateFirst();
+                    return;
+                }
+                using (var session = storageArea.Begin(Socket.Create(Guid.NewGuid(), dbid, 0, null)))
+                {
+                    HeaderSystem.Header header = headers.Load(session);
+                    REV = increments.Load(session, header.IncrementRoot);
+                    tables.Load(session, header.TableRoot);
+                }
             }
-            using (var session = storageArea.Begin(Socket.Create(Guid.NewGuid(), dbid, 0, null)))
+            catch
             {
-                HeaderSystem.Header header = headers.Load(session);
-                REV = increments.Load(session, header.IncrementRoot);
-                tables.Load(session, header.TableRoot);
+                // No object is returned to dispose, so the opened store is released here.
+                storageArea = DisposeTool.Dispose(storageArea);
+                throw;
             }
         }
 

@@ -206,23 +206,6 @@ namespace lanlaNix.ByteCodes
         internal static readonly I258 f642 = new C276.C277(new byte[0]);
     }
 
-    internal sealed class C269
-    {
-        private readonly long f1;
-        private readonly string f2;
-
-        public C269(long p1, string p2)
-        {
-            f1 = p1;
-            f2 = p2;
-        }
-
-        public static implicit operator C268.C269(C269 p1)
-        {
-            return new C268.C269(p1.f1, p1.f2);
-        }
-    }
-
     /// <summary>
     /// The record cache. Pinned while batches wait for their flush; once unpinned and over its
     /// capacity it is emptied.

@@ -56,7 +56,7 @@ namespace lanlaNix.ByteCodes
 
         public override bool Equals(object obj)
         {
-            return ReferenceEquals(this, obj) || Equals((IntValue)obj);
+            return ReferenceEquals(this, obj) || obj is IntValue && Equals((IntValue)obj);
         }
 
         public bool Equals(IntValue other)

@@ -36,8 +36,8 @@ namespace lanlaNix.ByteCodes
 
         public override bool Equals(object obj)
         {
-            // There is no reference shortcut here. A wrong type throws and null throws.
-            return Equals((LongValue)obj);
+            // There is no reference shortcut here. A wrong type or null is not equal.
+            return obj is LongValue && Equals((LongValue)obj);
         }
 
         public bool Equals(LongValue other)

@@ -108,7 +108,7 @@ namespace lanlaNix.ByteCodes
         public void Dispose()
         {
             this.set = null;
-            this.items = null;
+            this.items = IteratorAccessFinished.Close(this.items);
         }
 
         object System.Collections.IEnumerator.Current
@@ -216,12 +216,12 @@ namespace lanlaNix.ByteCodes
                     if (this.sortednodes != null)
                     {
                         Node node = this.original.Current;
-                        // Sorted nodes no longer than the current node are prefetched in key
+                        // Sorted nodes with keys up to the current node's are prefetched in key
                         // order, ahead of the node's own read, each once, since offset only grows.
                         while (offset < this.sortednodes.Count)
                         {
                             Node sortedNode = this.sortednodes[offset];
-                            if (sortedNode.Length() > node.Length())
+                            if (BytesCompare.Compare(sortedNode.Key(), node.Key()) > 0)
                             {
                                 break;
                             }

@@ -21,7 +21,7 @@ internal sealed class C268 : IDisposable
         f663 = p3;
         f660 = p1;
         f661 = p1.m464();
-        f664 = new lanlaNix.ByteCodes.C269(p2, "DatabaseConfig.CacheLength");
+        f664 = new C269(p2, "DatabaseConfig.CacheLength");
         f662 = new lanlaNix.ByteCodes.C181(p2);
         f664.m484(f662);
     }

@@ -9,13 +9,13 @@ namespace lanlaNix.LocalServer
         public Local() : base(32) { }
         bool IEquatable<Local>.Equals(Local other)
         {
-            // Two Local values are equal when their entities are equal; Equals(object) casts, so a
-            // non-Local argument throws.
+            // Two Local values are equal when their entities are equal; a non-Local argument,
+            // null included, is not equal.
             return ((IEquatable<BEntity>)Entity).Equals(other.Entity);
         }
         public override bool Equals(object obj)
         {
-            return ((IEquatable<Local>)this).Equals((Local)obj);
+            return obj is Local && ((IEquatable<Local>)this).Equals((Local)obj);
         }
         public override int GetHashCode()
         {
