@@ -149,7 +149,7 @@ namespace brabevo
             {
                 url = url.Substring(0, url.Length-1) + "64";
             }
-            var request = UnityWebRequestTexture.GetTexture(url);
+            using var request = UnityWebRequestTexture.GetTexture(url);
             yield return request.SendWebRequest();
             if (request.isNetworkError || request.isHttpError)
             {

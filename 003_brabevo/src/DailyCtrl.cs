@@ -189,7 +189,7 @@ namespace brabevo
             // The SDK listener may call back off the main thread, so the result is queued on
             // Actions to run in Update.
             Action<bool> _callbackInUpdate = (ret) => {
-                RedEnvelopeBehaviour.Instance.Actions.Add(() =>
+                lock (RedEnvelopeBehaviour.Instance.Actions) RedEnvelopeBehaviour.Instance.Actions.Add(() =>
                 {
                     if (ret)
                     {

@@ -72,6 +72,7 @@ namespace brabevo
         /// Only the latest callback of each kind is kept. A second request before the first answer
         /// replaces the earlier callback, and both answers then go to the newer caller.
         /// </summary>
+        Action on_Login;
         Action<bool> on_ClaimMultipleRedEnvelope;
         Action<bool> on_OpenRedEnvelope;
         Action<bool> on_DoubleRedEnvelope;
@@ -161,8 +162,12 @@ namespace brabevo
             if (Actions.Count > 0)
             {
                 tmp_actions.Clear();
-                tmp_actions.AddRange(Actions);
-                Actions.Clear();
+                // The Java listeners add from their own thread, so the swap holds the same lock.
+                lock (Actions)
+                {
+                    tmp_actions.AddRange(Actions);
+                    Actions.Clear();
+                }
                 tmp_actions.ForEach(it =>
                 {
                     try
@@ -239,7 +244,7 @@ namespace brabevo
             {
                 agentListenter.on_initializeListener_onFinished = (string config) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         print($"BRABEVO SDK初始化成功 {config}");
                         REInitConfig.Value = config;
@@ -278,13 +283,13 @@ namespace brabevo
                 return;
             }
 
-            // The handler is registered once and captures the callback from the first call. Any
-            // later callback passed before login finishes is never invoked.
+            // The handler is registered once and calls the callback of the latest call.
+            on_Login = callback;
             if (agentListenter.on_redEnvelopeTools_onLogin == null)
             {
                 agentListenter.on_redEnvelopeTools_onLogin = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         print("RE Login Calback");
                         var retInfo = JsonUtility.FromJson<RedEnvelopeInfo>(ret);
@@ -292,7 +297,7 @@ namespace brabevo
                         {
                             print($"RE登录失败 {retInfo.error}");
                             isLogin.Value = false;
-                            callback?.Invoke();
+                            on_Login?.Invoke();
                             return;
                         }
 
@@ -311,7 +316,7 @@ namespace brabevo
                         {
                             SocialCtrl.Init();
                         }
-                        callback?.Invoke();
+                        on_Login?.Invoke();
                     });
                 };
             }
@@ -364,7 +369,7 @@ namespace brabevo
             {
                 agentListenter.on_claimMultipleRedEnvelope = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         // type and level come from the first call that registered this handler.
                         // Later requests are logged with those first values.
@@ -414,7 +419,7 @@ namespace brabevo
             {
                 agentListenter.on_openRedEnvelope = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         Debug.LogFormat("openRedEnvelope {0}", ret);
                         try
@@ -465,7 +470,7 @@ namespace brabevo
             {
                 agentListenter.on_doubleRedEnvelope = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         Debug.LogFormat("doubleRedEnvelope {0}", ret);
                         var retInfo = JsonUtility.FromJson<DoubleRedEnvelopeRet>(ret);
@@ -496,10 +501,9 @@ namespace brabevo
                 return;
             }
             print("ApplyForWithdrawal Begin");
-            // Unlike the claim and open requests, this one returns without calling callback when
-            // the player is not logged in or the service is disabled.
             if (!isLogin.Value || !isEnabled())
             {
+                callback.Invoke(false);
                 return;
             }
             on_ApplyForWithdrawal = callback;
@@ -507,7 +511,7 @@ namespace brabevo
             {
                 agentListenter.on_applyForWithdrawal = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         Debug.LogFormat("applyForWithdrawal {0}", ret);
                         var retInfo = JsonUtility.FromJson<ApplyForWithdrawalRet>(ret);
@@ -539,6 +543,7 @@ namespace brabevo
             print("GetAllWithdrawalRecords Begin");
             if (!isLogin.Value || !isEnabled())
             {
+                callback.Invoke(false);
                 return;
             }
             on_GetAllWithdrawalRecords = callback;
@@ -546,7 +551,7 @@ namespace brabevo
             {
                 agentListenter.on_getAllWithdrawalRecords = (ret) =>
                 {
-                    Actions.Add(() =>
+                    lock (Actions) Actions.Add(() =>
                     {
                         Debug.LogFormat("getAllWithdrawalRecords {0}", ret);
                         var retInfo = JsonUtility.FromJson<RedEnvelopeWithdrawalRecordList>(ret);

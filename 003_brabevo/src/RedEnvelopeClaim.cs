@@ -35,8 +35,7 @@ namespace brabevo
 
         int redEnvelopeType = RedEnvelopeBehaviour.MODE_IN_GAME;
         /// <summary>
-        /// Nothing in this class ever sets this to true. It is reset only when the popup opens in
-        /// in-game mode.
+        /// Set while an open is under way; reset when the popup opens or the open fails.
         /// </summary>
         bool isClaiming;
 
@@ -53,6 +52,7 @@ namespace brabevo
                 RedEnvelopeBehaviour.Tips("打开红包失败");
                 return;
             }
+            isClaiming = true;
 
             RedEnvelopeBehaviour.OpenRedEnvelop(redEnvelopeType, true);
             RedEnvelopeBehaviour.AnalyticsEvent(redEnvelopeType == RedEnvelopeBehaviour.MODE_IN_GAME ? BrabevoEvent.onOpenPageClicked : BrabevoEvent.onPassedPageClicked);
@@ -87,6 +87,7 @@ namespace brabevo
                     }
                     else
                     {
+                        isClaiming = false;
                         RedEnvelopeBehaviour.OpenRedEnvelopRet(redEnvelopeType, false);
                         RedEnvelopeBehaviour.Tips("打开红包失败");
                     }
@@ -109,6 +110,7 @@ namespace brabevo
                     }
                     else
                     {
+                        isClaiming = false;
                         RedEnvelopeBehaviour.Tips("观看广告失败...");
                     }
                 });
@@ -131,6 +133,7 @@ namespace brabevo
 
             if (redEnvelopeType == RedEnvelopeBehaviour.MODE_PASS)
             {
+                isClaiming = false;
                 RedEnvelopeBehaviour.AnalyticsEvent(BrabevoEvent.bonusShown, "pass");
                 RedEnvelopeBehaviour.AnalyticsEvent(BrabevoEvent.onPassedPageShown);
 
@@ -195,7 +198,7 @@ namespace brabevo
         }
         public void popClose()
         {
-            RedEnvelopeBehaviour.AnalyticsEvent(BrabevoEvent.giveUpBonus, "ingame");
+            RedEnvelopeBehaviour.AnalyticsEvent(BrabevoEvent.giveUpBonus, redEnvelopeType == RedEnvelopeBehaviour.MODE_PASS ? "pass" : "ingame");
             if (redEnvelopeType == RedEnvelopeBehaviour.MODE_PASS)
             {
                 RedEnvelopeBehaviour.ShowInterstitialAds("PassGame");

@@ -18,7 +18,7 @@ namespace brabevo
             CashText.text = "--";
             // The balance subscription replaces the "--" placeholder; its text comes from
             // GetBalanceText, not the emitted value.
-            RedEnvelopeBehaviour.Instance.Balance.Subscribe((v) =>
+            RedEnvelopeBehaviour.Instance?.Balance.Subscribe((v) =>
             {
                 CashText.text = RedEnvelopeBehaviour.Instance?.GetBalanceText();
             });

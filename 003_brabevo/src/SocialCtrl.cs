@@ -62,7 +62,7 @@ namespace brabevo
                         // onLogin are deferred into Actions, so they are applied later by whatever
                         // drains that list rather than on the Java thread.
                         IsLogin = false;
-                        RedEnvelopeBehaviour.Instance.Actions.Add(() =>
+                        lock (RedEnvelopeBehaviour.Instance.Actions) RedEnvelopeBehaviour.Instance.Actions.Add(() =>
                         {
                             LoginError = err;
                             Debug.Log("wx login failed; " + err);
@@ -72,7 +72,7 @@ namespace brabevo
                     onLoginSuccessCall = (nickName, sex, headUrl) =>
                     {
                         IsLogin = true;
-                        RedEnvelopeBehaviour.Instance.Actions.Add(() =>
+                        lock (RedEnvelopeBehaviour.Instance.Actions) RedEnvelopeBehaviour.Instance.Actions.Add(() =>
                         {
                             LoginError = "";
                             NickName = nickName;

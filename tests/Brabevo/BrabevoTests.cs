@@ -138,6 +138,12 @@ namespace Mahjong.Tests.Brabevo
             Assert.Equal("12.34", re.GetBalanceText());
             Assert.Equal(RedEnvelopeSettings.Config, re.RELoginConfig.Value);
             Assert.Equal("headless", re.UmengChannel);
+
+            // A later login, as after a failed one, answers its own callback.
+            RedEnvelopeBehaviour.isLogin.Value = false;
+            bool again = false;
+            re.Login(() => again = true);
+            Assert.True(Host.RunUntil(() => again, 1));
         }
 
         [Fact]
@@ -231,6 +237,13 @@ namespace Mahjong.Tests.Brabevo
             Assert.Contains(re.applyForWithdrawalRet.orderId, rows[0].text);
             Assert.Contains("3.00元", rows[0].text);
             Assert.False(records.textEmpty.gameObject.activeSelf);
+
+            // Logged out, both requests still answer: the withdrawal fails and the view says so.
+            RedEnvelopeBehaviour.isLogin.Value = false;
+            re.ApplyForWithdrawal("张三", 300, r => ok = r);
+            Assert.False(ok);
+            records.Show();
+            Assert.Equal("获取提现记录失败", records.textEmpty.text);
         }
 
         [Fact]
