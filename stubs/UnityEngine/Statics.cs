@@ -97,7 +97,20 @@ namespace UnityEngine
         {
             protected override List<MemberInfo> GetSerializableMembers(Type type)
             {
-                return Object.SerializedFields(type).Cast<MemberInfo>().ToList();
+                // As in Unity, a field of a plain class (or a list or array of one) is left out
+                // unless that class is [Serializable].
+                return Object.SerializedFields(type).Where(f => Serialized(Element(f.FieldType))).Cast<MemberInfo>().ToList();
+            }
+
+            static Type Element(Type t)
+            {
+                if (t.IsArray) return t.GetElementType();
+                return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : t;
+            }
+
+            static bool Serialized(Type t)
+            {
+                return !t.IsClass || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.IsDefined(typeof(SerializableAttribute), false);
             }
 
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)

@@ -9,6 +9,8 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public bool IsActive() { return isActiveAndEnabled; }
+
+        protected virtual void OnDestroy() { }
     }
 }
 

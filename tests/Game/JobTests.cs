@@ -298,6 +298,32 @@ namespace Mahjong.Tests.Game
         }
 
         [Fact]
+        public void TheCashButtonsWakeWithoutAnEnvelopeInstanceAndTellItIsUnavailable()
+        {
+            Start();
+            RedEnvelopeBehaviour.Instance = null;
+            var buttons = new List<Button>();
+            Host.Build(() =>
+            {
+                var menu = Scenes.Add<REButton>("MenuCash", Host.Find("Canvas").transform);
+                menu.CashButton = menu.gameObject.AddComponent<Button>();
+                menu.CashText = Scenes.Add<TextMeshProUGUI>("Balance", menu.transform);
+                var game = Scenes.Add<RedEnvleopeButton>("GameCash", Host.Find("Canvas").transform);
+                game.CashButton = game.gameObject.AddComponent<Button>();
+                game.CashText = Scenes.Add<Text>("Balance", game.transform);
+                buttons.AddRange(new[] { menu.CashButton, game.CashButton });
+            });
+            var tip = Get<Text>("Canvas/Tips/Tip");
+            foreach (var button in buttons)
+            {
+                tip.text = "";
+                button.gameObject.SetActive(true);
+                Assert.True(Host.Click(button.gameObject));
+                Assert.Equal("红包暂不可用", tip.text);
+            }
+        }
+
+        [Fact]
         public void BannerHidesUnderPopupsNativeAdComesWithFailAndInterstitialOnTheSecondClose()
         {
             RedEnvelopeSettings.Config = "{\"P1\":[100],\"P2\":[100]}";

@@ -1,6 +1,7 @@
 using System.Linq;
 using AnyThinkAds;
 using BizzyBeeGames;
+using dordenix;
 using dordenix.Mahjong;
 using dordenix.Mahjong.Data;
 using dordenix.Mahjong.UI;
@@ -185,6 +186,19 @@ namespace Mahjong.Tests.Game
                 Assert.Equal(before, f.Tiles.Select(t => t.getSuit()).OrderBy(s => s));
                 var free = f.Tiles.Where(t => t.isLight).ToList();
                 Assert.Contains(free, t => free.Count(o => o.getSuit() == t.getSuit()) > 1);
+
+                // A shuffle with one free tile moves it two columns beside the tile it frees, on the
+                // board's grid.
+                var layers = new[] { new[] { 0, 2 }, new[] { 1 }, new[] { 1 } };
+                LevelData.Instance.GetLevel(0, 1).Data = layers.Select(l => new Level.Layer { Tiles = l.Select(x => new Vector2Int(x, 0)).ToList() }).ToList();
+                GameManager.Instance.NextLevel();
+                f.Settle();
+                f.Click(f.Items.shuffleButton);
+                f.Settle();
+                var moved = f.Tiles.Single(t => t.layer == 1 && t.x == 3);
+                var beside = f.Tiles.Single(t => t.layer == 1 && t.x == 1);
+                Assert.Equal(beside.getWidth() - 11, moved.getX() - beside.getX(), 3);
+                Assert.Equal(beside.getY(), moved.getY(), 3);
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using BizzyBeeGames;
 using brabevo;
@@ -16,8 +17,10 @@ namespace Mahjong.Tests.Game
         [Fact]
         public void ALevelKeepsItsBestStarsAndTimeAndOpensTheNext()
         {
+            string data;
             using (var f = new Fixture())
             {
+                data = f.Data;
                 GameData.Instance.OnLevelComplete(0, 2, 90);
                 GameData.Instance.OnLevelComplete(0, 1, 120);
                 Assert.Equal((2, 90), (DBData.Instance.Levels[0].stars, DBData.Instance.Levels[0].time));
@@ -25,7 +28,23 @@ namespace Mahjong.Tests.Game
                 Assert.Equal((3, 90), (DBData.Instance.Levels[0].stars, DBData.Instance.Levels[0].time));
                 Assert.Equal(0, DBData.Instance.Levels[1].stars);
                 Assert.Equal(3, GameData.Instance.TotalStars);
+                // A newer saved game replaces the one stored before it.
+                DBData.Instance.LevelRestore.Value = Restore(0);
+                DBData.Instance.LevelRestore.Value = Restore(1);
             }
+            using (var f = new Fixture(data))
+            {
+                Assert.Equal((3, 90), (DBData.Instance.Levels[0].stars, DBData.Instance.Levels[0].time));
+                var restore = DBData.Instance.LevelRestore.Value;
+                Assert.Equal(1, restore.LevelId);
+                Assert.Equal(new[] { (2, 4, 7) }, restore.tiles.Select(t => (t.x, t.y, t.suit)));
+            }
+        }
+
+        static DBData.Restore Restore(int level)
+        {
+            var tile = new DBData.RestoreTile { x = 2, y = 4, suit = 7 };
+            return new DBData.Restore { LevelId = level, tiles = new List<DBData.RestoreTile> { tile }, time = 30, removes = new List<int>() };
         }
 
         [Fact]

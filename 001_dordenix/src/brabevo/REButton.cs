@@ -24,7 +24,7 @@ namespace brabevo
             }).AddTo(this);
             // AddTo(this) ends each subscription with this component; the text stays "--" until a
             // balance arrives.
-            RedEnvelopeBehaviour.Instance.Balance.Subscribe(v =>
+            RedEnvelopeBehaviour.Instance?.Balance.Subscribe(v =>
             {
                 CashText.text = RedEnvelopeBehaviour.Instance?.GetBalanceText() + "元";
             }).AddTo(this);

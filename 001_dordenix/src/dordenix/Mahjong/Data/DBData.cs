@@ -29,6 +29,7 @@ namespace dordenix.Mahjong.Data
         /// </summary>
         public ReactiveDictionary<int, Level> Levels { get; private set; } = new ReactiveDictionary<int, Level>();
 
+        [Serializable]
         public class RestoreTile
         {
             public int x, y;
@@ -194,9 +195,9 @@ namespace dordenix.Mahjong.Data
             });
 
             LevelRestore.Value = Store.restoreLevel != null ? JsonUtility.FromJson<Restore>(Store.restoreLevel) : null;
-            // This saves only when the value switches between null and non-null; swapping one
-            // saved game for another leaves the old JSON stored.
-            LevelRestore.Where(v => (v == null) != (Store.restoreLevel == null)).Subscribe(v =>
+            // This saves whenever the JSON differs from what is stored, so the value just loaded
+            // causes no write.
+            LevelRestore.Where(v => (v != null ? JsonUtility.ToJson(v) : null) != Store.restoreLevel).Subscribe(v =>
             {
                 Store.restoreLevel = v != null ? JsonUtility.ToJson(v) : null;
                 autoBox.Update("GAME", 0, Store);

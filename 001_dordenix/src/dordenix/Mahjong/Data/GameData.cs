@@ -106,9 +106,9 @@ namespace dordenix.Mahjong.Data
                 });
                 SingletonComponent<DBData>.Instance.Levels.ObserveReplace().Where(e => ret.Has(e.Key)).Subscribe(e => 
                 {
-                    // A replace counts as a new clear only when the old entry had zero stars,
-                    // which holds because OnLevelComplete never lowers stars.
-                    if (e.OldValue.stars == 0)
+                    // A replace counts as a new clear only when it brings the first stars, which
+                    // holds because OnLevelComplete never lowers stars.
+                    if (e.OldValue.stars == 0 && e.NewValue.stars > 0)
                     {
                         ret.Process.Value++;
                     }

@@ -100,7 +100,7 @@ namespace dordenix.Mahjong.UI
         //设计设置3颗星的时间
         public void SetTimes(float[] times)
         {
-            for (int i = 1; i < conditionBar.Times.Length; i++)
+            for (int i = 0; i < conditionBar.Times.Length; i++)
             {
                 conditionBar.Times[i].text = times[i].TimeFormat("{0:0}:{1:00}");
             }

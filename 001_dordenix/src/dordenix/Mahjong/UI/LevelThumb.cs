@@ -42,6 +42,13 @@ public class LevelThumb : MaskableGraphic
         mesh.RecalculateBounds();
     }
 
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (mesh != null)
+            Destroy(mesh);
+    }
+
     private void MakeMesh(Level level)
     {
         if (mesh == null)

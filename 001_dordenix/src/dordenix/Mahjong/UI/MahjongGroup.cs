@@ -376,10 +376,9 @@ namespace dordenix.Mahjong.UI
 						{
 							m1.Init(m2.layer, m2.x - 2, m2.y);
 						}
-						// Same placement formula as initLevel, with the literal gaps 15, 18, 7 and
-						// 12 instead of the constants.
-						m1.setPosition(m1.x * (m1.getWidth() - 15) / 2 +  (9 - m1.layer) * 7,
-                                       getHeight() - m1.getHeight() - m1.y * (m1.getHeight() - 18) / 2 - (9 - m1.layer) * 12);
+						// Same placement formula as initLevel.
+						m1.setPosition(m1.x * (m1.getWidth() - GAP_X) / 2 +  (9 - m1.layer) * OFFSET_X - getWidth() / 2,
+                                       getHeight() - m1.getHeight() - m1.y * (m1.getHeight() - GAP_Y) / 2 - (9 - m1.layer) * OFFSET_Y - getHeight() / 2);
 
 						if (m1.getX() + m1.getWidth() / 2 < center_x)
 						{
@@ -740,6 +739,7 @@ namespace dordenix.Mahjong.UI
 			if (mahjongArray.Count > 0)
 			{
                 canUpdateScale = true;
+                update_scale_time = 0;
                 if (!judgeRationality())
                 {
                     hintImage1 = null;
