@@ -126,8 +126,8 @@ namespace brabevo
             DailyCtrl.SigninDays.Subscribe((days)=>{
                 for (int i = 0; i < 3; i++)
                 {
-                    var requare = SIGNIN_DAYS_CONFIG.Value[i];
-                    var isReach = days >= requare;
+                    var required = SIGNIN_DAYS_CONFIG.Value[i];
+                    var isReach = days >= required;
                     SetRedEnvelopeState((RedEnvelopeType)i, isReach ?RedEnvelopeState.Reach : RedEnvelopeState.Null);
                 }
             });
@@ -160,8 +160,8 @@ namespace brabevo
                 return 0;
             }
 
-            var argee = RedEnvelopeBehaviour.agent.Value;
-            var ret = argee?.Call<int>("getSigninDays") ?? 0;
+            var agent = RedEnvelopeBehaviour.agent.Value;
+            var ret = agent?.Call<int>("getSigninDays") ?? 0;
             SigninDays.Value = ret;
             return ret;
         }
@@ -172,11 +172,11 @@ namespace brabevo
                 return false;
             }
 
-            var argee = RedEnvelopeBehaviour.agent.Value;
-            if (argee == null) {
+            var agent = RedEnvelopeBehaviour.agent.Value;
+            if (agent == null) {
                 return false;
             }
-            return argee.Call<bool>("allowSign");
+            return agent.Call<bool>("allowSign");
         }
 
         public static void CompleteSignin(Action<bool> callback)
