@@ -35,9 +35,9 @@ namespace brabevo
             selectAmount.Show(null);
         }
 
-        public void ShowWithdrawal(int withdrawalAmount)
+        public void ShowWithdrawal(int withdrawalIndex)
         {
-            cashOutWithdrawal.Show(withdrawalAmount);
+            cashOutWithdrawal.Show(withdrawalIndex);
         }
 
         public void ShowRecord()

@@ -154,10 +154,10 @@ namespace brabevo
         /// <summary>
         /// The parameter must be a boxed int; any other type throws on the cast.
         /// </summary>
-        public void Show(object withdrawaIndext)
+        public void Show(object withdrawalIndex)
         {
             gameObject.SetActive(true);
-            messagePanel.Show((int)withdrawaIndext);
+            messagePanel.Show((int)withdrawalIndex);
             finishPanel.Hide();
             mDialog.Hide();
         }
