@@ -40,7 +40,7 @@ namespace brabevo
             // Indexes 3 and up have no check-in condition and go straight to the base checks.
             if (currIndex < 3)
             {
-                var days = DailyCtrl.GetSigninDays();
+                DailyCtrl.GetSigninDays();
                 var state = DailyCtrl.GetRedEnvelopeState((DailyCtrl.RedEnvelopeType)currIndex);
                 if (state == DailyCtrl.RedEnvelopeState.Null)
                 {

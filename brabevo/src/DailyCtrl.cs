@@ -144,7 +144,7 @@ namespace brabevo
         static bool CheckLogin()
         {
             var login = RedEnvelopeBehaviour.isLogin.Value;
-            if (!RedEnvelopeBehaviour.isLogin.Value)
+            if (!login)
             {
                 Debug.LogError("红包未登陆 不能签到");
             }

@@ -128,8 +128,7 @@ namespace brabevo
         {
             // inData must be a boxed int, MODE_IN_GAME or MODE_PASS. Anything else throws on the
             // cast.
-            int type = (int)inData;
-            redEnvelopeType = type;
+            redEnvelopeType = (int)inData;
 
             if (redEnvelopeType == RedEnvelopeBehaviour.MODE_PASS)
             {
