@@ -221,7 +221,7 @@ namespace lanlaNix.LocalServer
             // "NonValue" does not match.
             if ((object)Key == (object)FNone.Value)
             {
-                return Update_1(v);
+                return UpdateByValue(v);
             }
             return Box.Update<K, V>(TableName, Key, v);
         }
@@ -229,9 +229,9 @@ namespace lanlaNix.LocalServer
         /// Passes the value as both key and value, so the store reads the primary key out of the
         /// object being updated.
         /// </summary>
-        private DirectRef Update_1<V>(V p1) where V : class
+        private DirectRef UpdateByValue<V>(V value) where V : class
         {
-            return this.Box.Update<V, V>(this.TableName, p1, p1);
+            return this.Box.Update<V, V>(this.TableName, value, value);
         }
     }
     public class AutoBox
@@ -1011,12 +1011,12 @@ namespace lanlaNix.LocalServer
         /// </summary>
         public Boolean Assert(String message = "")
         {
-            bool p1 = message != null;
+            bool throwOnFailure = message != null;
             if (this.Ord != OK.Ord)
             {
                 message = (message == null ? "" : message);
                 string str = message + " " + this.ToString();
-                if (p1)
+                if (throwOnFailure)
                 {
                     throw new lanlaNix.E.CommitException(str);
                 }
