@@ -254,17 +254,17 @@ namespace lanlaNix.LocalServer
             return null;
         }
 
-        private DirectRef Defer_2(String tableName, ActionType action, UpdateRecord up)
+        private DirectRef LogAndLocate(String tableName, ActionType action, UpdateRecord record)
         {
-            if (up != null)
+            if (record != null)
             {
                 // Only a master records the change in the BLog, so replication sees the same
                 // action. Every caller still gets the record's location.
                 if (reflect.IsMaster())
                 {
-                    reflect.Log().AppendBLog(tableName, action, up);
+                    reflect.Log().AppendBLog(tableName, action, record);
                 }
-                var addr = up.GetLocation();
+                var addr = record.GetLocation();
                 return new DirectRef(addr.Address, addr.Length);
             }
             return DirectRef.Zero;
@@ -287,7 +287,7 @@ namespace lanlaNix.LocalServer
             {
                 return Runtime.Error.Raise<DirectRef>(new object[] { "use DB.Convert(obj) to Convert " + typeof(V).FullName });
             }
-            return Defer_2(tableName, ActionType.Insert, reflect.Insert<V>(tableName, v, fixedLength));
+            return LogAndLocate(tableName, ActionType.Insert, reflect.Insert<V>(tableName, v, fixedLength));
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace lanlaNix.LocalServer
         /// <returns>DirectRef.Zero when The key is not exist, Address is not 0 when successful deleted</returns>
         public DirectRef Delete<K>(String tableName, K k) where K : class
         {
-            return Defer_2(tableName, ActionType.Delete, reflect.Delete<K>(tableName, k));
+            return LogAndLocate(tableName, ActionType.Delete, reflect.Delete<K>(tableName, k));
         }
 
         /// <summary>
@@ -310,10 +310,10 @@ namespace lanlaNix.LocalServer
             {
                 return DirectRef.Zero;
             }
-            return Defer_2(tableName, ActionType.Update, reflect.Update<K, V>(tableName, k, v));
+            return LogAndLocate(tableName, ActionType.Update, reflect.Update<K, V>(tableName, k, v));
         }
 
-        System.Collections.Generic.List<IBEntityAntecedent> l_eat;
+        System.Collections.Generic.List<IBEntityAntecedent> antecedents;
 
         /// <summary>
         /// The first antecedent that returns false, or that throws, stops the commit. The list is
@@ -323,11 +323,11 @@ namespace lanlaNix.LocalServer
         {
             try
             {
-                if (l_eat != null)
+                if (antecedents != null)
                 {
-                    foreach (var Eat in l_eat)
+                    foreach (var antecedent in antecedents)
                     {
-                        if (!Eat.Run(this))
+                        if (!antecedent.Run(this))
                         {
                             return "FALSE";
                         }
@@ -344,7 +344,7 @@ namespace lanlaNix.LocalServer
             }
             finally
             {
-                l_eat = null;
+                antecedents = null;
             }
         }
 
