@@ -18,13 +18,13 @@ namespace lanlaNix.LocalServer
 
         public readonly long DestAddress;
 
-        internal Box(LocalDatabaseServer _s, Reflect _reflect)
+        internal Box(LocalDatabaseServer server, Reflect reflect)
         {
-            var sck = _reflect.Context.Socket;
-            LocalAddress = sck.SourceAddress;
-            DestAddress = sck.DestAddress;
-            this.reflect = _reflect;
-            this.localDatabaseServer = _s;
+            var socket = reflect.Context.Socket;
+            LocalAddress = socket.SourceAddress;
+            DestAddress = socket.DestAddress;
+            this.reflect = reflect;
+            this.localDatabaseServer = server;
         }
 
         public Binder this[string tableName]
@@ -106,7 +106,7 @@ namespace lanlaNix.LocalServer
                     reflect.Log().Message = str;
                     return CommitResult.IndexConstraint;
                 }
-                var note = CommitResults.From(reflect.Commit(commitEvent == null ? null : new CommitCallback(delegate
+                return CommitResults.From(reflect.Commit(commitEvent == null ? null : new CommitCallback(delegate
                 {
                     commiting = true;
                     try
@@ -118,7 +118,6 @@ namespace lanlaNix.LocalServer
                         commiting = false;
                     }
                 })));
-                return note;
             }
             finally
             {
@@ -217,7 +216,7 @@ namespace lanlaNix.LocalServer
 
         private ILocalBox AsLocal()
         {
-            return (ILocalBox)(object)this;
+            return (ILocalBox)this;
         }
     }
 
@@ -226,7 +225,7 @@ namespace lanlaNix.LocalServer
     /// </summary>
     public abstract class IBox : Box
     {
-        internal IBox(LocalDatabaseServer _s, Reflect _reflect) : base(_s, _reflect) { }
+        internal IBox(LocalDatabaseServer server, Reflect reflect) : base(server, reflect) { }
     }
 
     /// <summary>
@@ -235,7 +234,7 @@ namespace lanlaNix.LocalServer
     public sealed class ILocalBox : IBox
     {
 
-        internal ILocalBox(LocalDatabaseServer _s, Reflect _reflect) : base(_s, _reflect) { }
+        internal ILocalBox(LocalDatabaseServer server, Reflect reflect) : base(server, reflect) { }
 
 
         /// <summary>
