@@ -344,16 +344,16 @@ namespace lanlaNix.LocalServer
             // enumerable could not be read after the box is disposed.
             using (var box = Cube())
             {
-                return new _List_<V>(box.Select<V>(QL, arguments));
+                return new ResultList<V>(box.Select<V>(QL, arguments));
             }
         }
 
-        internal sealed class _List_<T> : List<T> where T : class
+        internal sealed class ResultList<T> : List<T> where T : class
         {
             /// <summary>
             /// Starts with room for 64 items so small results do not reallocate.
             /// </summary>
-            public _List_(IEnumerable<T> values)
+            public ResultList(IEnumerable<T> values)
                 : base(0x40)
             {
                 base.AddRange(values);
@@ -434,16 +434,16 @@ namespace lanlaNix.LocalServer
                 // Normally a server is built only the first time. When AppTimeout > 0, a fresh
                 // instance is built on every Open, because each returned AutoBox disposes its
                 // database.
-                bool known = this.dbinstance == null;
+                bool createInstance = this.dbinstance == null;
                 if ((this.dbconfig is BoxFileStreamConfig) )
                 {
                     var fsconfig = this.dbconfig as BoxFileStreamConfig;
                     if (fsconfig.AppTimeout > 0)
                     {
-                        known = true;
+                        createInstance = true;
                     }
                 }
-                if (known)
+                if (createInstance)
                 {
                     try
                     {
