@@ -1285,7 +1285,7 @@ namespace lanlaNix.LocalServer
         }
 
         /// <summary>
-        /// Copies the values first, because each entity's Dispose calls IoResource, which removes
+        /// Copies the values first, because each entity's Dispose calls RemoveInstance, which removes
         /// entries from DBMap during the loop. Setting DBMap to null makes later Dispose calls do
         /// nothing.
         /// </summary>
@@ -1305,7 +1305,7 @@ namespace lanlaNix.LocalServer
             }
         }
 
-        internal void IoResource(long address)
+        internal void RemoveInstance(long address)
         {
             lock (DBMap)
             {
@@ -1333,14 +1333,14 @@ namespace lanlaNix.LocalServer
                     }
                     var conf = BuildDatabaseConfig(address);
                     var recycler = BuildBoxRecycler(address, conf);
-                    var table = new DatabaseFile(address, name, conf, recycler);
+                    var file = new DatabaseFile(address, name, conf, recycler);
                     string alter = null;
-                    if (table.NeedsUpgrade)
+                    if (file.NeedsUpgrade)
                     {
-                        alter = VersionTool.Detect(table);
+                        alter = VersionTool.Detect(file);
                     }
 
-                    e = new DatabaseEntity(this, table);
+                    e = new DatabaseEntity(this, file);
 
                     // Added before the upgrade exception is thrown, so later calls get the same
                     // entity instead of opening the file a second time.
@@ -1386,7 +1386,7 @@ namespace lanlaNix.ByteCodes
             // Only the first Dispose does any work; clearing server makes repeated calls harmless.
             if (server != null)
             {
-                server.IoResource(file.Address);
+                server.RemoveInstance(file.Address);
                 file = Disposer.Release(file);
                 server = null;
             }
