@@ -545,7 +545,7 @@ namespace lanlaNix.LocalServer
     {
         public delegate object IFun(int argCount, object[] args);
 
-        IFun sfc;
+        IFun function;
 
         protected IFunction()
         {
@@ -553,16 +553,16 @@ namespace lanlaNix.LocalServer
         }
 
         /// <summary>
-        /// Overrides it instead of IFun sfc.
+        /// Overrides it instead of IFun function.
         /// </summary>
         /// <param name="argCount">Arguments count.</param>
         /// <param name="args">Values.</param>
         /// <returns></returns>
         public virtual Object Execute(int argCount, Object[] args)
         {
-            // Calls the sfc delegate. A subclass that neither overrides Execute nor sets sfc gets
-            // a NullReferenceException here.
-            return sfc(argCount, args);
+            // Calls the function delegate. A subclass that neither overrides Execute nor sets
+            // function gets a NullReferenceException here.
+            return function(argCount, args);
         }
 
         public override String ToString()
@@ -703,7 +703,7 @@ namespace lanlaNix.ByteCodes
     internal sealed class _Function : lanlaNix.LocalServer.IFunction
     {
         private readonly lanlaNix.LocalServer.IFunction function;
-        Object[] bool_obj_array;
+        Object[] sharedArray;
         public _Function(lanlaNix.LocalServer.IFunction function)
         {
             this.function = function;
@@ -718,13 +718,13 @@ namespace lanlaNix.ByteCodes
         /// Allocates once and then reuses the same array; a later call with a different len still
         /// gets the first array's length.
         /// </summary>
-        internal Object[] Array1(int len)
+        internal Object[] SharedArray(int len)
         {
-            if (bool_obj_array == null)
+            if (sharedArray == null)
             {
-                bool_obj_array = new Object[len];
+                sharedArray = new Object[len];
             }
-            return bool_obj_array;
+            return sharedArray;
         }
     }
 }
