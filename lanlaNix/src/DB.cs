@@ -982,10 +982,10 @@ namespace lanlaNix.LocalServer
 
     public sealed class CommitResult : IEquatable<CommitResult>
     {
-        private CommitResult(int i, string str)
+        private CommitResult(int ord, string name)
         {
-            Ord = i;
-            name = str;
+            Ord = ord;
+            this.name = name;
         }
 
         public readonly Int32 Ord;
@@ -1065,30 +1065,30 @@ namespace lanlaNix.LocalServer
     /// </summary>
     public sealed class UString : IEquatable<UString>
     {
-        private readonly string tableName;
+        private readonly string value;
 
         private static readonly string empty = "";
 
         /// <summary>
         /// Null is stored as an empty string, so ToString and GetHashCode never get null.
         /// </summary>
-        public UString(string _str)
+        public UString(string str)
         {
-            if (_str == null)
+            if (str == null)
             {
-                _str = empty;
+                str = empty;
             }
-            tableName = _str;
+            value = str;
         }
 
         public override String ToString()
         {
-            return this.tableName;
+            return this.value;
         }
 
         public override int GetHashCode()
         {
-            return this.tableName.GetHashCode();
+            return this.value.GetHashCode();
         }
 
         public override Boolean Equals(object obj)
@@ -1111,7 +1111,7 @@ namespace lanlaNix.LocalServer
             {
                 return true;
             }
-            return ((object)a != null) && ((object)b != null) && (a.tableName == b.tableName);
+            return ((object)a != null) && ((object)b != null) && (a.value == b.value);
         }
 
         public static Boolean operator !=(UString a, UString b)
