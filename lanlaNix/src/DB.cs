@@ -76,7 +76,7 @@ namespace lanlaNix
 
         internal static bool IsDefined<T>(Type type) where T : Attribute
         {
-            return Attribute.IsDefined((System.Reflection.MemberInfo)type, typeof(T));
+            return Attribute.IsDefined(type, typeof(T));
         }
 
         internal static bool IsValueType(Type type)
@@ -158,7 +158,7 @@ namespace lanlaNix.LocalServer
     /// </summary>
     public class Binder : Binder<Object>
     {
-        public Binder(ILocalBox s, string tableName, object k) : base(s, tableName, k) { }
+        public Binder(ILocalBox box, string tableName, object k) : base(box, tableName, k) { }
     }
     public class Binder<K> where K : class
     {
@@ -169,9 +169,9 @@ namespace lanlaNix.LocalServer
         /// Key may be FNone.Value, which marks "no key given"; Update then takes the key from the
         /// value itself.
         /// </summary>
-        public Binder(ILocalBox s, string tableName, K k)
+        public Binder(ILocalBox box, string tableName, K k)
         {
-            Box = s; Key = k; TableName = tableName;
+            Box = box; Key = k; TableName = tableName;
         }
         /// <summary>
         /// Does a full key lookup; returns null, not an empty string, when the key is missing.
@@ -491,11 +491,11 @@ namespace lanlaNix.LocalServer
             DatabaseConfig fileConfig;
             DB db;
 
-            public AutoBox(IDatabase database, long destAddress, DatabaseConfig _config, DB _db)
+            public AutoBox(IDatabase database, long destAddress, DatabaseConfig config, DB db)
                 : base(database, destAddress)
             {
-                this.fileConfig = _config;
-                db = _db;
+                this.fileConfig = config;
+                this.db = db;
             }
 
             /// <summary>
