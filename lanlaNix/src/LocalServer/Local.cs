@@ -22,20 +22,20 @@ namespace lanlaNix.LocalServer
             return Entity.GetHashCode();
         }
         /// <summary>
-        /// After this call AR throws and IsReadOnly reports true, so the record can no longer be
-        /// changed.
+        /// After this call WritableValues throws and IsReadOnly reports true, so the record can no
+        /// longer be changed.
         /// </summary>
         internal void ProhibitNew()
         {
             prohibited = true;
         }
-        protected override Dictionary<String, object> AR()
+        protected override Dictionary<String, object> WritableValues()
         {
             if (prohibited)
             {
                 throw new Exception("Readonly, use This.Select()");
             }
-            return base.AR();
+            return base.WritableValues();
         }
         protected override string StringIntern(string key)
         {

@@ -13,7 +13,8 @@ namespace lanlaNix.LocalServer
     }
 
     /// <summary>
-    /// A record read as field name to value. Writes go through AR, so a read-only record refuses them.
+    /// A record read as field name to value. Writes go through WritableValues, so a read-only record
+    /// refuses them.
     /// </summary>
     public abstract class LLocal : IDictionary<string, object>
     {
@@ -27,7 +28,7 @@ namespace lanlaNix.LocalServer
             Entity = new BEntity();
         }
 
-        protected virtual Dictionary<string, object> AR()
+        protected virtual Dictionary<string, object> WritableValues()
         {
             return values;
         }
@@ -50,21 +51,21 @@ namespace lanlaNix.LocalServer
                 values.TryGetValue(key, out v);
                 return v;
             }
-            set { AR()[StringIntern(key)] = value; }
+            set { WritableValues()[StringIntern(key)] = value; }
         }
 
         public ICollection<string> Keys { get { return values.Keys; } }
         public ICollection<object> Values { get { return values.Values; } }
         public int Count { get { return values.Count; } }
-        public void Add(string key, object value) { AR().Add(StringIntern(key), value); }
+        public void Add(string key, object value) { WritableValues().Add(StringIntern(key), value); }
         public bool ContainsKey(string key) { return values.ContainsKey(key); }
-        public bool Remove(string key) { return AR().Remove(key); }
+        public bool Remove(string key) { return WritableValues().Remove(key); }
         public bool TryGetValue(string key, out object value) { return values.TryGetValue(key, out value); }
         public void Add(KeyValuePair<string, object> item) { Add(item.Key, item.Value); }
-        public void Clear() { AR().Clear(); }
+        public void Clear() { WritableValues().Clear(); }
         public bool Contains(KeyValuePair<string, object> item) { return ((ICollection<KeyValuePair<string, object>>)values).Contains(item); }
         public void CopyTo(KeyValuePair<string, object>[] array, int index) { ((ICollection<KeyValuePair<string, object>>)values).CopyTo(array, index); }
-        public bool Remove(KeyValuePair<string, object> item) { return ((ICollection<KeyValuePair<string, object>>)AR()).Remove(item); }
+        public bool Remove(KeyValuePair<string, object> item) { return ((ICollection<KeyValuePair<string, object>>)WritableValues()).Remove(item); }
         public IEnumerator<KeyValuePair<string, object>> GetEnumerator() { return values.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
