@@ -25,7 +25,7 @@ namespace lanlaNix.LocalServer
         /// After this call WritableValues throws and IsReadOnly reports true, so the record can no
         /// longer be changed.
         /// </summary>
-        internal void ProhibitNew()
+        internal void MakeReadOnly()
         {
             prohibited = true;
         }
