@@ -76,7 +76,7 @@ namespace lanlaNix
 
         internal static bool IsDefined<T>(Type type) where T : Attribute
         {
-            return Attribute.IsDefined((System.Reflection.MemberInfo)type, typeof(T));
+            return Attribute.IsDefined(type, typeof(T));
         }
 
         internal static bool IsValueType(Type type)
@@ -158,7 +158,7 @@ namespace lanlaNix.LocalServer
     /// </summary>
     public class Binder : Binder<Object>
     {
-        public Binder(ILocalBox s, string tableName, object k) : base(s, tableName, k) { }
+        public Binder(ILocalBox box, string tableName, object k) : base(box, tableName, k) { }
     }
     public class Binder<K> where K : class
     {
@@ -169,9 +169,9 @@ namespace lanlaNix.LocalServer
         /// Key may be FNone.Value, which marks "no key given"; Update then takes the key from the
         /// value itself.
         /// </summary>
-        public Binder(ILocalBox s, string tableName, K k)
+        public Binder(ILocalBox box, string tableName, K k)
         {
-            Box = s; Key = k; TableName = tableName;
+            Box = box; Key = k; TableName = tableName;
         }
         /// <summary>
         /// Does a full key lookup; returns null, not an empty string, when the key is missing.
@@ -221,7 +221,7 @@ namespace lanlaNix.LocalServer
             // "NonValue" does not match.
             if ((object)Key == (object)FNone.Value)
             {
-                return Update_1(v);
+                return UpdateByValue(v);
             }
             return Box.Update<K, V>(TableName, Key, v);
         }
@@ -229,9 +229,9 @@ namespace lanlaNix.LocalServer
         /// Passes the value as both key and value, so the store reads the primary key out of the
         /// object being updated.
         /// </summary>
-        private DirectRef Update_1<V>(V p1) where V : class
+        private DirectRef UpdateByValue<V>(V value) where V : class
         {
-            return this.Box.Update<V, V>(this.TableName, p1, p1);
+            return this.Box.Update<V, V>(this.TableName, value, value);
         }
     }
     public class AutoBox
@@ -344,16 +344,16 @@ namespace lanlaNix.LocalServer
             // enumerable could not be read after the box is disposed.
             using (var box = Cube())
             {
-                return new _List_<V>(box.Select<V>(QL, arguments));
+                return new ResultList<V>(box.Select<V>(QL, arguments));
             }
         }
 
-        internal sealed class _List_<T> : List<T> where T : class
+        internal sealed class ResultList<T> : List<T> where T : class
         {
             /// <summary>
             /// Starts with room for 64 items so small results do not reallocate.
             /// </summary>
-            public _List_(IEnumerable<T> values)
+            public ResultList(IEnumerable<T> values)
                 : base(0x40)
             {
                 base.AddRange(values);
@@ -434,16 +434,16 @@ namespace lanlaNix.LocalServer
                 // Normally a server is built only the first time. When AppTimeout > 0, a fresh
                 // instance is built on every Open, because each returned AutoBox disposes its
                 // database.
-                bool known = this.dbinstance == null;
+                bool createInstance = this.dbinstance == null;
                 if ((this.dbconfig is BoxFileStreamConfig) )
                 {
                     var fsconfig = this.dbconfig as BoxFileStreamConfig;
                     if (fsconfig.AppTimeout > 0)
                     {
-                        known = true;
+                        createInstance = true;
                     }
                 }
-                if (known)
+                if (createInstance)
                 {
                     try
                     {
@@ -491,11 +491,11 @@ namespace lanlaNix.LocalServer
             DatabaseConfig fileConfig;
             DB db;
 
-            public AutoBox(IDatabase database, long destAddress, DatabaseConfig _config, DB _db)
+            public AutoBox(IDatabase database, long destAddress, DatabaseConfig config, DB db)
                 : base(database, destAddress)
             {
-                this.fileConfig = _config;
-                db = _db;
+                this.fileConfig = config;
+                this.db = db;
             }
 
             /// <summary>
@@ -545,7 +545,7 @@ namespace lanlaNix.LocalServer
     {
         public delegate object IFun(int argCount, object[] args);
 
-        IFun sfc;
+        IFun function;
 
         protected IFunction()
         {
@@ -553,16 +553,16 @@ namespace lanlaNix.LocalServer
         }
 
         /// <summary>
-        /// Overrides it instead of IFun sfc.
+        /// Overrides it instead of IFun function.
         /// </summary>
         /// <param name="argCount">Arguments count.</param>
         /// <param name="args">Values.</param>
         /// <returns></returns>
         public virtual Object Execute(int argCount, Object[] args)
         {
-            // Calls the sfc delegate. A subclass that neither overrides Execute nor sets sfc gets
-            // a NullReferenceException here.
-            return sfc(argCount, args);
+            // Calls the function delegate. A subclass that neither overrides Execute nor sets
+            // function gets a NullReferenceException here.
+            return function(argCount, args);
         }
 
         public override String ToString()
@@ -703,7 +703,7 @@ namespace lanlaNix.ByteCodes
     internal sealed class _Function : lanlaNix.LocalServer.IFunction
     {
         private readonly lanlaNix.LocalServer.IFunction function;
-        Object[] bool_obj_array;
+        Object[] sharedArray;
         public _Function(lanlaNix.LocalServer.IFunction function)
         {
             this.function = function;
@@ -718,13 +718,13 @@ namespace lanlaNix.ByteCodes
         /// Allocates once and then reuses the same array; a later call with a different len still
         /// gets the first array's length.
         /// </summary>
-        internal Object[] Array1(int len)
+        internal Object[] SharedArray(int len)
         {
-            if (bool_obj_array == null)
+            if (sharedArray == null)
             {
-                bool_obj_array = new Object[len];
+                sharedArray = new Object[len];
             }
-            return bool_obj_array;
+            return sharedArray;
         }
     }
 }
@@ -982,10 +982,10 @@ namespace lanlaNix.LocalServer
 
     public sealed class CommitResult : IEquatable<CommitResult>
     {
-        private CommitResult(int i, string str)
+        private CommitResult(int ord, string name)
         {
-            Ord = i;
-            name = str;
+            Ord = ord;
+            this.name = name;
         }
 
         public readonly Int32 Ord;
@@ -1011,12 +1011,12 @@ namespace lanlaNix.LocalServer
         /// </summary>
         public Boolean Assert(String message = "")
         {
-            bool p1 = message != null;
+            bool throwOnFailure = message != null;
             if (this.Ord != OK.Ord)
             {
                 message = (message == null ? "" : message);
                 string str = message + " " + this.ToString();
-                if (p1)
+                if (throwOnFailure)
                 {
                     throw new lanlaNix.E.CommitException(str);
                 }
@@ -1065,30 +1065,30 @@ namespace lanlaNix.LocalServer
     /// </summary>
     public sealed class UString : IEquatable<UString>
     {
-        private readonly string tableName;
+        private readonly string value;
 
         private static readonly string empty = "";
 
         /// <summary>
         /// Null is stored as an empty string, so ToString and GetHashCode never get null.
         /// </summary>
-        public UString(string _str)
+        public UString(string str)
         {
-            if (_str == null)
+            if (str == null)
             {
-                _str = empty;
+                str = empty;
             }
-            tableName = _str;
+            value = str;
         }
 
         public override String ToString()
         {
-            return this.tableName;
+            return this.value;
         }
 
         public override int GetHashCode()
         {
-            return this.tableName.GetHashCode();
+            return this.value.GetHashCode();
         }
 
         public override Boolean Equals(object obj)
@@ -1111,7 +1111,7 @@ namespace lanlaNix.LocalServer
             {
                 return true;
             }
-            return ((object)a != null) && ((object)b != null) && (a.tableName == b.tableName);
+            return ((object)a != null) && ((object)b != null) && (a.value == b.value);
         }
 
         public static Boolean operator !=(UString a, UString b)
@@ -1285,7 +1285,7 @@ namespace lanlaNix.LocalServer
         }
 
         /// <summary>
-        /// Copies the values first, because each entity's Dispose calls IoResource, which removes
+        /// Copies the values first, because each entity's Dispose calls RemoveInstance, which removes
         /// entries from DBMap during the loop. Setting DBMap to null makes later Dispose calls do
         /// nothing.
         /// </summary>
@@ -1305,7 +1305,7 @@ namespace lanlaNix.LocalServer
             }
         }
 
-        internal void IoResource(long address)
+        internal void RemoveInstance(long address)
         {
             lock (DBMap)
             {
@@ -1333,14 +1333,14 @@ namespace lanlaNix.LocalServer
                     }
                     var conf = BuildDatabaseConfig(address);
                     var recycler = BuildBoxRecycler(address, conf);
-                    var table = new DatabaseFile(address, name, conf, recycler);
+                    var file = new DatabaseFile(address, name, conf, recycler);
                     string alter = null;
-                    if (table.NeedsUpgrade)
+                    if (file.NeedsUpgrade)
                     {
-                        alter = VersionTool.Detect(table);
+                        alter = VersionTool.Detect(file);
                     }
 
-                    e = new DatabaseEntity(this, table);
+                    e = new DatabaseEntity(this, file);
 
                     // Added before the upgrade exception is thrown, so later calls get the same
                     // entity instead of opening the file a second time.
@@ -1386,7 +1386,7 @@ namespace lanlaNix.ByteCodes
             // Only the first Dispose does any work; clearing server makes repeated calls harmless.
             if (server != null)
             {
-                server.IoResource(file.Address);
+                server.RemoveInstance(file.Address);
                 file = Disposer.Release(file);
                 server = null;
             }
