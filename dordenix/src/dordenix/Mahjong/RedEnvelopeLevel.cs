@@ -17,30 +17,30 @@ namespace dordenix.Mahjong
         public const int StateClose = 1;
 
         // 红包开启状态 配置各种档位出红包的机率
-        private int[] P1;
+        private int[] OpenChances;
         // 红包关闭状态 配置各种档位出红包的机率
-        private int[] P2;
+        private int[] ClosedChances;
 
-        private int[] CurrP;
+        private int[] CurrChances;
 
         /// <summary>
         /// Safe to call again with new tables: the subscription is made only once, and later calls
-        /// reselect CurrP directly.
+        /// reselect CurrChances directly.
         /// </summary>
-        public void Init(int[] p1, int[] p2)
+        public void Init(int[] openChances, int[] closedChances)
         {
-            P1 = p1;
-            P2 = p2;
+            OpenChances = openChances;
+            ClosedChances = closedChances;
             if (!inited)
             {
                 inited = true;
                 CurrState.Subscribe(it =>
                 {
-                    CurrP = it == StateOpen ? P1 : P2;
+                    CurrChances = it == StateOpen ? OpenChances : ClosedChances;
                 });
             }
             else
-                CurrP = CurrState.Value == StateOpen ? P1 : P2;
+                CurrChances = CurrState.Value == StateOpen ? OpenChances : ClosedChances;
         }
 
         /// <summary>  点击一次就可能弹出一次红包  </summary>
@@ -53,31 +53,31 @@ namespace dordenix.Mahjong
             if (!RedEnvelopeBehaviour.Instance.Valid)
                 return false;
 
-            if (CurrP == null)
+            if (CurrChances == null)
             {
                 Debug.LogError("无法检测红包 没有初始化数据");
                 return false;
             }
             // Clamped so that after a long run of misses the last tier keeps applying. For
             // example, with a 3-entry table and click at 7, index 2 is used.
-            int idx = Mathf.Clamp(click, 0, CurrP.Length - 1);
-            var p = CurrP[idx];
+            int idx = Mathf.Clamp(click, 0, CurrChances.Length - 1);
+            var p = CurrChances[idx];
             // r runs from 0 to 99, so p is a percent chance; p = 0 never hits and p >= 100 always
             // hits.
             var r = Random.Range(0, 100);
             //按机率判断
-            var b = r < p;
+            var hit = r < p;
             if (SingletonComponent<GameManager>.Instance.Debug)
                 print($"random={r} precent={p} ");
-            if (b)
+            if (hit)
             {
                 click = 0;
-                return b;
+                return hit;
             }
             else
             {
                 click++;
-                return b;
+                return hit;
             }
         }
     }
