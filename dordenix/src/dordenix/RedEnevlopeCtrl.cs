@@ -52,7 +52,7 @@ public class RedEnevlopeCtrl : SingletonComponent<RedEnevlopeCtrl>
             if (type == RedEnvelopeBehaviour.MODE_IN_GAME) {
                 print($"change re level to {isopen}");
                 // State 0 means the in-game envelope is open, 1 means closed.
-                RedEnvelopeLevel.Instance.CurrState.Value = isopen ? 0 : 1;
+                RedEnvelopeLevel.Instance.CurrState.Value = isopen ? RedEnvelopeLevel.StateOpen : RedEnvelopeLevel.StateClose;
             }
         };
         RedEnvelopeBehaviour.OnPauseGame = () => GameManager.Instance.GamePause();
