@@ -17,9 +17,8 @@ namespace dordenix.Mahjong.UI
         /// </summary>
         public void SetData(int page)
         {
-            int PER_PAGE_NUM = 6;
             var datalevels = GameData.Instance.CurrChapterData.Value.levels
-                .Where((level, index) => index >= page * PER_PAGE_NUM && index < (page + 1) * PER_PAGE_NUM).ToList();
+                .Where((level, index) => index >= page * LevelScrollView.PER_PAGE_NUM && index < (page + 1) * LevelScrollView.PER_PAGE_NUM).ToList();
             gameObject.SetActive(true);
             this.page = page;
             for (int i = 0; i < items.Length; i++)
