@@ -75,10 +75,9 @@ namespace dordenix.Mahjong
                     return;
 
                 // LevelConditions holds four numbers here, with index 3 as the clear time; index 0
-                // is read but never used.
-                var s = currLevelData.LevelConditions[0];
-                var t = currLevelData.LevelConditions[1];
-                var u = currLevelData.LevelConditions[2];
+                // is not used.
+                var twoStarTime = currLevelData.LevelConditions[1];
+                var threeStarTime = currLevelData.LevelConditions[2];
                 var clear_time = currLevelData.LevelConditions[3];
 
                 // Remaining time, floored at zero. For example, with clear_time 120 and 30 seconds
@@ -86,11 +85,12 @@ namespace dordenix.Mahjong
                 var countDownTime = Mathf.Max(clear_time - time, 0);
                 infoGroup.Process.Value = countDownTime / clear_time;
 
-                // Three stars while the remaining time is at least u, two while it is at least t,
-                // and otherwise one, so the star count can only drop as time passes.
-                if (countDownTime >= u)
+                // Three stars while the remaining time is at least threeStarTime, two while it is
+                // at least twoStarTime, and otherwise one, so the star count can only drop as time
+                // passes.
+                if (countDownTime >= threeStarTime)
                     infoGroup.StarNum.Value = 3;
-                else if (countDownTime >= t)
+                else if (countDownTime >= twoStarTime)
                     infoGroup.StarNum.Value = 2;
                 else
                     infoGroup.StarNum.Value = 1;
