@@ -135,7 +135,7 @@ namespace dordenix.Mahjong
                 { "LevelTime",GameData.Instance.CurrLevelData.Value.ConditionTimes[0]},
             };
 
-            SingletonComponent<PopupManager>.Instance.Show("win", (object)data);
+            SingletonComponent<PopupManager>.Instance.Show("win", data);
         }
 
         public override void show()

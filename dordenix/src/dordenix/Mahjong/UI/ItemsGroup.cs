@@ -56,7 +56,7 @@ namespace dordenix.Mahjong.UI
         public void ClickPause()
         {
             // The "game" argument opens settings in its in-game pause form.
-            PopupManager.Instance.Show("setting", (object)"game");
+            PopupManager.Instance.Show("setting", "game");
         }
 
         //提示点击

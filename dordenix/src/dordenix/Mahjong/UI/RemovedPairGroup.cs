@@ -17,19 +17,19 @@ namespace dordenix.Mahjong.UI
         {
             // Fixed offset from the tray to the point where flying pairs land, taken once at
             // Start; moving the tray later does not update it.
-            backPos = (Vector2)(back.transform.localPosition + new Vector3(170.5f, -30.5f));
+            backPos = back.transform.localPosition + new Vector3(170.5f, -30.5f);
         }
 
         public override void clearChildren()
         {
             // The tray itself is kept and only its contents and the other pairs are destroyed,
             // because new pairs reuse the tray.
-            foreach (var item in back.transform)
-                Destroy(((Transform)item).gameObject);
+            foreach (Transform item in back.transform)
+                Destroy(item.gameObject);
 
             foreach (Transform item in this.transform)
                 if(item != back.transform)
-                    Destroy(((Transform)item).gameObject);
+                    Destroy(item.gameObject);
         }
 
         public void Add(Actor m1, Actor m2, Vector2 end)
