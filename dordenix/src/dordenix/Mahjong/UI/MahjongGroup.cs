@@ -354,15 +354,12 @@ namespace dordenix.Mahjong.UI
 				});
 
 
-				MahjongImage m2Copy = m2;
-
 				// Only one tile is free: freeing m1 above should have exposed another tile to pair
 				// with.
 				if (m2 == null)
 				{
 					lightMahjongArray.Sort(lightComparator);
 					m2 = lightMahjongArray.get(lightMahjongArray.Count - 2);
-					m2Copy = m2;
 
 					if (oneLight)
 					{
@@ -385,20 +382,18 @@ namespace dordenix.Mahjong.UI
 							// The tile is now off-screen with the others, so the shiftIn slide
 							// brings it back.
 							m1.addAction(Actions.moveBy(-600, 0));
-							m2Copy = m2;
 						}
 						else
 						{
 							m1.addAction(Actions.moveBy(600, 0));
-							m2Copy = m2;
 						}
 					}
 				}
 
-				m2Copy.getBeLimitedArray().ForEach(it =>
+				m2.getBeLimitedArray().ForEach(it =>
 				{
-					it.deletLimit(m2Copy);
-					it.deleteBeLimited(m2Copy);
+					it.deletLimit(m2);
+					it.deleteBeLimited(m2);
 					if (it.isLight && !Gdx.Utils.contains(lightMahjongArray, it, false))
 					{
 						lightMahjongArray.add(it);
@@ -407,15 +402,15 @@ namespace dordenix.Mahjong.UI
 
                 var suitIndex = selectSuitNum();
 				m1.setSuit(suitIndex, mahjong_suit[suitIndex]);
-				m2Copy.setSuit(suitIndex, mahjong_suit[suitIndex]);
+				m2.setSuit(suitIndex, mahjong_suit[suitIndex]);
 
 				lightMahjongArray.Remove(m1);
-				lightMahjongArray.Remove(m2Copy);
+				lightMahjongArray.Remove(m2);
 
 				if (debug)
 				{
 					m1.addAction(Actions.alpha(0.3f, 2));
-					m2Copy.addAction(Actions.alpha(0.3f, 2));
+					m2.addAction(Actions.alpha(0.3f, 2));
 				}
 			}
 
