@@ -99,23 +99,23 @@ namespace dordenix
         /// </summary>
         public Level GetLevel(int level) // LevelIndex
         {
-            int chapterIndex = level;
+            int chapterLevelIndex = level;
             Chapter chapter = Chapters[0];
 
             for (int i = 0; i < Chapters.Count; i++)
             {
                 chapter = Chapters[i];
-                if (chapterIndex < chapter.levels.Count)
+                if (chapterLevelIndex < chapter.levels.Count)
                 {
 
                     break;
                 }
-                chapterIndex -= chapter.levels.Count;
+                chapterLevelIndex -= chapter.levels.Count;
             }
-            var ret = chapter.levels.get(chapterIndex);
+            var ret = chapter.levels.get(chapterLevelIndex);
             if (ret == null)
             {
-                Debug.LogError($"{chapter.index}-{chapterIndex} doesn't exist !");
+                Debug.LogError($"{chapter.index}-{chapterLevelIndex} doesn't exist !");
             }
             return ret;
         }
