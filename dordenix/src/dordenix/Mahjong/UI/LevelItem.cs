@@ -41,12 +41,12 @@ namespace dordenix.Mahjong.UI
             index = dat.ChapterLevelIndex;
             levelText.text = string.Format("{0}", index + 1);
             // A level with no saved record is treated as locked and cannot be tapped.
-            var condition = gameDat != null;
-            button.enabled = condition;
+            var unlocked = gameDat != null;
+            button.enabled = unlocked;
             // Uses the absolute LevelIndex, not the chapter index. A missing record counts as
             // uncollected, so locked levels can show the marker too.
             RedEnvelope.enabled = RedEnvelopeBehaviour.Instance.Valid && dat.LevelIndex % WinPopup.REProcessInterval == 0 && (!gameDat?.IsGetRE ?? true);
-            if (!condition)
+            if (!unlocked)
             {
                 background.color = Color.gray;
                 timeText.gameObject.SetActive(false);
