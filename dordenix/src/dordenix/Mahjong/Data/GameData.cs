@@ -134,17 +134,15 @@ namespace dordenix.Mahjong.Data
 
         public static int GetLevelIndex(int chapter, int level)
         {
-            int chapterIndex = chapter;
-            int levelIndex = level;
             List<LevelData.Chapter> previousChapters = new List<LevelData.Chapter>();
             for (int index = 0; index < SingletonComponent<LevelData>.Instance.Chapters.Count; ++index)
             {
-                if (index < chapterIndex)
+                if (index < chapter)
                     previousChapters.Add(SingletonComponent<LevelData>.Instance.Chapters[index]);
             }
             // This gives a 1-based position across all chapters: with chapters of 30 and 40
             // levels, chapter 2 level 4 gives 75.
-            return previousChapters.Sum(it => it.levels.Count) + levelIndex + 1;
+            return previousChapters.Sum(it => it.levels.Count) + level + 1;
         }
 
        public void OnLevelComplete(int levelId, int stars, int time)
