@@ -195,9 +195,9 @@ namespace dordenix.Mahjong.Data
         {
             // Compares the 1-based index from GetLevelIndex; having no stored level counts as
             // claimable.
-            var hasLevel = SingletonComponent<DBData>.Instance.Levels.Values.FirstOrDefault(it => it.LevelIndex == levelIndex);
+            var storedLevel = SingletonComponent<DBData>.Instance.Levels.Values.FirstOrDefault(it => it.LevelIndex == levelIndex);
 
-            return hasLevel == null || !hasLevel.IsGetRE;
+            return storedLevel == null || !storedLevel.IsGetRE;
         }
 
         public bool IsLastLevel() // 当前章节已经为最后1关
@@ -216,10 +216,10 @@ namespace dordenix.Mahjong.Data
         public void UnlockChapter(int chapter) // 解锁章节
         {
             // Adding level 0 of the chapter is what marks it unlocked in GameChapters.
-            var levelIndex = chapter * 100;
-            SingletonComponent<DBData>.Instance.Levels[levelIndex] = new DBData.Level
+            var levelId = chapter * 100;
+            SingletonComponent<DBData>.Instance.Levels[levelId] = new DBData.Level
             {
-                id = levelIndex,
+                id = levelId,
             };
         }
     }
