@@ -54,9 +54,9 @@ namespace dordenix.Mahjong
         {
             stage = GetComponentInParent<Stage>();
 
-            var b = GetComponent<BaseScreen>();
-            b?.OnShowTransitionEnd.AddListener(() => { show(); });
-            b?.OnHideTransition.AddListener(() => { hide(); });
+            var baseScreen = GetComponent<BaseScreen>();
+            baseScreen?.OnShowTransitionEnd.AddListener(() => { show(); });
+            baseScreen?.OnHideTransition.AddListener(() => { hide(); });
 
             itemsGroup.pauseButton.onClick.AddListener(() => { isGamePaused.Value = true; });
         }

@@ -166,11 +166,11 @@ namespace dordenix.Mahjong
             }
         }
 
-        public void addBeLimited(MahjongImage paramMahjongImage)
+        public void addBeLimited(MahjongImage mahjong)
         {
-            if (!this.beLimitedArray.Contains(paramMahjongImage))
+            if (!this.beLimitedArray.Contains(mahjong))
             {
-                this.beLimitedArray.Add(paramMahjongImage);
+                this.beLimitedArray.Add(mahjong);
             }
         }
 

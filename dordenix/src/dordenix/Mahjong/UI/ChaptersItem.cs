@@ -83,10 +83,10 @@ namespace dordenix.Mahjong.UI
                 this.Progress.text = string.Format("已完成{0}%", gameChapter.ProcessPercent.Value);
                 // Each level gives at most 3 stars, so 10 levels need 30 stars for the cup instead
                 // of the counter.
-                var istrue = gameChapter.Stars == chapter.levels.Count * 3;
-                cupRight.SetActive(istrue);
-                starsRight.SetActive(!istrue);
-                if (!istrue)
+                var allStars = gameChapter.Stars == chapter.levels.Count * 3;
+                cupRight.SetActive(allStars);
+                starsRight.SetActive(!allStars);
+                if (!allStars)
                     Stars.text = $"{gameChapter.Stars}/{chapter.levels.Count * 3}";
                 // unlock_condition is only set on the locked path, so an unlocked card keeps
                 // whatever text it had before.
