@@ -45,8 +45,7 @@ namespace dordenix.Mahjong
                 if (_isLight != value)
                 {
                     _isLight = value;
-                    var mc = !_isLight ? GREY_COLOR : Color.white;
-                    mahjong_bg.color = mahjong_suit.color = mc;
+                    mahjong_bg.color = mahjong_suit.color = !_isLight ? GREY_COLOR : Color.white;
                 }
             }
         }
