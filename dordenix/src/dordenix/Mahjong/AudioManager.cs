@@ -34,7 +34,7 @@ namespace dordenix.Mahjong
                 musicPlayer.volume = e ? 0.3f : 0;
             });
             DBData.Instance.Sound.Subscribe(e => {
-                soundPlayer.volume = e ? 1 : 0;
+                soundPlayer.volume = e ? DEFAULT_VOLUME : 0;
             });
 
             soundsDict = new Dictionary<string, AudioClip>();
