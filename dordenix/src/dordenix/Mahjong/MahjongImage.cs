@@ -45,8 +45,7 @@ namespace dordenix.Mahjong
                 if (_isLight != value)
                 {
                     _isLight = value;
-                    var mc = !_isLight ? GREY_COLOR : Color.white;
-                    mahjong_bg.color = mahjong_suit.color = mc;
+                    mahjong_bg.color = mahjong_suit.color = !_isLight ? GREY_COLOR : Color.white;
                 }
             }
         }
@@ -166,11 +165,11 @@ namespace dordenix.Mahjong
             }
         }
 
-        public void addBeLimited(MahjongImage paramMahjongImage)
+        public void addBeLimited(MahjongImage mahjong)
         {
-            if (!this.beLimitedArray.Contains(paramMahjongImage))
+            if (!this.beLimitedArray.Contains(mahjong))
             {
-                this.beLimitedArray.Add(paramMahjongImage);
+                this.beLimitedArray.Add(mahjong);
             }
         }
 

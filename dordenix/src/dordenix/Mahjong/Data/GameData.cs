@@ -134,17 +134,15 @@ namespace dordenix.Mahjong.Data
 
         public static int GetLevelIndex(int chapter, int level)
         {
-            int chapterIndex = chapter;
-            int levelIndex = level;
             List<LevelData.Chapter> previousChapters = new List<LevelData.Chapter>();
             for (int index = 0; index < SingletonComponent<LevelData>.Instance.Chapters.Count; ++index)
             {
-                if (index < chapterIndex)
+                if (index < chapter)
                     previousChapters.Add(SingletonComponent<LevelData>.Instance.Chapters[index]);
             }
             // This gives a 1-based position across all chapters: with chapters of 30 and 40
             // levels, chapter 2 level 4 gives 75.
-            return previousChapters.Sum(it => it.levels.Count) + levelIndex + 1;
+            return previousChapters.Sum(it => it.levels.Count) + level + 1;
         }
 
        public void OnLevelComplete(int levelId, int stars, int time)
@@ -197,9 +195,9 @@ namespace dordenix.Mahjong.Data
         {
             // Compares the 1-based index from GetLevelIndex; having no stored level counts as
             // claimable.
-            var hasLevel = SingletonComponent<DBData>.Instance.Levels.Values.FirstOrDefault(it => it.LevelIndex == levelIndex);
+            var storedLevel = SingletonComponent<DBData>.Instance.Levels.Values.FirstOrDefault(it => it.LevelIndex == levelIndex);
 
-            return hasLevel == null || !hasLevel.IsGetRE;
+            return storedLevel == null || !storedLevel.IsGetRE;
         }
 
         public bool IsLastLevel() // 当前章节已经为最后1关
@@ -218,10 +216,10 @@ namespace dordenix.Mahjong.Data
         public void UnlockChapter(int chapter) // 解锁章节
         {
             // Adding level 0 of the chapter is what marks it unlocked in GameChapters.
-            var levelIndex = chapter * 100;
-            SingletonComponent<DBData>.Instance.Levels[levelIndex] = new DBData.Level
+            var levelId = chapter * 100;
+            SingletonComponent<DBData>.Instance.Levels[levelId] = new DBData.Level
             {
-                id = levelIndex,
+                id = levelId,
             };
         }
     }
