@@ -479,7 +479,7 @@ namespace lanlaNix.ByteCodes
     {
         private bool closed;
 
-        public D3<C19> m55(D3<C19> p1)
+        public Func<C19> m55(Func<C19> p1)
         {
             return delegate()
             {
@@ -496,14 +496,6 @@ namespace lanlaNix.ByteCodes
             {
                 closed = true;
             }
-        }
-    }
-
-    internal sealed class C170
-    {
-        public static int m71(ref int p1, int p2)
-        {
-            return Interlocked.Add(ref p1, p2);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace lanlaNix.ByteCodes
 {
@@ -245,7 +246,7 @@ internal sealed class C270 : IDisposable
         return new C272(this, p1);
     }
 
-    private static void Invoke(D3<C19> act)
+    private static void Invoke(Func<C19> act)
     {
         if (act != null)
         {
@@ -278,7 +279,7 @@ internal sealed class C270 : IDisposable
                 // releases it in Dispose.
                 f685.m496();
             }
-            C170.m71(ref p1.f677, 1);
+            Interlocked.Add(ref p1.f677, 1);
             f682 = new C276(this);
         }
 
@@ -331,7 +332,7 @@ internal sealed class C270 : IDisposable
                 }
                 if (inuser) { System.GC.SuppressFinalize(this); }
             }
-            if (f686 != null) { C170.m71(ref f686.f677, -1); }
+            if (f686 != null) { Interlocked.Add(ref f686.f677, -1); }
             f686 = null;
             f685 = null;
             f684 = null;
@@ -357,7 +358,7 @@ internal sealed class C270 : IDisposable
             {
                 return;
             }
-            D3<C19> ts = null;
+            Func<C19> ts = null;
             if (f684.Count() > 0)
             {
                 lock (f686.f675)
@@ -391,7 +392,7 @@ internal sealed class C270 : IDisposable
                 return E131.f330;
             }
             f688 = true;
-            D3<C19> ts = null;
+            Func<C19> ts = null;
             lock (f686.f675)
             {
                 // Once any commit has failed, the stored exception is thrown again for every later
@@ -501,7 +502,7 @@ internal sealed class C270 : IDisposable
             f684 = null;// to throw exception
             return E131.f329;
         }
-        private D3<C19> m492(bool p1, C19 p2)
+        private Func<C19> m492(bool p1, C19 p2)
         {
             if (p1 && f684.Count() > 0)
             {
@@ -597,7 +598,7 @@ internal sealed class C270 : IDisposable
             }
             return m493(p2);
         }
-        private D3<C19> m493(C19 p1)
+        private Func<C19> m493(C19 p1)
         {
             bool loadBuffer = f686.f670.f124;
             bool copyFromCache = !loadBuffer;
@@ -648,7 +649,7 @@ internal sealed class C270 : IDisposable
             // The flush delegate writes every queued batch under f674. A batch already flushed by
             // an earlier call (f76 true) returns right away, so running the delegate twice is
             // harmless.
-            D3<C19> ia = delegate()
+            Func<C19> ia = delegate()
             {
                 lock (f686.f674)
                 {
@@ -807,12 +808,12 @@ internal sealed class C270 : IDisposable
 
         internal int m496()
         {
-            int af = C170.m71(ref f695, 1);
+            int af = Interlocked.Add(ref f695, 1);
             return af;
         }
         internal int m497()
         {
-            int af = C170.m71(ref f695, -1);
+            int af = Interlocked.Add(ref f695, -1);
             // A negative count means a snapshot was released more times than it was taken.
             if (af < 0)
             {
@@ -1255,8 +1256,6 @@ internal abstract class C281
 namespace lanlaNix.ByteCodes
 {
 internal delegate void D1();
-internal delegate TResult D3<TResult>();
-internal delegate TResult D4<A, TResult>(A a);
 internal delegate void D41(I42 self, C43 args, string msg);
 
 internal enum E105 : int
