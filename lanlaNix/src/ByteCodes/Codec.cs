@@ -415,11 +415,6 @@ namespace lanlaNix.ByteCodes
             handlers.Add(handler);
         }
 
-        public void m130(D41 p1)
-        {
-            AddHandler((target, data, message) => p1(this, new C43 { f = data }, message));
-        }
-
         /// <summary>
         /// Growing past the configured size is reported to the handlers.
         /// </summary>

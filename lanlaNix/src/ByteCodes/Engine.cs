@@ -275,11 +275,6 @@ namespace lanlaNix.ByteCodes
         {
             handlers.Add(handler);
         }
-
-        public void m130(D41 p1)
-        {
-            AddHandler((target, data, message) => p1(this, new C43 { f = data }, message));
-        }
     }
 
     internal class CubeArea
@@ -517,21 +512,6 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C40<K, V>
-    {
-        internal K f137;
-        internal V f138;
-    }
-
-    internal sealed class C39
-    {
-        public static C40<K, V> m129<K, V>(KeyValuePair<K, V> p1) where K : class where V : class
-        {
-            var pair = Pair.Of(p1);
-            return new C40<K, V> { f137 = pair.Key, f138 = pair.Value };
-        }
-    }
-
     internal sealed class C62
     {
         /// <summary>
@@ -550,38 +530,6 @@ namespace lanlaNix.ByteCodes
             return m172(p1 + p1 / 4 + 8);
         }
     }
-
-    internal sealed class C44
-    {
-        public static void m131(I42 p1, string p2, long p3, Callback p4)
-        {
-            var source = p1 as IPerformanceSource;
-            if (source != null)
-            {
-                PerformanceWatch.Watch(source, p2, p3, p4);
-            }
-        }
-    }
-
-    internal sealed class C46
-    {
-        public static C174 m134(int p1)
-        {
-            return SwapMemoryBuffer.Create(p1);
-        }
-    }
-
-    internal sealed class C43
-    {
-        internal PerformanceData f;
-    }
-
-    internal interface IPerformanceSource : I42
-    {
-        void AddHandler(PerformanceHandler handler);
-    }
-
-    internal delegate void PerformanceHandler(object target, PerformanceData data, string message);
 
     internal enum NType
     {

@@ -167,14 +167,6 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C34
-    {
-        public static T m128<T>(T obj) where T : class, IDisposable
-        {
-            return DisposeTool.Dispose(obj);
-        }
-    }
-
     /// <summary>
     /// The file side of a Database: one per address, opened by the server.
     /// </summary>

@@ -29,7 +29,7 @@ internal sealed class C268 : IDisposable
 
     public void Dispose()
     {
-        f660 = C34.m128<C256>(f660);
+        f660 = DisposeTool.Dispose<C256>(f660);
         f661 = null;
         f662 = null;
         f665 = null;
@@ -77,7 +77,7 @@ internal sealed class C268 : IDisposable
         return a % f661.Length;
     }
 
-    internal void m481(C19 p1, List<C40<C72, C263>> p2, C270.C275 p3)
+    internal void m481(C19 p1, List<Pair<C72, C263>> p2, C270.C275 p3)
     {
         // The capacity has one slot more than the number of records, so a map of Count entries
         // never needs to grow.
@@ -90,16 +90,16 @@ internal sealed class C268 : IDisposable
                 // For a C267 record a fresh C265 is placed in the snapshot. Every other record
                 // keeps the value cached before this commit, so that older snapshots can still
                 // read the previous version.
-                if (x.f138.f647 is C267)
+                if (x.Value.f647 is C267)
                 {
-                    a = new C265(x.f137);
+                    a = new C265(x.Key);
                 }
                 else
                 {
-                    a = m483(x.f137);
+                    a = m483(x.Key);
                 }
                 a.f647 = C266.f653;
-                s.Add(x.f137, a);
+                s.Add(x.Key, a);
             }
             // The old values are pushed into the snapshot chain before the cache is overwritten,
             // so a concurrent reader sees either the old snapshot value or the new cached one, and
@@ -111,7 +111,7 @@ internal sealed class C268 : IDisposable
             f665 = C177.m347<C19>(f665, new C19[] { p1 });
             foreach (var x in p2)
             {
-                f662.m351(x.f137, x.f138);
+                f662.m351(x.Key, x.Value);
             }
         }
     }
@@ -169,9 +169,9 @@ internal sealed class C268 : IDisposable
             f668 = p2;
         }
 
-        public void m484(I42 p1)
+        public void m484(IPerformanceSource p1)
         {
-            C44.m131(p1, f668, f667, null);
+            PerformanceWatch.Watch(p1, f668, f667, null);
         }
     }
 
@@ -213,12 +213,12 @@ internal sealed class C270 : IDisposable
             {
                 f678 = new lanlaNix.E.DatabaseShutdownException("CD");
             }
-            f672 = C34.m128<C268>(f672);
+            f672 = DisposeTool.Dispose<C268>(f672);
             lock (f676)
             {
                 f669.m497();
             }
-            f673 = C34.m128<C158>(f673);
+            f673 = DisposeTool.Dispose<C158>(f673);
             f669 = null;
             f670 = null;
             f675 = null;
@@ -296,7 +296,7 @@ internal sealed class C270 : IDisposable
         {
             if (f679 == null)
             {
-                f679 = C46.m134(f686.f670.m125().SwapMemoryBuffer);
+                f679 = SwapMemoryBuffer.Create(f686.f670.m125().SwapMemoryBuffer);
             }
             return f679;
         }
@@ -603,7 +603,7 @@ internal sealed class C270 : IDisposable
             bool loadBuffer = f686.f670.f124;
             bool copyFromCache = !loadBuffer;
             f684.Clear();
-            var sorted = new List<C40<C72, C263>>(64);
+            var sorted = new List<Pair<C72, C263>>(64);
             if (p1.f80.Count() > 0)
             {
                 foreach (var x in p1.f80)
@@ -612,22 +612,22 @@ internal sealed class C270 : IDisposable
                     {
                         x.Value.m474(m488());
                     }
-                    sorted.Add(C39.m129<C72, C263>(x));
+                    sorted.Add(Pair.Of<C72, C263>(x));
                 }
             }
             // Records are sorted by key so every commit reaches the cache and storage in the same
             // key order, whatever order the dictionary enumerated them in.
-            sorted.Sort((a, b) => C72.f211(a.f137, b.f137));
+            sorted.Sort((a, b) => C72.f211(a.Key, b.Key));
             if (copyFromCache)
             {
                 foreach (var x in sorted)
                 {
-                    C263 cached = f686.f672.m483(x.f137);
-                    int min = Math.Min(cached.m28().Length, x.f138.m28().Length);
+                    C263 cached = f686.f672.m483(x.Key);
+                    int min = Math.Min(cached.m28().Length, x.Value.m28().Length);
                     // Only the shorter of the two lengths is copied, so a cached record longer
                     // than the new buffer can never overrun it.
-                    Buffer.BlockCopy(cached.m28(), 0, x.f138.m28(), 0, min);
-                    x.f138.m474(null).m72(x.f138);
+                    Buffer.BlockCopy(cached.m28(), 0, x.Value.m28(), 0, min);
+                    x.Value.m474(null).m72(x.Value);
                 }
             }
             if (p1.f80.Count() > 0)
@@ -1256,7 +1256,7 @@ internal abstract class C281
 namespace lanlaNix.ByteCodes
 {
 internal delegate void D1();
-internal delegate void D41(I42 self, C43 args, string msg);
+internal delegate void PerformanceHandler(IPerformanceSource self, PerformanceData args, string msg);
 
 internal enum E105 : int
 {
@@ -1401,9 +1401,9 @@ internal interface I260
 }
 
 //for print message
-internal interface I42
+internal interface IPerformanceSource
 {
-    void m130(D41 p1);
+    void AddHandler(PerformanceHandler handler);
 }
 
 }
