@@ -15,7 +15,7 @@ namespace lanlaNix.ByteCodes
         public readonly long Position;
         public readonly int Length;
 
-        protected Locator(long position, int length)
+        internal Locator(long position, int length)
         {
             Position = position;
             Length = length;
@@ -26,13 +26,20 @@ namespace lanlaNix.ByteCodes
             get { return Position; }
         }
 
-        public static readonly Locator Empty = new C72(0, 0);
+        internal bool IsEmpty()
+        {
+            return Position == 0 && Length == 0;
+        }
 
-        public static readonly Locator Skip = new C72(long.MaxValue, 0);
+        internal static readonly Comparison<Locator> Compare = (a, b) => a.Position != b.Position ? a.Position.CompareTo(b.Position) : a.Length.CompareTo(b.Length);
+
+        public static readonly Locator Empty = new Locator(0, 0);
+
+        public static readonly Locator Skip = new Locator(long.MaxValue, 0);
 
         public static Locator Create(long position, int length)
         {
-            return new C72(position, length);
+            return new Locator(position, length);
         }
 
         public bool Equals(Locator other)
@@ -51,36 +58,12 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C72 : Locator
-    {
-        internal C72(long p1, int p2) : base(p1, p2)
-        {
-        }
-
-        internal long f209
-        {
-            get { return Position; }
-        }
-
-        internal int f210
-        {
-            get { return Length; }
-        }
-
-        internal bool m187()
-        {
-            return Position == 0 && Length == 0;
-        }
-
-        internal static readonly Comparison<C72> f211 = (a, b) => a.Position != b.Position ? a.Position.CompareTo(b.Position) : a.Length.CompareTo(b.Length);
-    }
-
     /// <summary>
     /// One record in the cache or in a pending batch: its place, its payload and its state.
     /// </summary>
     internal class C263 : I253, I259
     {
-        private readonly C72 f;
+        private readonly Locator f;
         private I258 payload;
         private I259 writer;
         private byte[] bytes;
@@ -88,19 +71,19 @@ namespace lanlaNix.ByteCodes
         internal bool f646;
         internal C266 f647;
 
-        public C263(C72 p1, I259 p2)
+        public C263(Locator p1, I259 p2)
         {
             f = p1;
             writer = p2;
         }
 
-        public C263(C72 p1, I258 p2)
+        public C263(Locator p1, I258 p2)
         {
             f = p1;
             payload = p2;
         }
 
-        public C72 m81()
+        public Locator m81()
         {
             return f;
         }
@@ -110,7 +93,7 @@ namespace lanlaNix.ByteCodes
             if (bytes == null)
             {
                 var c = payload as C276.C277;
-                bytes = c != null ? c.m28() : new byte[Math.Max(0, f.f210)];
+                bytes = c != null ? c.m28() : new byte[Math.Max(0, f.Length)];
             }
             return bytes;
         }
@@ -139,12 +122,12 @@ namespace lanlaNix.ByteCodes
         public virtual void m72(I253 p1)
         {
             var b = m28();
-            p1.m80(f.f209, b, 0, Math.Min(b.Length, f.f210));
+            p1.m80(f.Position, b, 0, Math.Min(b.Length, f.Length));
         }
 
         public void m80(long p1, byte[] p2, int p3, int p4)
         {
-            Buffer.BlockCopy(p2, p3, m28(), (int)(p1 - f.f209), p4);
+            Buffer.BlockCopy(p2, p3, m28(), (int)(p1 - f.Position), p4);
         }
     }
 
@@ -153,13 +136,13 @@ namespace lanlaNix.ByteCodes
     /// </summary>
     internal sealed class C264 : C263
     {
-        public C264(C72 p1) : base(p1, (I259)null)
+        public C264(Locator p1) : base(p1, (I259)null)
         {
         }
 
         public override I258 m473(I260 p1)
         {
-            return C281.m514<I258>("Deleted " + m81().f209);
+            return C281.m514<I258>("Deleted " + m81().Position);
         }
 
         public override I259 m474(C174 p1)
@@ -169,7 +152,7 @@ namespace lanlaNix.ByteCodes
 
         public override void m72(I253 p1)
         {
-            p1.m80(m81().f209, new byte[m81().f210], 0, m81().f210);
+            p1.m80(m81().Position, new byte[m81().Length], 0, m81().Length);
         }
     }
 
@@ -178,7 +161,7 @@ namespace lanlaNix.ByteCodes
     /// </summary>
     internal sealed class C265 : C263
     {
-        public C265(C72 p1) : base(p1, (I259)null)
+        public C265(Locator p1) : base(p1, (I259)null)
         {
         }
     }
@@ -213,7 +196,7 @@ namespace lanlaNix.ByteCodes
     internal sealed class C181 : IPerformanceSource
     {
         private readonly long capacity;
-        private readonly Dictionary<C72, C263> map = new Dictionary<C72, C263>();
+        private readonly Dictionary<Locator, C263> map = new Dictionary<Locator, C263>();
         private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();
         private long size;
         private int pins;
@@ -243,14 +226,14 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C263 m37(C72 p1)
+        public C263 m37(Locator p1)
         {
             C263 c;
             map.TryGetValue(p1, out c);
             return c;
         }
 
-        public C263 m350(C72 p1, C263 p2)
+        public C263 m350(Locator p1, C263 p2)
         {
             C263 c;
             if (map.TryGetValue(p1, out c))
@@ -258,15 +241,15 @@ namespace lanlaNix.ByteCodes
                 return c;
             }
             map.Add(p1, p2);
-            size += p1.f210;
+            size += p1.Length;
             return p2;
         }
 
-        public void m351(C72 p1, C263 p2)
+        public void m351(Locator p1, C263 p2)
         {
             if (!map.ContainsKey(p1))
             {
-                size += p1.f210;
+                size += p1.Length;
             }
             map[p1] = p2;
         }
@@ -293,7 +276,7 @@ namespace lanlaNix.ByteCodes
     {
         internal readonly Socket f78;
         internal bool f76;
-        internal readonly Dictionary<C72, C263> f80 = new Dictionary<C72, C263>();
+        internal readonly Dictionary<Locator, C263> f80 = new Dictionary<Locator, C263>();
 
         public C19(Socket p1)
         {
@@ -373,11 +356,11 @@ namespace lanlaNix.ByteCodes
         public void m466(C19 p1)
         {
             var list = new List<C263>(p1.f80.Values);
-            list.Sort((a, b) => C72.f211(a.m81(), b.m81()));
+            list.Sort((a, b) => Locator.Compare(a.m81(), b.m81()));
             int max = 0;
             foreach (var c in list)
             {
-                max = Math.Max(max, c.m81().f210);
+                max = Math.Max(max, c.m81().Length);
             }
             lock (f)
             {
@@ -396,13 +379,13 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public bool m463(C72 p1)
+        public bool m463(Locator p1)
         {
             lock (f)
             {
-                if (p1.f209 + p1.f210 > f.Length)
+                if (p1.Position + p1.Length > f.Length)
                 {
-                    f.SetLength(p1.f209 + p1.f210);
+                    f.SetLength(p1.Position + p1.Length);
                 }
             }
             return true;

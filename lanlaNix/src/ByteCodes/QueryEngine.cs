@@ -343,10 +343,10 @@ namespace lanlaNix.ByteCodes
     {
         private readonly IndexTable index;
         public readonly object KeyValue;
-        private readonly C72 at;
+        private readonly Locator at;
         private Dictionary<string, object> doc;
 
-        public Node(IndexTable index, object key, C72 at)
+        public Node(IndexTable index, object key, Locator at)
         {
             this.index = index;
             KeyValue = key;
@@ -388,7 +388,7 @@ namespace lanlaNix.ByteCodes
 
         public int Length()
         {
-            return at.f210;
+            return at.Length;
         }
 
         public V ToEntity<V>(Serializer<V> mapping, Store box) where V : class

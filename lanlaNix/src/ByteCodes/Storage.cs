@@ -294,12 +294,12 @@ namespace lanlaNix.ByteCodes
 
         public Locator Update<V>(Locator locator, V value, Serializer<V> serializer, IncrementInfo increment) where V : class
         {
-            return Raw.m507<V>((C72)locator, value, serializer, increment);
+            return Raw.m507<V>(locator, value, serializer, increment);
         }
 
         public void Delete(Locator locator)
         {
-            Raw.m177((C72)locator);
+            Raw.m177(locator);
         }
 
         public long GetPosition(Locator locator)
@@ -309,12 +309,12 @@ namespace lanlaNix.ByteCodes
 
         internal V Read<V>(Locator locator) where V : class
         {
-            return Raw.m504<V>((C72)locator, SerializerFactory.Get<V>());
+            return Raw.m504<V>(locator, SerializerFactory.Get<V>());
         }
 
         internal byte[] Bytes(Locator locator)
         {
-            return Raw.m28((C72)locator);
+            return Raw.m28(locator);
         }
     }
 
@@ -326,9 +326,9 @@ namespace lanlaNix.ByteCodes
     {
         public const int Length = 128;
         private const int Magic = 0x31584E4C;
-        private static readonly C72 At = new C72(0, Length);
+        private static readonly Locator At = new Locator(0, Length);
         private Header header;
-        private readonly List<C72> free = new List<C72>();
+        private readonly List<Locator> free = new List<Locator>();
 
         internal sealed class Header
         {
@@ -399,7 +399,7 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Called while a commit writes its batch: a changed header joins the batch.
         /// </summary>
-        public void m108(C270.C272 p1, bool p2, Dictionary<C72, C263> p3)
+        public void m108(C270.C272 p1, bool p2, Dictionary<Locator, C263> p3)
         {
             if (!p2 || header == null || !header.dirty)
             {
@@ -424,14 +424,14 @@ namespace lanlaNix.ByteCodes
             p1.f682.m108(At, bytes, 0, bytes.Length);
         }
 
-        public C72 m176(int p1)
+        public Locator m176(int p1)
         {
             lock (free)
             {
-                int i = free.FindIndex(c => c.f210 == p1);
+                int i = free.FindIndex(c => c.Length == p1);
                 if (i < 0)
                 {
-                    return (C72)Locator.Empty;
+                    return Locator.Empty;
                 }
                 var c72 = free[i];
                 free.RemoveAt(i);
@@ -439,7 +439,7 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public void m177(List<C72> p1)
+        public void m177(List<Locator> p1)
         {
             lock (free)
             {
@@ -465,7 +465,7 @@ namespace lanlaNix.ByteCodes
         private const int Length = 8 + Slots * 8;
         private long tail;
         private readonly long[] slots = new long[Slots];
-        private C72 root;
+        private Locator root;
         private bool dirty;
 
         public void Reset()
@@ -486,7 +486,7 @@ namespace lanlaNix.ByteCodes
 
         public long Load(StorageArea.Session session, Locator locator)
         {
-            root = (C72)locator;
+            root = locator;
             byte[] bytes = session.Store.Bytes(locator);
             lock (slots)
             {
@@ -512,11 +512,11 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Takes p1 bytes from the end of the used file.
         /// </summary>
-        public C72 m169(int p1)
+        public Locator m169(int p1)
         {
             lock (slots)
             {
-                var at = new C72(tail, p1);
+                var at = new Locator(tail, p1);
                 tail += p1;
                 dirty = true;
                 return at;
@@ -556,22 +556,22 @@ namespace lanlaNix.ByteCodes
     {
         private const int PointerLength = 16;
         private StorageMetadata metadata;
-        private C72 root;
-        private C72 listAt = (C72)Locator.Empty;
+        private Locator root;
+        private Locator listAt = Locator.Empty;
         private readonly Dictionary<C270.C272, Stage> staged = new Dictionary<C270.C272, Stage>();
         private readonly Dictionary<string, IndexState> indexes = new Dictionary<string, IndexState>();
 
         private sealed class Stage
         {
             public Metadata Tables;
-            public C72 ListAt;
+            public Locator ListAt;
         }
 
         internal sealed class IndexState
         {
-            public SortedDictionary<object, C72> Current;
-            public C72 Blob;
-            public C72 Pointer;
+            public SortedDictionary<object, Locator> Current;
+            public Locator Blob;
+            public Locator Pointer;
         }
 
         public void Init()
@@ -587,7 +587,7 @@ namespace lanlaNix.ByteCodes
 
         public void Load(StorageArea.Session session, Locator locator)
         {
-            root = (C72)locator;
+            root = locator;
             listAt = ReadPointer(session, root);
             metadata = new StorageMetadata(this, ReadTables(session, listAt));
         }
@@ -617,9 +617,9 @@ namespace lanlaNix.ByteCodes
             Table table;
             if (stage.Tables.TryGetValue(tableName, out table))
             {
-                C72 pointer = (C72)table.IndexRoot;
-                C72 blob = ReadPointer(session, pointer);
-                if (!blob.m187())
+                Locator pointer = table.IndexRoot;
+                Locator blob = ReadPointer(session, pointer);
+                if (!blob.IsEmpty())
                 {
                     session.Store.Raw.m177(blob);
                 }
@@ -685,10 +685,10 @@ namespace lanlaNix.ByteCodes
             stage.ListAt = SaveBlob(session, root, stage.ListAt, ms.ToArray());
         }
 
-        private static Metadata ReadTables(StorageArea.Session session, C72 at)
+        private static Metadata ReadTables(StorageArea.Session session, Locator at)
         {
             var tables = new Metadata();
-            if (at.m187())
+            if (at.IsEmpty())
             {
                 return tables;
             }
@@ -711,31 +711,31 @@ namespace lanlaNix.ByteCodes
             return tables;
         }
 
-        internal static C72 ReadPointer(StorageArea.Session session, C72 pointer)
+        internal static Locator ReadPointer(StorageArea.Session session, Locator pointer)
         {
             byte[] b = session.Store.Bytes(pointer);
-            return (C72)Locator.Create(BitConverter.ToInt64(b, 0), BitConverter.ToInt32(b, 8));
+            return Locator.Create(BitConverter.ToInt64(b, 0), BitConverter.ToInt32(b, 8));
         }
 
         /// <summary>
         /// Writes bytes in place when they fit, else at a new place, and points the pointer there.
         /// </summary>
-        internal static C72 SaveBlob(StorageArea.Session session, C72 pointer, C72 old, byte[] bytes)
+        internal static Locator SaveBlob(StorageArea.Session session, Locator pointer, Locator old, byte[] bytes)
         {
             C276 raw = session.Store.Raw;
-            if (!old.m187() && bytes.Length <= old.f210)
+            if (!old.IsEmpty() && bytes.Length <= old.Length)
             {
                 raw.m108(old, bytes, 0, bytes.Length);
                 return old;
             }
-            if (!old.m187())
+            if (!old.IsEmpty())
             {
                 raw.m177(old);
             }
-            C72 at = raw.m53(C62.m173(bytes.Length), bytes, 0, bytes.Length);
+            Locator at = raw.m53(C62.m173(bytes.Length), bytes, 0, bytes.Length);
             var p = new byte[PointerLength];
-            BitConverter.GetBytes(at.f209).CopyTo(p, 0);
-            BitConverter.GetBytes(at.f210).CopyTo(p, 8);
+            BitConverter.GetBytes(at.Position).CopyTo(p, 0);
+            BitConverter.GetBytes(at.Length).CopyTo(p, 8);
             raw.m108(pointer, p, 0, p.Length);
             return at;
         }
@@ -747,17 +747,17 @@ namespace lanlaNix.ByteCodes
                 IndexState state;
                 if (!indexes.TryGetValue(table.Name, out state))
                 {
-                    state = new IndexState { Pointer = (C72)table.IndexRoot };
+                    state = new IndexState { Pointer = table.IndexRoot };
                     state.Blob = ReadPointer(session, state.Pointer);
-                    state.Current = new SortedDictionary<object, C72>(KeyComparer.Instance);
-                    if (!state.Blob.m187())
+                    state.Current = new SortedDictionary<object, Locator>(KeyComparer.Instance);
+                    if (!state.Blob.IsEmpty())
                     {
                         var r = new BinaryReader(new MemoryStream(session.Store.Bytes(state.Blob)));
                         int count = r.ReadInt32();
                         for (int i = 0; i < count; i++)
                         {
                             object key = Codec.ReadValue(r);
-                            state.Current.Add(key, (C72)HeaderSystem.ReadLocator(r));
+                            state.Current.Add(key, HeaderSystem.ReadLocator(r));
                         }
                     }
                     indexes.Add(table.Name, state);
@@ -776,11 +776,11 @@ namespace lanlaNix.ByteCodes
         private readonly Table table;
         private readonly StorageArea.Session session;
         private readonly TableSystem.IndexState state;
-        private SortedDictionary<object, C72> basis;
-        private readonly Dictionary<object, C72> staged = new Dictionary<object, C72>(KeyComparer.Instance);
-        private readonly Dictionary<object, C72> expected = new Dictionary<object, C72>(KeyComparer.Instance);
-        private SortedDictionary<object, C72> prepared;
-        private SortedDictionary<object, C72> preparedFrom;
+        private SortedDictionary<object, Locator> basis;
+        private readonly Dictionary<object, Locator> staged = new Dictionary<object, Locator>(KeyComparer.Instance);
+        private readonly Dictionary<object, Locator> expected = new Dictionary<object, Locator>(KeyComparer.Instance);
+        private SortedDictionary<object, Locator> prepared;
+        private SortedDictionary<object, Locator> preparedFrom;
         private object conflictKey;
         private EResultCode conflict = EResultCode.Successful;
 
@@ -839,7 +839,7 @@ namespace lanlaNix.ByteCodes
             {
                 foreach (var kv in expected)
                 {
-                    C72 now;
+                    Locator now;
                     current.TryGetValue(kv.Key, out now);
                     if (!Equals(now, kv.Value))
                     {
@@ -862,7 +862,7 @@ namespace lanlaNix.ByteCodes
                 HeaderSystem.WriteLocator(w, kv.Value);
             }
             w.Flush();
-            C72 blob = TableSystem.SaveBlob(session, state.Pointer, state.Blob, ms.ToArray());
+            Locator blob = TableSystem.SaveBlob(session, state.Pointer, state.Blob, ms.ToArray());
             session.OnValidated(() =>
             {
                 state.Current = merged;
@@ -871,9 +871,9 @@ namespace lanlaNix.ByteCodes
             return EResultCode.Successful;
         }
 
-        private SortedDictionary<object, C72> Merge(SortedDictionary<object, C72> from)
+        private SortedDictionary<object, Locator> Merge(SortedDictionary<object, Locator> from)
         {
-            var merged = new SortedDictionary<object, C72>(from, KeyComparer.Instance);
+            var merged = new SortedDictionary<object, Locator>(from, KeyComparer.Instance);
             foreach (var kv in staged)
             {
                 if (kv.Value == null)
@@ -888,9 +888,9 @@ namespace lanlaNix.ByteCodes
             return merged;
         }
 
-        private C72 Lookup(object key)
+        private Locator Lookup(object key)
         {
-            C72 at;
+            Locator at;
             if (staged.TryGetValue(key, out at))
             {
                 return at;
@@ -899,11 +899,11 @@ namespace lanlaNix.ByteCodes
             return at;
         }
 
-        private void Stage(object key, C72 at)
+        private void Stage(object key, Locator at)
         {
             if (!expected.ContainsKey(key))
             {
-                C72 old;
+                Locator old;
                 basis.TryGetValue(key, out old);
                 expected[key] = old;
             }
@@ -913,7 +913,7 @@ namespace lanlaNix.ByteCodes
         public Record Find<K>(K key)
         {
             object k = KeyOf(key);
-            C72 at = Lookup(k);
+            Locator at = Lookup(k);
             return at == null ? null : Record.Create(at, k);
         }
 
@@ -929,7 +929,7 @@ namespace lanlaNix.ByteCodes
                 conflictKey = k;
                 return k;
             }
-            Stage(k, (C72)locator);
+            Stage(k, locator);
             return k;
         }
 
@@ -950,7 +950,7 @@ namespace lanlaNix.ByteCodes
                     return;
                 }
             }
-            Stage(newKey, (C72)locator);
+            Stage(newKey, locator);
         }
 
         public IEnumerable<T> SelectAll<T>(bool ascending)
@@ -971,7 +971,7 @@ namespace lanlaNix.ByteCodes
 
         public IEnumerable<Node> Nodes(bool reverse)
         {
-            IEnumerable<KeyValuePair<object, C72>> view = staged.Count == 0 ? basis : Merge(basis);
+            IEnumerable<KeyValuePair<object, Locator>> view = staged.Count == 0 ? basis : Merge(basis);
             if (reverse)
             {
                 view = view.Reverse();

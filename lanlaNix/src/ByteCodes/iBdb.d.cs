@@ -45,11 +45,11 @@ internal sealed class C268 : IDisposable
         return f660;
     }
 
-    private C263 m479(C72 p1)
+    private C263 m479(Locator p1)
     {
         // A negative length marks an invalid record id and raises an internal error rather than
         // reading.
-        if (p1.f210 < 0)
+        if (p1.Length < 0)
         {
             return C281.m514<C263>();
         }
@@ -63,7 +63,7 @@ internal sealed class C268 : IDisposable
         // Each reader is locked while in use, because two threads can be given the same slot.
         lock (wp)
         {
-            wp.m294(ioper.f209, p1.m28(), 0, ioper.f210);
+            wp.m294(ioper.Position, p1.m28(), 0, ioper.Length);
         }
         p1.f646 = f663;
         return p1;
@@ -77,11 +77,11 @@ internal sealed class C268 : IDisposable
         return a % f661.Length;
     }
 
-    internal void m481(C19 p1, List<Pair<C72, C263>> p2, C270.C275 p3)
+    internal void m481(C19 p1, List<Pair<Locator, C263>> p2, C270.C275 p3)
     {
         // The capacity has one slot more than the number of records, so a map of Count entries
         // never needs to grow.
-        var s = new Dictionary<C72, C263>(p2.Count + 1);
+        var s = new Dictionary<Locator, C263>(p2.Count + 1);
         lock (f662)
         {
             foreach (var x in p2)
@@ -134,7 +134,7 @@ internal sealed class C268 : IDisposable
             f662.m5(p1.Length);
         }
     }
-    internal C263 m483(C72 p1)
+    internal C263 m483(Locator p1)
     {
 
         C263 c;
@@ -260,8 +260,8 @@ internal sealed class C270 : IDisposable
         internal Int64 f680 = 0;
         internal bool f681 = false;
         internal C276 f682;
-        private List<C72> f683 = null;
-        private Dictionary<C72, C263> f684 = new Dictionary<C72, C263>();
+        private List<Locator> f683 = null;
+        private Dictionary<Locator, C263> f684 = new Dictionary<Locator, C263>();
         private C275 f685;
         private C270 f686;
 
@@ -283,11 +283,11 @@ internal sealed class C270 : IDisposable
             f682 = new C276(this);
         }
 
-        internal void m487(C72 p1)
+        internal void m487(Locator p1)
         {
             if (f683 == null)
             {
-                f683 = new List<C72>();
+                f683 = new List<Locator>();
             }
             f683.Add(p1);
         }
@@ -512,10 +512,10 @@ internal sealed class C270 : IDisposable
                 }
             }
 
-            var fdecl = new List<C72>();
+            var fdecl = new List<Locator>();
             // The pending set is copied and then cleared, so the writer called below can add fresh
             // entries to f684 without changing the collection being enumerated.
-            var tempTry = new Dictionary<C72, C263>(f684);
+            var tempTry = new Dictionary<Locator, C263>(f684);
             f684.Clear();
 
             // Writing a batch can add more records to f684 while it runs, so the loop repeats
@@ -603,7 +603,7 @@ internal sealed class C270 : IDisposable
             bool loadBuffer = f686.f670.f124;
             bool copyFromCache = !loadBuffer;
             f684.Clear();
-            var sorted = new List<Pair<C72, C263>>(64);
+            var sorted = new List<Pair<Locator, C263>>(64);
             if (p1.f80.Count() > 0)
             {
                 foreach (var x in p1.f80)
@@ -612,12 +612,12 @@ internal sealed class C270 : IDisposable
                     {
                         x.Value.m474(m488());
                     }
-                    sorted.Add(Pair.Of<C72, C263>(x));
+                    sorted.Add(Pair.Of<Locator, C263>(x));
                 }
             }
             // Records are sorted by key so every commit reaches the cache and storage in the same
             // key order, whatever order the dictionary enumerated them in.
-            sorted.Sort((a, b) => C72.f211(a.Key, b.Key));
+            sorted.Sort((a, b) => Locator.Compare(a.Key, b.Key));
             if (copyFromCache)
             {
                 foreach (var x in sorted)
@@ -725,10 +725,10 @@ internal sealed class C270 : IDisposable
         {
             p1 = C62.m172(p1);
             C266 es = C266.f657;
-            C72 ioper = f686.f670.m124().m176(p1);
+            Locator ioper = f686.f670.m124().m176(p1);
             // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
             // it, and the record is marked f658 rather than f657.
-            if (ioper.m187())
+            if (ioper.IsEmpty())
             {
                 es = C266.f658;
                 do
@@ -743,7 +743,7 @@ internal sealed class C270 : IDisposable
             return a;
         }
 
-        internal void m177(C72 p1)
+        internal void m177(Locator p1)
         {
             var s = C266.f654;
             C263 a;
@@ -760,7 +760,7 @@ internal sealed class C270 : IDisposable
             b.f647 = s;
             f684[p1] = b;
         }
-        internal void m108(C72 p1, I258 p2)
+        internal void m108(Locator p1, I258 p2)
         {
             C263 oif;
             if (f684.TryGetValue(p1, out oif))
@@ -775,7 +775,7 @@ internal sealed class C270 : IDisposable
             }
         }
 
-        internal C263 m37(C72 p1)
+        internal C263 m37(Locator p1)
         {
             C263 c;
             if (f684.Count() > 0 && f684.TryGetValue(p1, out c))
@@ -790,10 +790,10 @@ internal sealed class C270 : IDisposable
     }
     internal sealed class C275
     {
-        private volatile Dictionary<C72, C263> f691;
+        private volatile Dictionary<Locator, C263> f691;
         private C275 f692;
         private C270 f693;
-        private List<C72> f694 = null;
+        private List<Locator> f694 = null;
         private int f695;
         internal D1 f696;
         public C275(C275 p1, C270 p2)
@@ -852,21 +852,21 @@ internal sealed class C270 : IDisposable
                 }
             }
         }
-        internal void m499(List<C72> p1)
+        internal void m499(List<Locator> p1)
         {
             lock (this) {
                 if (p1 != null && p1.Count() > 0)
                 {
                     if (f694 == null)
                     {
-                        f694 = new List<C72>();
+                        f694 = new List<Locator>();
                     }
                     f694.AddRange(p1);
                 }
             }
         }
 
-        internal C263 m37(C72 p1)
+        internal C263 m37(Locator p1)
         {
             C263 c263 = f693.f672.m483(p1);
             C263 is263;
@@ -877,11 +877,11 @@ internal sealed class C270 : IDisposable
             return c263;
         }
 
-        internal void m500(Dictionary<C72, C263> p1)
+        internal void m500(Dictionary<Locator, C263> p1)
         {
             if (p1 != null && p1.Count() > 0)
             {
-                var n = new Dictionary<C72, C263>(
+                var n = new Dictionary<Locator, C263>(
                         ((f691 == null ? p1.Count() : p1.Count() + f691.Count()) * (byte)2)
                     );
                 if (f691 != null)
@@ -892,7 +892,7 @@ internal sealed class C270 : IDisposable
                     }
                 }
                 var oldp1 = p1;
-                p1 = new Dictionary<C72, C263>(p1.Count());
+                p1 = new Dictionary<Locator, C263>(p1.Count());
                 foreach (var item in oldp1)
                 {
                     // For each key the value already held is kept, so the snapshot always keeps
@@ -912,7 +912,7 @@ internal sealed class C270 : IDisposable
             }
         }
 
-        internal bool m501(C72 p1)
+        internal bool m501(Locator p1)
         {
             if (f691 == null)
             {
@@ -939,7 +939,7 @@ internal sealed class C276
         f697 = p1;
     }
 
-    public C72 m53(int p1, byte[] p2, int p3, int p4)
+    public Locator m53(int p1, byte[] p2, int p3, int p4)
     {
         // The payload may not be longer than the space reserved for it.
         if (p4 > p1)
@@ -955,9 +955,9 @@ internal sealed class C276
         var os = new C277(bytes);
         return f697.m176(p1, os).m81();
     }
-    public void m108(C72 p1, byte[] p2, int p3, int p4)
+    public void m108(Locator p1, byte[] p2, int p3, int p4)
     {
-        if (p4 > p1.f210)
+        if (p4 > p1.Length)
         {
             //buffer can't just resize
             C281.m514();
@@ -968,26 +968,26 @@ internal sealed class C276
         f697.m108(p1, os);
     }
 
-    public void m177(C72 p1)
+    public void m177(Locator p1)
     {
         f697.m177(p1);
     }
-    public C277 m503(C72 p1)
+    public C277 m503(Locator p1)
     {
         return (C277)f697.m37(p1).m473(C277.C278.f702);
     }
-    public byte[] m28(C72 p1)
+    public byte[] m28(Locator p1)
     {
         return m503(p1).m28();
     }
 
-    internal V m504<V>(C72 p1, C102<V> p2) where V : class
+    internal V m504<V>(Locator p1, C102<V> p2) where V : class
     {
         var s = new C174(m28(p1));
         return (V)p2.m162(s);
     }
 
-    public C72 m505<V>(V p1, C102<V> p2, C94 p3, int p4) where V : class
+    public Locator m505<V>(V p1, C102<V> p2, C94 p3, int p4) where V : class
     {
         var b = f697.m488();
         b.p19 = 0;
@@ -1010,11 +1010,11 @@ internal sealed class C276
         return m53(length, s.m28(), 0, s.p20);
     }
     //update
-    internal C72 m507<V>(C72 p1, V p2, C102<V> p3, C94 p4) where V : class
+    internal Locator m507<V>(Locator p1, V p2, C102<V> p3, C94 p4) where V : class
     {
-        if (p1.m187())
+        if (p1.IsEmpty())
         {
-            return C281.m514<C72>();
+            return C281.m514<Locator>();
         }
         var b = f697.m488();
         b.p19 = 0;
@@ -1023,7 +1023,7 @@ internal sealed class C276
         // The record is overwritten in place only when its reserved length is large enough.
         // Otherwise the old record is deleted and a larger one is allocated, which gives it a new
         // id.
-        if (s.p20 <= p1.f210)
+        if (s.p20 <= p1.Length)
         {
             m108(p1, s.m28(), 0, s.p20);
             return p1;
@@ -1058,8 +1058,8 @@ internal sealed class C276
         private sealed class C279 : I259
         {
             private C277 f703;
-            private C72 f704;
-            public C279(C277 p1, C72 p2)
+            private Locator f704;
+            public C279(C277 p1, Locator p2)
             {
                 f703 = p1;
                 f704 = p2;
@@ -1068,8 +1068,8 @@ internal sealed class C276
             public void m72(I253 p1)
             {
                 // Writes are capped at the record's reserved length; a longer buffer is cut short.
-                int min = Math.Min(f703.f698.Length, f704.f210);
-                p1.m80(f704.f209, f703.f698, 0, min);
+                int min = Math.Min(f703.f698.Length, f704.Length);
+                p1.m80(f704.Position, f703.f698, 0, min);
             }
         }
         public sealed class C278 : I260
