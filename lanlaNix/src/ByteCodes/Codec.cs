@@ -52,7 +52,7 @@ namespace lanlaNix.ByteCodes
             byte tag;
             if (!tags.TryGetValue(t, out tag))
             {
-                return C280.f737.m509<byte>(type.FullName);
+                return LogMessage.NotSupportedType.Throw<byte>(type.FullName);
             }
             return tag;
         }
@@ -175,7 +175,7 @@ namespace lanlaNix.ByteCodes
                     }
                     return a;
                 default:
-                    return C280.f708.m509<object>(tag);
+                    return LogMessage.StreamQueueFileFormatError.Throw<object>(tag);
             }
         }
 

@@ -142,7 +142,7 @@ namespace lanlaNix.ByteCodes
 
         public override I258 m473(I260 p1)
         {
-            return C281.m514<I258>("Deleted " + m81().Position);
+            return ExceptionHelper.Throw<I258>("Deleted " + m81().Position);
         }
 
         public override I259 m474(C174 p1)

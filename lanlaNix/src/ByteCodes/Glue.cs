@@ -148,7 +148,7 @@ namespace lanlaNix.ByteCodes
     {
         public static readonly object Marker = new object();
 
-        public static readonly LogMessage Error = new LogMessage(C280.f737);
+        public static readonly LogMessage Error = LogMessage.NotSupportedType;
 
         public static class Startup
         {
@@ -240,7 +240,7 @@ namespace lanlaNix.ByteCodes
         {
             if (tableName.Length > GlobalDatabaseConfig.C.MaxTableNameLength)
             {
-                C280.f734.m509(tableName);
+                LogMessage.TableNameMaxLength.Throw(tableName);
             }
             var types = new byte[keys.Length];
             for (int i = 0; i < keys.Length; i++)
@@ -253,7 +253,7 @@ namespace lanlaNix.ByteCodes
                     {
                         names.Add(f.Name);
                     }
-                    C280.f717.m509(keys[i], string.Join(",", names));
+                    LogMessage.CannotFindField.Throw(keys[i], string.Join(",", names));
                 }
                 types[i] = Codec.TagOf(field.FieldType);
             }
@@ -346,60 +346,22 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    /// <summary>
-    /// A C280 message with the verbs the readable code uses.
-    /// </summary>
-    internal sealed class LogMessage : C280
-    {
-        public LogMessage(C280 message) : base(message.f705)
-        {
-        }
-
-        public void Throw()
-        {
-            m509();
-        }
-
-        public T Throw<T>(params object[] args)
-        {
-            return m509<T>(args);
-        }
-
-        public T Raise<T>(params object[] args)
-        {
-            return m509<T>(args);
-        }
-
-        public void Log(object[] args)
-        {
-            m511(args);
-        }
-    }
-
     internal sealed class Logger
     {
-        public static readonly LogMessage TableNotFound = new LogMessage(C280.f733);
-        public static readonly LogMessage DatabaseClosed = new LogMessage(C280.f727);
-        public static readonly LogMessage CommitTwice = new LogMessage(C280.f724);
-        public static readonly LogMessage NotHost = new LogMessage(C280.f726);
-        public static readonly LogMessage Performance = new LogMessage(C280.f728);
+        public static readonly LogMessage TableNotFound = LogMessage.TableNotFound;
+        public static readonly LogMessage DatabaseClosed = LogMessage.DatabaseClosed;
+        public static readonly LogMessage CommitTwice = LogMessage.RollbackOrCommitCalled;
+        public static readonly LogMessage NotHost = LogMessage.ThisNotMasterDB;
+        public static readonly LogMessage Performance = LogMessage.PerformanceReport;
 
         public static void Info(string message)
         {
-            C280.m512(message);
+            LogMessage.Print(message);
         }
     }
 
     internal sealed class LEC
     {
-        public static readonly LogMessage CubeVersion = new LogMessage(C280.f725);
-    }
-
-    internal abstract class ExceptionHelper : C281
-    {
-        public static void Throw(string message, Exception e)
-        {
-            m514(message, e);
-        }
+        public static readonly LogMessage CubeVersion = LogMessage.UpdateInsideSelecting;
     }
 }

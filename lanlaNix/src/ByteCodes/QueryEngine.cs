@@ -305,7 +305,7 @@ namespace lanlaNix.ByteCodes
 
         private void Fail()
         {
-            C280.f707.m509(ql);
+            LogMessage.QuerySyntax.Throw(ql);
         }
     }
 

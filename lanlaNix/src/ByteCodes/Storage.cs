@@ -373,7 +373,7 @@ namespace lanlaNix.ByteCodes
             var r = new BinaryReader(new MemoryStream(session.Store.Bytes(At)));
             if (r.ReadInt32() != Magic)
             {
-                C280.f710.m509(GlobalDatabaseConfig.C.lanlaNix, session.Socket.SourceAddress);
+                LogMessage.WrongDatabaseType.Throw(GlobalDatabaseConfig.C.lanlaNix, session.Socket.SourceAddress);
             }
             var h = new Header(r.ReadString());
             h.IncrementRoot = ReadLocator(r);
@@ -1032,7 +1032,7 @@ namespace lanlaNix.ByteCodes
             }
             if (a == null || a.Length != table.Keys.Length)
             {
-                return C280.f715.m509<object>(ObjectStringHelper.ToObjectString(key));
+                return LogMessage.IndexTypeNotMatch.Throw<object>(ObjectStringHelper.ToObjectString(key));
             }
             var parts = new object[a.Length];
             for (int i = 0; i < a.Length; i++)
@@ -1062,7 +1062,7 @@ namespace lanlaNix.ByteCodes
             {
                 return r;
             }
-            return C280.f715.m509<object>(v + " " + type.Name);
+            return LogMessage.IndexTypeNotMatch.Throw<object>(v + " " + type.Name);
         }
 
         private static object ToNumber(object v, Type type)

@@ -51,7 +51,7 @@ internal sealed class C268 : IDisposable
         // reading.
         if (p1.Length < 0)
         {
-            return C281.m514<C263>();
+            return ExceptionHelper.Throw<C263>();
         }
         var os = new C263(p1, (I259)null);
         return m479(os);
@@ -125,7 +125,7 @@ internal sealed class C268 : IDisposable
             // internal error.
             if (p1[i] != f665[i])
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
         }
         lock (f662)
@@ -307,7 +307,7 @@ internal sealed class C270 : IDisposable
             // whether the engine had already shut down.
             var m = f686 != null && f686.f678 != null;
             Dispose(false);
-            C280.f709.m511(f687.ID + " " + (m ? " CD " : ""));
+            LogMessage.WarningCallDispose.Log(f687.ID + " " + (m ? " CD " : ""));
         }
 
         public void Dispose()
@@ -594,7 +594,7 @@ internal sealed class C270 : IDisposable
             // inconsistent.
             if (!f686.f670.f124 && p2.f80.Count() > 0)
             {
-                C281.m514("!EMST");
+                ExceptionHelper.Throw("!EMST");
             }
             return m493(p2);
         }
@@ -752,7 +752,7 @@ internal sealed class C270 : IDisposable
                 // Deleting the same key twice inside one transaction raises an internal error.
                 if (a is C264)
                 {
-                    C281.m514();
+                    ExceptionHelper.Throw();
                 }
                 s = a.f647;
             }
@@ -817,7 +817,7 @@ internal sealed class C270 : IDisposable
             // A negative count means a snapshot was released more times than it was taken.
             if (af < 0)
             {
-                C281.m514();
+                ExceptionHelper.Throw();
             }
             if (af == 0)
             {
@@ -944,7 +944,7 @@ internal sealed class C276
         // The payload may not be longer than the space reserved for it.
         if (p4 > p1)
         {
-            C281.m514();
+            ExceptionHelper.Throw();
         }
         if (p2 == null)
         {
@@ -960,7 +960,7 @@ internal sealed class C276
         if (p4 > p1.Length)
         {
             //buffer can't just resize
-            C281.m514();
+            ExceptionHelper.Throw();
         }
         var bytes = new byte[p4];
         Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
@@ -1014,7 +1014,7 @@ internal sealed class C276
     {
         if (p1.IsEmpty())
         {
-            return C281.m514<Locator>();
+            return ExceptionHelper.Throw<Locator>();
         }
         var b = f697.m488();
         b.p19 = 0;
@@ -1147,34 +1147,38 @@ public class UpdateException : BoxException
 }
 namespace lanlaNix.ByteCodes
 {
-internal class C280
+internal class LogMessage
 {
-    internal static C280 m508(String p1)
+    internal static LogMessage Create(String text)
     {
-        return new C280(p1);
+        return new LogMessage(text);
     }
-    internal readonly String f705;
-    public C280(String p1)
+    internal readonly String Text;
+    public LogMessage(String text)
     {
-        f705 = p1;
+        Text = text;
     }
-    public void m509(params object[] p1)
+    public void Throw(params object[] args)
     {
-        m509<object>(p1);
+        Throw<object>(args);
     }
-    public T m509<T>(params object[] p1)
+    public T Throw<T>(params object[] args)
     {
-        return C281.m514<T>(m510(p1));
+        return ExceptionHelper.Throw<T>(Format(args));
     }
-    public String m510(params object[] p1)
+    public T Raise<T>(params object[] args)
     {
-        return LocalServer.BoxSystem.MessageFormat(f705, p1);
+        return Throw<T>(args);
     }
-    public void m511(params object[] p1)
+    public String Format(params object[] args)
     {
-        m512(f705, p1);
+        return LocalServer.BoxSystem.MessageFormat(Text, args);
     }
-    public static void m512(String p1, params object[] p2)
+    public void Log(params object[] args)
+    {
+        Print(Text, args);
+    }
+    public static void Print(String message, params object[] args)
     {
         if (LocalServer.BoxSystem.Performance.Enable)
         {
@@ -1182,14 +1186,14 @@ internal class C280
             {
                 // With no arguments the text is printed exactly as given, so braces in it are
                 // never parsed as format placeholders.
-                if (p2 == null || p2.Length < 1)
+                if (args == null || args.Length < 1)
                 {
-                    LocalServer.BoxSystem.Performance.Print(p1);
+                    LocalServer.BoxSystem.Performance.Print(message);
                 }
                 else
                 {
                     LocalServer.BoxSystem.Performance.Print(
-                        LocalServer.BoxSystem.MessageFormat(p1, p2));
+                        LocalServer.BoxSystem.MessageFormat(message, args));
                 }
             }
             catch
@@ -1199,57 +1203,57 @@ internal class C280
 
     public override string ToString()
     {
-        return f705;
+        return Text;
     }
-    internal static readonly C280 f706 = m508("Copyright(c) John Sample. All rights reserved.");
-    internal static readonly C280 f707 = m508(@"' {0} '  #from <table> where <condition> order by <field1> desc,<field2> limit <0, 1>  #Condition  == != < <= > >= & | , #IFunction=[F1,F2,F3]");
-    internal static C280 f708 = m508("StreamQueueFileFormatError {0}");
-    internal static readonly C280 f709 = m508("Warning Call Dispose {0}");
-    internal static readonly C280 f710 = m508("This is < {0} Type > Database , if you want to change , please backup and delete all < {1} >");
-    internal static readonly C280 f711 = m508("TryingRepair {0}");
-    internal static readonly C280 f712 = m508("NotSafetyCloseBefore");
-    internal static readonly C280 f713 = m508("SwapFileIsBroken {0}");
-    internal static readonly C280 f714 = m508("Over AllocatedSpace,  defined {0} {1}");
-    internal static readonly C280 f715 = m508("IndexTypeNotMatch {0}");
-    internal static readonly C280 f716 = m508("NotField '{0}'");
-    internal static readonly C280 f717 = m508("CannotFindField '{0}',  Fields: {1}");
-    internal static readonly C280 f718 = m508("SessionIsClosed");
-    internal static readonly C280 f719 = m508("UpdateIncrementContract {0}");
-    internal static readonly C280 f720 = m508("KeyOnlyTable {0}");
-    internal static readonly C280 f721 = m508("CannotFindTable {0}");
-    internal static readonly C280 f722 = m508("CantFindBinaryExpressionExecutor {0} {1} {2}");
-    internal static readonly C280 f723 = m508("UnexpectedExpressionFlow Expect {0} Got {1}");
-    internal static readonly C280 f724 = m508("Rollback or Commit is Called");
-    internal static readonly C280 f725 = m508("UpdateInsideSelecting ( use DB.ToList() or ToArray()  Copy Data First)");
-    internal static readonly C280 f726 = m508("ThisNotMasterDB ( masterId over zero is Maser, under is Slave )");
-    internal static C280 f727 = m508("DatabaseClosed");
-    internal static readonly C280 f728 = m508("{0}  Def ( {1} , {2} ), Used {3} , {4} ");
-    internal static readonly C280 f729 = m508("Table,Index,Field Name Must (IsLetterOrDigit) {0} ");
-    internal static readonly C280 f730 = m508("NotPrimitiveType {0}");
-    internal static readonly C280 f731 = m508("TableIndexExisted {0}");
-    internal static readonly C280 f732 = m508("FieldTypeInvalid {0}:{1}");
-    internal static readonly C280 f733 = m508("TableNotFound {0}");
-    internal static readonly C280 f734 = m508("TableNameMaxLength " + LocalServer.GlobalDatabaseConfig.C.MaxTableNameLength);
-    internal static C280 f735 = m508("IndexingMessage {0}");
-    internal static readonly C280 f736 = m508(
+    internal static readonly LogMessage Copyright = Create("Copyright(c) John Sample. All rights reserved.");
+    internal static readonly LogMessage QuerySyntax = Create(@"' {0} '  #from <table> where <condition> order by <field1> desc,<field2> limit <0, 1>  #Condition  == != < <= > >= & | , #IFunction=[F1,F2,F3]");
+    internal static LogMessage StreamQueueFileFormatError = Create("StreamQueueFileFormatError {0}");
+    internal static readonly LogMessage WarningCallDispose = Create("Warning Call Dispose {0}");
+    internal static readonly LogMessage WrongDatabaseType = Create("This is < {0} Type > Database , if you want to change , please backup and delete all < {1} >");
+    internal static readonly LogMessage TryingRepair = Create("TryingRepair {0}");
+    internal static readonly LogMessage NotSafetyCloseBefore = Create("NotSafetyCloseBefore");
+    internal static readonly LogMessage SwapFileIsBroken = Create("SwapFileIsBroken {0}");
+    internal static readonly LogMessage OverAllocatedSpace = Create("Over AllocatedSpace,  defined {0} {1}");
+    internal static readonly LogMessage IndexTypeNotMatch = Create("IndexTypeNotMatch {0}");
+    internal static readonly LogMessage NotField = Create("NotField '{0}'");
+    internal static readonly LogMessage CannotFindField = Create("CannotFindField '{0}',  Fields: {1}");
+    internal static readonly LogMessage SessionIsClosed = Create("SessionIsClosed");
+    internal static readonly LogMessage UpdateIncrementContract = Create("UpdateIncrementContract {0}");
+    internal static readonly LogMessage KeyOnlyTable = Create("KeyOnlyTable {0}");
+    internal static readonly LogMessage CannotFindTable = Create("CannotFindTable {0}");
+    internal static readonly LogMessage CantFindBinaryExpressionExecutor = Create("CantFindBinaryExpressionExecutor {0} {1} {2}");
+    internal static readonly LogMessage UnexpectedExpressionFlow = Create("UnexpectedExpressionFlow Expect {0} Got {1}");
+    internal static readonly LogMessage RollbackOrCommitCalled = Create("Rollback or Commit is Called");
+    internal static readonly LogMessage UpdateInsideSelecting = Create("UpdateInsideSelecting ( use DB.ToList() or ToArray()  Copy Data First)");
+    internal static readonly LogMessage ThisNotMasterDB = Create("ThisNotMasterDB ( masterId over zero is Maser, under is Slave )");
+    internal static LogMessage DatabaseClosed = Create("DatabaseClosed");
+    internal static readonly LogMessage PerformanceReport = Create("{0}  Def ( {1} , {2} ), Used {3} , {4} ");
+    internal static readonly LogMessage NameNotLetterOrDigit = Create("Table,Index,Field Name Must (IsLetterOrDigit) {0} ");
+    internal static readonly LogMessage NotPrimitiveType = Create("NotPrimitiveType {0}");
+    internal static readonly LogMessage TableIndexExisted = Create("TableIndexExisted {0}");
+    internal static readonly LogMessage FieldTypeInvalid = Create("FieldTypeInvalid {0}:{1}");
+    internal static readonly LogMessage TableNotFound = Create("TableNotFound {0}");
+    internal static readonly LogMessage TableNameMaxLength = Create("TableNameMaxLength " + LocalServer.GlobalDatabaseConfig.C.MaxTableNameLength);
+    internal static LogMessage IndexingMessage = Create("IndexingMessage {0}");
+    internal static readonly LogMessage OverLimitedLength = Create(
         "OverLimitedLength, EnsureTableOrIndex(ColumnName(Size)) StringID default is 32. {0},{1}");
-    internal static readonly C280 f737 = m508("NotSupportedType {0}");
-    internal static readonly C280 f738 = m508("ColumnSizeLessThenOne");
-    internal static C280 f739 = m508("TraceEnabled, Set 'BoxSystem.Performance.Print=null' can disable it");
+    internal static readonly LogMessage NotSupportedType = Create("NotSupportedType {0}");
+    internal static readonly LogMessage ColumnSizeLessThanOne = Create("ColumnSizeLessThenOne");
+    internal static LogMessage TraceEnabled = Create("TraceEnabled, Set 'BoxSystem.Performance.Print=null' can disable it");
 
 }
-internal abstract class C281
+internal abstract class ExceptionHelper
 {
-    internal static void m514(String p1 = null, Exception p2 = null)
+    internal static void Throw(String message = null, Exception inner = null)
     {
-        m514<object>(p1, p2);
+        Throw<object>(message, inner);
     }
 
-    internal static T m514<T>(String p1 = null, Exception p2 = null)
+    internal static T Throw<T>(String message = null, Exception inner = null)
     {
         // All internal consistency failures surface as UnexpectedException, with the message
         // prefixed by "DB:".
-        throw new lanlaNix.E.UnexpectedException("DB:" + (p1), p2);
+        throw new lanlaNix.E.UnexpectedException("DB:" + (message), inner);
     }
 }
 }
