@@ -5,8 +5,6 @@ using lanlaNix.LocalServer.Replication;
 
 namespace lanlaNix.ByteCodes
 {
-    internal delegate void Callback();
-
     internal delegate void CommitCallback();
 
     internal enum CommitState
@@ -15,19 +13,6 @@ namespace lanlaNix.ByteCodes
         OK = 1,
         Duplicate = 2,
         IndexConstraint = 3,
-    }
-
-    /// <summary>
-    /// Failed and Successful share their values with E131 f328/f329, Rejected and OverLimited with
-    /// f330/f331, so a code passes through the engine unchanged.
-    /// </summary>
-    internal enum EResultCode
-    {
-        Failed = 0,
-        Successful = 1,
-        Rejected = 2,
-        OverLimited = 3,
-        Duplicate = 4,
     }
 
     internal sealed class CommitReply

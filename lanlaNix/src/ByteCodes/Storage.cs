@@ -252,7 +252,7 @@ namespace lanlaNix.ByteCodes
 
             public EResultCode Commit(CubeArea area, Validator validator, Callback callback)
             {
-                C270.D271 check = null;
+                Validator check = null;
                 if (validator != null)
                 {
                     check = delegate()
@@ -265,10 +265,10 @@ namespace lanlaNix.ByteCodes
                                 action();
                             }
                         }
-                        return (E131)(int)code;
+                        return code;
                     };
                 }
-                return (EResultCode)(int)engine.m101((C19)area, check, callback == null ? null : new D1(callback));
+                return engine.m101((C19)area, check, callback);
             }
 
             public void Dispose()

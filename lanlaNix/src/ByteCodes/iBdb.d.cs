@@ -384,12 +384,12 @@ internal sealed class C270 : IDisposable
             f684 = null;// to throw exception
         }
         //the caller can't catch Exception
-        public E131 m101(C19 p1, C270.D271 p2, D1 p3)
+        public EResultCode m101(C19 p1, StorageArea.Validator p2, Callback p3)
         {
-            // When f124 is off, commit is rejected with f330 and nothing is written.
+            // When f124 is off, commit is rejected with Rejected and nothing is written.
             if (!f686.f670.f124)
             {
-                return E131.f330;
+                return EResultCode.Rejected;
             }
             f688 = true;
             Func<C19> ts = null;
@@ -408,11 +408,11 @@ internal sealed class C270 : IDisposable
                             // Conflict check: a key this transaction read or touched counts as a
                             // conflict if the snapshot chain from its start already holds a newer
                             // committed record for it; on a conflict the transaction is rolled
-                            // back and f328 is returned.
+                            // back and Failed is returned.
                             if (f685.m501(x))
                             {
                                 m491();
-                                return E131.f328;
+                                return EResultCode.Failed;
                             }
                         }
                     }
@@ -427,7 +427,7 @@ internal sealed class C270 : IDisposable
                                 if (f685.m501(x.Key))
                                 {
                                     m491();
-                                    return E131.f328;
+                                    return EResultCode.Failed;
                                 }
                             }
                         }
@@ -449,10 +449,10 @@ internal sealed class C270 : IDisposable
                         catch (Exception e)
                         {
                             // The callback's exception is not rethrown: its message is stored on
-                            // the batch, the transaction is rolled back and f330 is returned.
+                            // the batch, the transaction is rolled back and Rejected is returned.
                             p1.f75 = e.Message;//for unity
                             m491();
-                            return E131.f330;
+                            return EResultCode.Rejected;
                         }
                     }
                     if (p2 != null)
@@ -461,10 +461,10 @@ internal sealed class C270 : IDisposable
                         {
                             var rt = p2.Invoke();
                             p2 = null;
-                            // Any result other than f329 from the callback aborts the commit; the
+                            // Any result other than Successful from the callback aborts the commit; the
                             // transaction is rolled back and that result is passed back to the
                             // caller.
-                            if (rt != E131.f329)
+                            if (rt != EResultCode.Successful)
                             {
                                 m491();
                                 return rt;
@@ -478,7 +478,7 @@ internal sealed class C270 : IDisposable
                         {
                             p1.f75 = e.Message;
                             m491();
-                            return E131.f331;
+                            return EResultCode.OverLimited;
                         }
                     }
                     ts = m492(true, p1);
@@ -500,7 +500,7 @@ internal sealed class C270 : IDisposable
             // Setting the pending map to null makes any later use of this transaction fail with an
             // exception instead of silently writing again.
             f684 = null;// to throw exception
-            return E131.f329;
+            return EResultCode.Successful;
         }
         private Func<C19> m492(bool p1, C19 p2)
         {
@@ -795,7 +795,7 @@ internal sealed class C270 : IDisposable
         private C270 f693;
         private List<Locator> f694 = null;
         private int f695;
-        internal D1 f696;
+        internal Callback f696;
         public C275(C275 p1, C270 p2)
         {
             f692 = p1;
@@ -921,7 +921,6 @@ internal sealed class C270 : IDisposable
             return f691.ContainsKey(p1);
         }
     }
-    public delegate E131 D271();
 }
 
 internal sealed class C276
@@ -1259,7 +1258,7 @@ internal abstract class ExceptionHelper
 }
 namespace lanlaNix.ByteCodes
 {
-internal delegate void D1();
+internal delegate void Callback();
 internal delegate void PerformanceHandler(IPerformanceSource self, PerformanceData args, string msg);
 
 internal enum E105 : int
@@ -1320,12 +1319,17 @@ internal enum E105 : int
     f309 = 0b11000101,
     f310 = 0b11000110,
 }
-internal enum E131 : int
+/// <summary>
+/// The engine's commit answers Failed, Successful, Rejected or OverLimited; Duplicate comes from an
+/// index.
+/// </summary>
+internal enum EResultCode : int
 {
-    f328 = 0,
-    f329 = 0b1,
-    f330 = 0b10,
-    f331 = 0b11,
+    Failed = 0,
+    Successful = 0b1,
+    Rejected = 0b10,
+    OverLimited = 0b11,
+    Duplicate = 0b100,
 }
 
 internal enum E195 : int
