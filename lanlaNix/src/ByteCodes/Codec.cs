@@ -233,25 +233,18 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal abstract class C102<V>
-    {
-        public abstract void m161(C174 p1, V p2, C94 p3);
-
-        public abstract object m162(C174 p1);
-    }
-
-    internal sealed class Serializer<V> : C102<V>
+    internal sealed class Serializer<V>
     {
         public static readonly Serializer<V> Instance = new Serializer<V>();
 
-        public override void m161(C174 p1, V p2, C94 p3)
+        public void Serialize(C174 buffer, V value, IncrementInfo increment)
         {
-            p1.Write(Codec.Encode(p2));
+            buffer.Write(Codec.Encode(value));
         }
 
-        public override object m162(C174 p1)
+        public object Deserialize(C174 buffer)
         {
-            return Codec.Decode(typeof(V), p1.m28(), 0);
+            return Codec.Decode(typeof(V), buffer.m28(), 0);
         }
     }
 
@@ -429,11 +422,7 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal class C94
-    {
-    }
-
-    internal sealed class IncrementInfo : C94
+    internal sealed class IncrementInfo
     {
         public readonly object AutoIncrement;
         public long Position;

@@ -397,7 +397,7 @@ namespace lanlaNix.ByteCodes
             {
                 return KeyValue as V;
             }
-            return (V)mapping.m162(new C174(box.Bytes(at)));
+            return (V)mapping.Deserialize(new C174(box.Bytes(at)));
         }
     }
 

@@ -980,18 +980,18 @@ internal sealed class C276
         return m503(p1).m28();
     }
 
-    internal V m504<V>(Locator p1, C102<V> p2) where V : class
+    internal V m504<V>(Locator p1, Serializer<V> p2) where V : class
     {
         var s = new C174(m28(p1));
-        return (V)p2.m162(s);
+        return (V)p2.Deserialize(s);
     }
 
-    public Locator m505<V>(V p1, C102<V> p2, C94 p3, int p4) where V : class
+    public Locator m505<V>(V p1, Serializer<V> p2, IncrementInfo p3, int p4) where V : class
     {
         var b = f697.m488();
         b.p19 = 0;
         var s = b;
-        p2.m161(s, p1, p3);
+        p2.Serialize(s, p1, p3);
         var length = s.p20;
         // A positive p4 sets the minimum length to reserve. Otherwise the length is rounded up by
         // C62.m173.
@@ -1009,7 +1009,7 @@ internal sealed class C276
         return m53(length, s.m28(), 0, s.p20);
     }
     //update
-    internal Locator m507<V>(Locator p1, V p2, C102<V> p3, C94 p4) where V : class
+    internal Locator m507<V>(Locator p1, V p2, Serializer<V> p3, IncrementInfo p4) where V : class
     {
         if (p1.IsEmpty())
         {
@@ -1018,7 +1018,7 @@ internal sealed class C276
         var b = f697.m488();
         b.p19 = 0;
         var s = b;
-        p3.m161(s, p2, p4);
+        p3.Serialize(s, p2, p4);
         // The record is overwritten in place only when its reserved length is large enough.
         // Otherwise the old record is deleted and a larger one is allocated, which gives it a new
         // id.
