@@ -260,6 +260,9 @@ namespace lanlaNix.ByteCodes
         }
     }
 
+    /// <summary>
+    /// A transaction's batch: the records it writes, by place.
+    /// </summary>
     internal class CubeArea
     {
         public bool MetadataChanged;
@@ -267,32 +270,13 @@ namespace lanlaNix.ByteCodes
         public object LocalCache;
         public object KeyCache;
         public object Snapshot;
-    }
+        internal readonly Socket Socket;
+        internal bool Flushed;
+        internal readonly Dictionary<Locator, C263> Records = new Dictionary<Locator, C263>();
 
-    /// <summary>
-    /// A transaction's batch: the records it writes, by place.
-    /// </summary>
-    internal sealed class C19 : CubeArea
-    {
-        internal readonly Socket f78;
-        internal bool f76;
-        internal readonly Dictionary<Locator, C263> f80 = new Dictionary<Locator, C263>();
-
-        public C19(Socket p1)
+        public CubeArea(Socket socket)
         {
-            f78 = p1;
-        }
-
-        internal string f75
-        {
-            get { return ErrorMessage; }
-            set { ErrorMessage = value; }
-        }
-
-        internal bool f79
-        {
-            get { return MetadataChanged; }
-            set { MetadataChanged = value; }
+            Socket = socket;
         }
     }
 
@@ -301,16 +285,16 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Later batches win where two write the same place.
         /// </summary>
-        public static C19 m76(C19[] p1)
+        public static CubeArea m76(CubeArea[] p1)
         {
-            var merged = new C19(p1[0].f78);
+            var merged = new CubeArea(p1[0].Socket);
             foreach (var b in p1)
             {
-                foreach (var kv in b.f80)
+                foreach (var kv in b.Records)
                 {
-                    merged.f80[kv.Key] = kv.Value;
+                    merged.Records[kv.Key] = kv.Value;
                 }
-                merged.f79 |= b.f79;
+                merged.MetadataChanged |= b.MetadataChanged;
             }
             return merged;
         }
@@ -353,9 +337,9 @@ namespace lanlaNix.ByteCodes
             f.Write(p1, p2, p3, p4);
         }
 
-        public void m466(C19 p1)
+        public void m466(CubeArea p1)
         {
-            var list = new List<C263>(p1.f80.Values);
+            var list = new List<C263>(p1.Records.Values);
             list.Sort((a, b) => Locator.Compare(a.m81(), b.m81()));
             int max = 0;
             foreach (var c in list)
@@ -364,7 +348,7 @@ namespace lanlaNix.ByteCodes
             }
             lock (f)
             {
-                f.BeginWrite(p1.f78.SourceAddress, max);
+                f.BeginWrite(p1.Socket.SourceAddress, max);
                 try
                 {
                     foreach (var c in list)
@@ -457,7 +441,7 @@ namespace lanlaNix.ByteCodes
     {
         private bool closed;
 
-        public Func<C19> m55(Func<C19> p1)
+        public Func<CubeArea> m55(Func<CubeArea> p1)
         {
             return delegate()
             {

@@ -268,7 +268,7 @@ namespace lanlaNix.ByteCodes
                         return code;
                     };
                 }
-                return engine.m101((C19)area, check, callback);
+                return engine.m101(area, check, callback);
             }
 
             public void Dispose()

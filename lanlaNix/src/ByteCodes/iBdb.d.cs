@@ -15,7 +15,7 @@ internal sealed class C268 : IDisposable
     internal C181 f662;
     internal readonly bool f663;
     internal readonly C269 f664;
-    internal volatile C19[] f665 = new C19[0];
+    internal volatile CubeArea[] f665 = new CubeArea[0];
     internal volatile byte f666 = 0;
     internal C268(C256 p1, Int64 p2, bool p3)
     {
@@ -35,7 +35,7 @@ internal sealed class C268 : IDisposable
         f665 = null;
     }
 
-    internal C19[] m477()
+    internal CubeArea[] m477()
     {
         return f665;
     }
@@ -77,7 +77,7 @@ internal sealed class C268 : IDisposable
         return a % f661.Length;
     }
 
-    internal void m481(C19 p1, List<Pair<Locator, C263>> p2, C270.C275 p3)
+    internal void m481(CubeArea p1, List<Pair<Locator, C263>> p2, C270.C275 p3)
     {
         // The capacity has one slot more than the number of records, so a map of Count entries
         // never needs to grow.
@@ -108,7 +108,7 @@ internal sealed class C268 : IDisposable
             // The m4 here and the m5(p1.Length) in m482 form a pair: each commit adds one m4, and
             // each flushed batch releases one through m5.
             f662.m4();
-            f665 = C177.m347<C19>(f665, new C19[] { p1 });
+            f665 = C177.m347<CubeArea>(f665, new CubeArea[] { p1 });
             foreach (var x in p2)
             {
                 f662.m351(x.Key, x.Value);
@@ -116,7 +116,7 @@ internal sealed class C268 : IDisposable
         }
     }
 
-    internal void m482(C19[] p1)
+    internal void m482(CubeArea[] p1)
     {
         for (int i = 0; i < p1.Length; i++)    //check first
         {
@@ -130,7 +130,7 @@ internal sealed class C268 : IDisposable
         }
         lock (f662)
         {
-            f665 = C177.m346<C19>(f665, p1.Length);
+            f665 = C177.m346<CubeArea>(f665, p1.Length);
             f662.m5(p1.Length);
         }
     }
@@ -246,7 +246,7 @@ internal sealed class C270 : IDisposable
         return new C272(this, p1);
     }
 
-    private static void Invoke(Func<C19> act)
+    private static void Invoke(Func<CubeArea> act)
     {
         if (act != null)
         {
@@ -345,9 +345,9 @@ internal sealed class C270 : IDisposable
             return f686;
         }
 
-        internal C19 m490()
+        internal CubeArea m490()
         {
-            return new C19(f687);
+            return new CubeArea(f687);
         }
 
         internal void m491()
@@ -358,7 +358,7 @@ internal sealed class C270 : IDisposable
             {
                 return;
             }
-            Func<C19> ts = null;
+            Func<CubeArea> ts = null;
             if (f684.Count() > 0)
             {
                 lock (f686.f675)
@@ -384,7 +384,7 @@ internal sealed class C270 : IDisposable
             f684 = null;// to throw exception
         }
         //the caller can't catch Exception
-        public EResultCode m101(C19 p1, StorageArea.Validator p2, Callback p3)
+        public EResultCode m101(CubeArea p1, StorageArea.Validator p2, Callback p3)
         {
             // When f124 is off, commit is rejected with Rejected and nothing is written.
             if (!f686.f670.f124)
@@ -392,7 +392,7 @@ internal sealed class C270 : IDisposable
                 return EResultCode.Rejected;
             }
             f688 = true;
-            Func<C19> ts = null;
+            Func<CubeArea> ts = null;
             lock (f686.f675)
             {
                 // Once any commit has failed, the stored exception is thrown again for every later
@@ -450,7 +450,7 @@ internal sealed class C270 : IDisposable
                         {
                             // The callback's exception is not rethrown: its message is stored on
                             // the batch, the transaction is rolled back and Rejected is returned.
-                            p1.f75 = e.Message;//for unity
+                            p1.ErrorMessage = e.Message;//for unity
                             m491();
                             return EResultCode.Rejected;
                         }
@@ -476,7 +476,7 @@ internal sealed class C270 : IDisposable
                         }
                         catch (lanlaNix.E.OverLimitedException e) //continue,Coordinator
                         {
-                            p1.f75 = e.Message;
+                            p1.ErrorMessage = e.Message;
                             m491();
                             return EResultCode.OverLimited;
                         }
@@ -502,13 +502,13 @@ internal sealed class C270 : IDisposable
             f684 = null;// to throw exception
             return EResultCode.Successful;
         }
-        private Func<C19> m492(bool p1, C19 p2)
+        private Func<CubeArea> m492(bool p1, CubeArea p2)
         {
             if (p1 && f684.Count() > 0)
             {
                 foreach (var x in f684)
                 {
-                    p2.f80.Add(x.Key, x.Value);
+                    p2.Records.Add(x.Key, x.Value);
                 }
             }
 
@@ -587,26 +587,26 @@ internal sealed class C270 : IDisposable
             {
                 foreach (var v in f684)
                 {
-                    p2.f80.Add(v.Key, v.Value);
+                    p2.Records.Add(v.Key, v.Value);
                 }
             }
             // When f124 is off, any pending records at this point mean the internal state is
             // inconsistent.
-            if (!f686.f670.f124 && p2.f80.Count() > 0)
+            if (!f686.f670.f124 && p2.Records.Count() > 0)
             {
                 ExceptionHelper.Throw("!EMST");
             }
             return m493(p2);
         }
-        private Func<C19> m493(C19 p1)
+        private Func<CubeArea> m493(CubeArea p1)
         {
             bool loadBuffer = f686.f670.f124;
             bool copyFromCache = !loadBuffer;
             f684.Clear();
             var sorted = new List<Pair<Locator, C263>>(64);
-            if (p1.f80.Count() > 0)
+            if (p1.Records.Count() > 0)
             {
-                foreach (var x in p1.f80)
+                foreach (var x in p1.Records)
                 {
                     if (loadBuffer)
                     {
@@ -630,30 +630,30 @@ internal sealed class C270 : IDisposable
                     x.Value.m474(null).m72(x.Value);
                 }
             }
-            if (p1.f80.Count() > 0)
+            if (p1.Records.Count() > 0)
             {
                 lock (f686.f676)
                 {
                     var current = f686.f669;
                     f686.f672.m481(p1, sorted, current);
                 }
-                if (p1.f79)
+                if (p1.MetadataChanged)
                 {
                     f686.f670.m122().m185(this);
                 }
             }
-            if (p1.f80.Count() == 0)
+            if (p1.Records.Count() == 0)
             {
                 return null;
             }
             // The flush delegate writes every queued batch under f674. A batch already flushed by
-            // an earlier call (f76 true) returns right away, so running the delegate twice is
+            // an earlier call (Flushed true) returns right away, so running the delegate twice is
             // harmless.
-            Func<C19> ia = delegate()
+            Func<CubeArea> ia = delegate()
             {
                 lock (f686.f674)
                 {
-                    if (p1.f76)
+                    if (p1.Flushed)
                     {
                         return p1;
                     }
@@ -664,14 +664,14 @@ internal sealed class C270 : IDisposable
                     try
                     {
                         var os = f686.f672.m477();
-                        var srTodoia = new List<C19>();
+                        var srTodoia = new List<CubeArea>();
                         foreach (var v in os)
                         {
-                            // A batch that is flagged f79, has DestAddress equal to
+                            // A batch that is flagged MetadataChanged, has DestAddress equal to
                             // Int64.MaxValue, or carries a Tag is written on its own. Any run of
                             // batches collected before it is written first, so the original order
                             // is kept.
-                            if (v.f79 || v.f78.DestAddress.Equals(Int64.MaxValue) || v.f78.Tag != null)
+                            if (v.MetadataChanged || v.Socket.DestAddress.Equals(Int64.MaxValue) || v.Socket.Tag != null)
                             {
                                 if (srTodoia.Count() > 0)
                                 {
@@ -684,7 +684,7 @@ internal sealed class C270 : IDisposable
                             else
                             {
                                 //-- invoke for database
-                                if (srTodoia.Count() > 0 && !v.f78.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].f78.DestAddress))
+                                if (srTodoia.Count() > 0 && !v.Socket.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].Socket.DestAddress))
                                 {
                                     var fo = C23.m76(srTodoia.ToArray());
                                     f686.f672.m478().m466(fo);
@@ -709,7 +709,7 @@ internal sealed class C270 : IDisposable
                         f686.m485();
                         foreach (var f in os)
                         {
-                            f.f76 = true;
+                            f.Flushed = true;
                         }
                         return p1;
                     }
