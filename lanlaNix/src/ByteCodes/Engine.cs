@@ -400,41 +400,6 @@ namespace lanlaNix.ByteCodes
     }
 
     /// <summary>
-    /// The engine's view of its Database: host flag, config, tables, counters and free space.
-    /// </summary>
-    internal sealed class C33
-    {
-        private readonly Database db;
-        internal readonly bool f124;
-
-        public C33(Database p1)
-        {
-            db = p1;
-            f124 = p1.isHost;
-        }
-
-        public DatabaseConfig m125()
-        {
-            return db.GetConfig();
-        }
-
-        public TableSystem m122()
-        {
-            return db.GetTables();
-        }
-
-        public IncrementSystem m123()
-        {
-            return db.GetIncrements();
-        }
-
-        public HeaderSystem m124()
-        {
-            return db.GetHeaders();
-        }
-    }
-
-    /// <summary>
     /// Runs flushes one at a time; after Dispose nothing more is flushed.
     /// </summary>
     internal sealed class C158 : IDisposable

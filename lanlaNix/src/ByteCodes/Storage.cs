@@ -191,7 +191,7 @@ namespace lanlaNix.ByteCodes
         public StorageArea(StartupConfiguration startup, Database db)
         {
             this.db = db;
-            engine = new C270(startup, new C33(db));
+            engine = new C270(startup, db);
         }
 
         public Session Begin(Socket socket)

@@ -180,7 +180,7 @@ internal sealed class C270 : IDisposable
 {
 
     internal volatile C275 f669;
-    private C33 f670;
+    private Database f670;
     private C272 f671;
 
     internal C268 f672;
@@ -192,10 +192,10 @@ internal sealed class C270 : IDisposable
     internal object f675 = new object();
     private object f676 = new object();
 
-    public C270(C256 p1, C33 p2)
+    public C270(C256 p1, Database p2)
     {
         f670 = p2;
-        f672 = new C268(p1, p2.m125().CacheLength, p2.f124);
+        f672 = new C268(p1, p2.GetConfig().CacheLength, p2.isHost);
         lock (f676)
         {
             f669 = new C275(null, this);
@@ -296,7 +296,7 @@ internal sealed class C270 : IDisposable
         {
             if (f679 == null)
             {
-                f679 = SwapMemoryBuffer.Create(f686.f670.m125().SwapMemoryBuffer);
+                f679 = SwapMemoryBuffer.Create(f686.f670.GetConfig().SwapMemoryBuffer);
             }
             return f679;
         }
@@ -353,8 +353,8 @@ internal sealed class C270 : IDisposable
         internal void m491()
         {
             f688 = true;
-            // Rollback does nothing when f124 is off.
-            if (!f686.f670.f124)
+            // Rollback does nothing when isHost is off.
+            if (!f686.f670.isHost)
             {
                 return;
             }
@@ -386,8 +386,8 @@ internal sealed class C270 : IDisposable
         //the caller can't catch Exception
         public EResultCode m101(CubeArea p1, StorageArea.Validator p2, Callback p3)
         {
-            // When f124 is off, commit is rejected with Rejected and nothing is written.
-            if (!f686.f670.f124)
+            // When isHost is off, commit is rejected with Rejected and nothing is written.
+            if (!f686.f670.isHost)
             {
                 return EResultCode.Rejected;
             }
@@ -436,7 +436,7 @@ internal sealed class C270 : IDisposable
                     {
                         // The id is taken only when f681 is set and all conflict checks have
                         // passed.
-                        f680 = m489().f670.m123().m170(255, 1);
+                        f680 = m489().f670.GetIncrements().m170(255, 1);
                     }
                     f686.f671 = this;
                     if (p3 != null)
@@ -543,7 +543,7 @@ internal sealed class C270 : IDisposable
                         }
                     }
                 }
-                f686.f670.m124().m108(this, p1, tempTry);
+                f686.f670.GetHeaders().m108(this, p1, tempTry);
                 // From the second pass on, records are always written as a full commit, whatever
                 // p1 was on entry.
                 p1 = true;//call write again
@@ -582,7 +582,7 @@ internal sealed class C270 : IDisposable
             // read them has been released.
             f685.m499(fdecl);
             fdecl = null;
-            f686.f670.m123().m72(this);
+            f686.f670.GetIncrements().m72(this);
             if (f684.Count() > 0)
             {
                 foreach (var v in f684)
@@ -590,9 +590,9 @@ internal sealed class C270 : IDisposable
                     p2.Records.Add(v.Key, v.Value);
                 }
             }
-            // When f124 is off, any pending records at this point mean the internal state is
+            // When isHost is off, any pending records at this point mean the internal state is
             // inconsistent.
-            if (!f686.f670.f124 && p2.Records.Count() > 0)
+            if (!f686.f670.isHost && p2.Records.Count() > 0)
             {
                 ExceptionHelper.Throw("!EMST");
             }
@@ -600,7 +600,7 @@ internal sealed class C270 : IDisposable
         }
         private Func<CubeArea> m493(CubeArea p1)
         {
-            bool loadBuffer = f686.f670.f124;
+            bool loadBuffer = f686.f670.isHost;
             bool copyFromCache = !loadBuffer;
             f684.Clear();
             var sorted = new List<Pair<Locator, C263>>(64);
@@ -639,7 +639,7 @@ internal sealed class C270 : IDisposable
                 }
                 if (p1.MetadataChanged)
                 {
-                    f686.f670.m122().m185(this);
+                    f686.f670.GetTables().m185(this);
                 }
             }
             if (p1.Records.Count() == 0)
@@ -725,7 +725,7 @@ internal sealed class C270 : IDisposable
         {
             p1 = C62.m172(p1);
             C266 es = C266.f657;
-            Locator ioper = f686.f670.m124().m176(p1);
+            Locator ioper = f686.f670.GetHeaders().m176(p1);
             // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
             // it, and the record is marked f658 rather than f657.
             if (ioper.IsEmpty())
@@ -733,7 +733,7 @@ internal sealed class C270 : IDisposable
                 es = C266.f658;
                 do
                 {
-                    ioper = f686.f670.m123().m169(p1);
+                    ioper = f686.f670.GetIncrements().m169(p1);
                 }
                 while (!f686.f672.m478().m463(ioper));
             }
@@ -848,7 +848,7 @@ internal sealed class C270 : IDisposable
             {
                 if (c275.f694 != null)
                 {
-                    f693.f670.m124().m177(c275.f694);
+                    f693.f670.GetHeaders().m177(c275.f694);
                 }
             }
         }
