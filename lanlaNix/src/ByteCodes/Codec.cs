@@ -237,14 +237,14 @@ namespace lanlaNix.ByteCodes
     {
         public static readonly Serializer<V> Instance = new Serializer<V>();
 
-        public void Serialize(C174 buffer, V value, IncrementInfo increment)
+        public void Serialize(ByteBuffer buffer, V value, IncrementInfo increment)
         {
             buffer.Write(Codec.Encode(value));
         }
 
-        public object Deserialize(C174 buffer)
+        public object Deserialize(ByteBuffer buffer)
         {
-            return Codec.Decode(typeof(V), buffer.m28(), 0);
+            return Codec.Decode(typeof(V), buffer.GetBuffer(), 0);
         }
     }
 
@@ -342,58 +342,58 @@ namespace lanlaNix.ByteCodes
     }
 
     /// <summary>
-    /// A growable write buffer: p19 is the write position, p20 the bytes written.
+    /// A growable write buffer: Position is the write position, Length the bytes written.
     /// </summary>
-    internal class C174 : I171
+    internal class ByteBuffer : IWrite
     {
-        private byte[] f;
+        private byte[] buffer;
         private int length;
 
-        public C174(byte[] p1)
+        public ByteBuffer(byte[] bytes)
         {
-            f = p1;
-            length = p1.Length;
+            buffer = bytes;
+            length = bytes.Length;
         }
 
-        public int p19 { get; set; }
+        public int Position { get; set; }
 
-        public int p20
+        public int Length
         {
             get { return length; }
         }
 
-        public byte[] m28()
+        public byte[] GetBuffer()
         {
-            return f;
+            return buffer;
         }
 
         public void Write(byte[] bytes)
         {
-            if (p19 == 0)
+            if (Position == 0)
             {
                 length = 0;
             }
-            if (p19 + bytes.Length > f.Length)
+            if (Position + bytes.Length > buffer.Length)
             {
-                Grow(p19 + bytes.Length);
+                Grow(Position + bytes.Length);
             }
-            Buffer.BlockCopy(bytes, 0, f, p19, bytes.Length);
-            p19 += bytes.Length;
-            length = Math.Max(length, p19);
+            Buffer.BlockCopy(bytes, 0, buffer, Position, bytes.Length);
+            Position += bytes.Length;
+            length = Math.Max(length, Position);
         }
 
         protected virtual void Grow(int size)
         {
-            Array.Resize(ref f, Math.Max(size, f.Length * 2));
+            Array.Resize(ref buffer, Math.Max(size, buffer.Length * 2));
         }
 
         public void Dispose()
         {
-            f = null;
+            buffer = null;
         }
     }
 
-    internal sealed class BufferPool : C174, IPerformanceSource
+    internal sealed class BufferPool : ByteBuffer, IPerformanceSource
     {
         private readonly int size;
         private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();

@@ -61,23 +61,23 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// One record in the cache or in a pending batch: its place, its payload and its state.
     /// </summary>
-    internal class C263 : I253, I259
+    internal class C263 : IWriteTarget, IRecordWriter
     {
         private readonly Locator f;
-        private I258 payload;
-        private I259 writer;
+        private IPayload payload;
+        private IRecordWriter writer;
         private byte[] bytes;
         internal bool f645;
         internal bool f646;
         internal C266 f647;
 
-        public C263(Locator p1, I259 p2)
+        public C263(Locator p1, IRecordWriter p2)
         {
             f = p1;
             writer = p2;
         }
 
-        public C263(Locator p1, I258 p2)
+        public C263(Locator p1, IPayload p2)
         {
             f = p1;
             payload = p2;
@@ -98,36 +98,36 @@ namespace lanlaNix.ByteCodes
             return bytes;
         }
 
-        public void m472(I258 p1)
+        public void m472(IPayload p1)
         {
             payload = p1;
             writer = null;
             bytes = null;
         }
 
-        public virtual I258 m473(I260 p1)
+        public virtual IPayload m473(IPayloadLoader p1)
         {
-            return payload ?? p1.m168(this);
+            return payload ?? p1.Load(this);
         }
 
-        public virtual I259 m474(C174 p1)
+        public virtual IRecordWriter m474(ByteBuffer p1)
         {
             if (payload != null)
             {
-                writer = payload.m174(this, p1);
+                writer = payload.CreateWriter(this, p1);
             }
             return writer ?? this;
         }
 
-        public virtual void m72(I253 p1)
+        public virtual void WriteTo(IWriteTarget target)
         {
             var b = m28();
-            p1.m80(f.Position, b, 0, Math.Min(b.Length, f.Length));
+            target.Write(f.Position, b, 0, Math.Min(b.Length, f.Length));
         }
 
-        public void m80(long p1, byte[] p2, int p3, int p4)
+        public void Write(long position, byte[] buffer, int offset, int count)
         {
-            Buffer.BlockCopy(p2, p3, m28(), (int)(p1 - f.Position), p4);
+            Buffer.BlockCopy(buffer, offset, m28(), (int)(position - f.Position), count);
         }
     }
 
@@ -136,23 +136,23 @@ namespace lanlaNix.ByteCodes
     /// </summary>
     internal sealed class C264 : C263
     {
-        public C264(Locator p1) : base(p1, (I259)null)
+        public C264(Locator p1) : base(p1, (IRecordWriter)null)
         {
         }
 
-        public override I258 m473(I260 p1)
+        public override IPayload m473(IPayloadLoader p1)
         {
-            return ExceptionHelper.Throw<I258>("Deleted " + m81().Position);
+            return ExceptionHelper.Throw<IPayload>("Deleted " + m81().Position);
         }
 
-        public override I259 m474(C174 p1)
+        public override IRecordWriter m474(ByteBuffer p1)
         {
             return this;
         }
 
-        public override void m72(I253 p1)
+        public override void WriteTo(IWriteTarget target)
         {
-            p1.m80(m81().Position, new byte[m81().Length], 0, m81().Length);
+            target.Write(m81().Position, new byte[m81().Length], 0, m81().Length);
         }
     }
 
@@ -161,7 +161,7 @@ namespace lanlaNix.ByteCodes
     /// </summary>
     internal sealed class C265 : C263
     {
-        public C265(Locator p1) : base(p1, (I259)null)
+        public C265(Locator p1) : base(p1, (IRecordWriter)null)
         {
         }
     }
@@ -184,9 +184,9 @@ namespace lanlaNix.ByteCodes
     {
     }
 
-    internal sealed class C261
+    internal sealed class EmptyPayload
     {
-        internal static readonly I258 f642 = new C276.C277(new byte[0]);
+        internal static readonly IPayload Instance = new C276.C277(new byte[0]);
     }
 
     /// <summary>
@@ -280,15 +280,15 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C23
+    internal sealed class CubeAreas
     {
         /// <summary>
         /// Later batches win where two write the same place.
         /// </summary>
-        public static CubeArea m76(CubeArea[] p1)
+        public static CubeArea Merge(CubeArea[] areas)
         {
-            var merged = new CubeArea(p1[0].Socket);
-            foreach (var b in p1)
+            var merged = new CubeArea(areas[0].Socket);
+            foreach (var b in areas)
             {
                 foreach (var kv in b.Records)
                 {
@@ -303,7 +303,7 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// The open file: read slots for the cache and the batch writer.
     /// </summary>
-    internal class C256 : IDisposable, I253, I254
+    internal class C256 : IDisposable, IWriteTarget, IReadSource
     {
         protected IBStream f;
         private readonly int readers;
@@ -314,9 +314,9 @@ namespace lanlaNix.ByteCodes
             readers = Math.Max(1, p2);
         }
 
-        public I254[] m464()
+        public IReadSource[] m464()
         {
-            var a = new I254[readers];
+            var a = new IReadSource[readers];
             for (int i = 0; i < a.Length; i++)
             {
                 a[i] = this;
@@ -324,17 +324,17 @@ namespace lanlaNix.ByteCodes
             return a;
         }
 
-        public int m294(long p1, byte[] p2, int p3, int p4)
+        public int Read(long position, byte[] buffer, int offset, int count)
         {
             lock (f)
             {
-                return f.Read(p1, p2, p3, p4);
+                return f.Read(position, buffer, offset, count);
             }
         }
 
-        public void m80(long p1, byte[] p2, int p3, int p4)
+        public void Write(long position, byte[] buffer, int offset, int count)
         {
-            f.Write(p1, p2, p3, p4);
+            f.Write(position, buffer, offset, count);
         }
 
         public void m466(CubeArea p1)
@@ -353,7 +353,7 @@ namespace lanlaNix.ByteCodes
                 {
                     foreach (var c in list)
                     {
-                        c.m474(null).m72(this);
+                        c.m474(null).WriteTo(this);
                     }
                 }
                 finally
@@ -402,17 +402,17 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// Runs flushes one at a time; after Dispose nothing more is flushed.
     /// </summary>
-    internal sealed class C158 : IDisposable
+    internal sealed class FlushGate : IDisposable
     {
         private bool closed;
 
-        public Func<CubeArea> m55(Func<CubeArea> p1)
+        public Func<CubeArea> Guard(Func<CubeArea> flush)
         {
             return delegate()
             {
                 lock (this)
                 {
-                    return closed ? null : p1();
+                    return closed ? null : flush();
                 }
             };
         }
@@ -426,40 +426,40 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C177
+    internal sealed class ArrayTool
     {
-        public static T[] m347<T>(T[] p1, T[] p2)
+        public static T[] Append<T>(T[] first, T[] second)
         {
-            var a = new T[p1.Length + p2.Length];
-            Array.Copy(p1, a, p1.Length);
-            Array.Copy(p2, 0, a, p1.Length, p2.Length);
+            var a = new T[first.Length + second.Length];
+            Array.Copy(first, a, first.Length);
+            Array.Copy(second, 0, a, first.Length, second.Length);
             return a;
         }
 
-        public static T[] m346<T>(T[] p1, int p2)
+        public static T[] RemoveFirst<T>(T[] array, int count)
         {
-            var a = new T[p1.Length - p2];
-            Array.Copy(p1, p2, a, 0, a.Length);
+            var a = new T[array.Length - count];
+            Array.Copy(array, count, a, 0, a.Length);
             return a;
         }
     }
 
-    internal sealed class C62
+    internal sealed class RecordSize
     {
         /// <summary>
         /// Space is handed out in 16-byte steps.
         /// </summary>
-        public static int m172(int p1)
+        public static int Align(int length)
         {
-            return Math.Max(16, (p1 + 15) & ~15);
+            return Math.Max(16, (length + 15) & ~15);
         }
 
         /// <summary>
         /// Room to grow: a quarter more, so small updates stay in place.
         /// </summary>
-        public static int m173(int p1)
+        public static int WithRoom(int length)
         {
-            return m172(p1 + p1 / 4 + 8);
+            return Align(length + length / 4 + 8);
         }
     }
 

@@ -12,7 +12,7 @@ namespace lanlaNix.ByteCodes
 {
     internal sealed partial class EnumeratorEnumerable<T> : IEnumerable<T> where T : class
     {
-        public static readonly EnumeratorEnumerable<T> Default = new EnumeratorEnumerable<T>(new EnumeratorEnumerable<T>.C168());
+        public static readonly EnumeratorEnumerable<T> Default = new EnumeratorEnumerable<T>(new EnumeratorEnumerable<T>.EmptyEnumerator());
         System.Collections.Generic.IEnumerator<T> enumerator;
         public EnumeratorEnumerable(System.Collections.Generic.IEnumerator<T> enumerator) { this.enumerator = enumerator; }
 

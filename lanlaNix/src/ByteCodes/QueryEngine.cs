@@ -397,7 +397,7 @@ namespace lanlaNix.ByteCodes
             {
                 return KeyValue as V;
             }
-            return (V)mapping.Deserialize(new C174(box.Bytes(at)));
+            return (V)mapping.Deserialize(new ByteBuffer(box.Bytes(at)));
         }
     }
 
@@ -873,7 +873,7 @@ namespace lanlaNix.ByteCodes
 
     internal sealed partial class EnumeratorEnumerable<T>
     {
-        internal sealed class C168 : IEnumerator<T>
+        internal sealed class EmptyEnumerator : IEnumerator<T>
         {
             public T Current
             {

@@ -732,7 +732,7 @@ namespace lanlaNix.ByteCodes
             {
                 raw.m177(old);
             }
-            Locator at = raw.m53(C62.m173(bytes.Length), bytes, 0, bytes.Length);
+            Locator at = raw.m53(RecordSize.WithRoom(bytes.Length), bytes, 0, bytes.Length);
             var p = new byte[PointerLength];
             BitConverter.GetBytes(at.Position).CopyTo(p, 0);
             BitConverter.GetBytes(at.Length).CopyTo(p, 8);

@@ -11,7 +11,7 @@ namespace lanlaNix.ByteCodes
 internal sealed class C268 : IDisposable
 {
     internal C256 f660;
-    internal I254[] f661;
+    internal IReadSource[] f661;
     internal C181 f662;
     internal readonly bool f663;
     internal readonly C269 f664;
@@ -53,7 +53,7 @@ internal sealed class C268 : IDisposable
         {
             return ExceptionHelper.Throw<C263>();
         }
-        var os = new C263(p1, (I259)null);
+        var os = new C263(p1, (IRecordWriter)null);
         return m479(os);
     }
     private C263 m479(C263 p1)
@@ -63,7 +63,7 @@ internal sealed class C268 : IDisposable
         // Each reader is locked while in use, because two threads can be given the same slot.
         lock (wp)
         {
-            wp.m294(ioper.Position, p1.m28(), 0, ioper.Length);
+            wp.Read(ioper.Position, p1.m28(), 0, ioper.Length);
         }
         p1.f646 = f663;
         return p1;
@@ -108,7 +108,7 @@ internal sealed class C268 : IDisposable
             // The m4 here and the m5(p1.Length) in m482 form a pair: each commit adds one m4, and
             // each flushed batch releases one through m5.
             f662.m4();
-            f665 = C177.m347<CubeArea>(f665, new CubeArea[] { p1 });
+            f665 = ArrayTool.Append<CubeArea>(f665, new CubeArea[] { p1 });
             foreach (var x in p2)
             {
                 f662.m351(x.Key, x.Value);
@@ -130,7 +130,7 @@ internal sealed class C268 : IDisposable
         }
         lock (f662)
         {
-            f665 = C177.m346<CubeArea>(f665, p1.Length);
+            f665 = ArrayTool.RemoveFirst<CubeArea>(f665, p1.Length);
             f662.m5(p1.Length);
         }
     }
@@ -184,7 +184,7 @@ internal sealed class C270 : IDisposable
     private C272 f671;
 
     internal C268 f672;
-    private C158 f673 = new C158();
+    private FlushGate f673 = new FlushGate();
 
     internal int f677 = 0;
     internal volatile Exception f678 = null;
@@ -218,7 +218,7 @@ internal sealed class C270 : IDisposable
             {
                 f669.m497();
             }
-            f673 = DisposeTool.Dispose<C158>(f673);
+            f673 = DisposeTool.Dispose<FlushGate>(f673);
             f669 = null;
             f670 = null;
             f675 = null;
@@ -256,7 +256,7 @@ internal sealed class C270 : IDisposable
 
     internal sealed class C272 : IDisposable
     {
-        private C174 f679 = null;
+        private ByteBuffer f679 = null;
         internal Int64 f680 = 0;
         internal bool f681 = false;
         internal C276 f682;
@@ -292,7 +292,7 @@ internal sealed class C270 : IDisposable
             f683.Add(p1);
         }
 
-        internal C174 m488()
+        internal ByteBuffer m488()
         {
             if (f679 == null)
             {
@@ -627,7 +627,7 @@ internal sealed class C270 : IDisposable
                     // Only the shorter of the two lengths is copied, so a cached record longer
                     // than the new buffer can never overrun it.
                     Buffer.BlockCopy(cached.m28(), 0, x.Value.m28(), 0, min);
-                    x.Value.m474(null).m72(x.Value);
+                    x.Value.m474(null).WriteTo(x.Value);
                 }
             }
             if (p1.Records.Count() > 0)
@@ -675,7 +675,7 @@ internal sealed class C270 : IDisposable
                             {
                                 if (srTodoia.Count() > 0)
                                 {
-                                    var fo = C23.m76(srTodoia.ToArray());
+                                    var fo = CubeAreas.Merge(srTodoia.ToArray());
                                     f686.f672.m478().m466(fo);
                                 }
                                 srTodoia.Clear();
@@ -686,7 +686,7 @@ internal sealed class C270 : IDisposable
                                 //-- invoke for database
                                 if (srTodoia.Count() > 0 && !v.Socket.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].Socket.DestAddress))
                                 {
-                                    var fo = C23.m76(srTodoia.ToArray());
+                                    var fo = CubeAreas.Merge(srTodoia.ToArray());
                                     f686.f672.m478().m466(fo);
                                     srTodoia.Clear();
                                     srTodoia.Add(v);
@@ -699,7 +699,7 @@ internal sealed class C270 : IDisposable
                         }
                         if (srTodoia.Count() > 0)
                         {
-                            var fo = C23.m76(srTodoia.ToArray());
+                            var fo = CubeAreas.Merge(srTodoia.ToArray());
                             f686.f672.m478().m466(fo);
                         }
                         // The flushed prefix is removed from the queue only after all of it has
@@ -719,11 +719,11 @@ internal sealed class C270 : IDisposable
                     }
                 }
             };
-            return f686.f673.m55(ia);
+            return f686.f673.Guard(ia);
         }
-        internal C263 m176(int p1, I258 p2)
+        internal C263 m176(int p1, IPayload p2)
         {
-            p1 = C62.m172(p1);
+            p1 = RecordSize.Align(p1);
             C266 es = C266.f657;
             Locator ioper = f686.f670.GetHeaders().m176(p1);
             // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
@@ -760,7 +760,7 @@ internal sealed class C270 : IDisposable
             b.f647 = s;
             f684[p1] = b;
         }
-        internal void m108(Locator p1, I258 p2)
+        internal void m108(Locator p1, IPayload p2)
         {
             C263 oif;
             if (f684.TryGetValue(p1, out oif))
@@ -926,12 +926,12 @@ internal sealed class C270 : IDisposable
 internal sealed class C276
 {
     internal readonly C270.C272 f697;
-    internal static I259 m502(C263 p1, C174 p2)
+    internal static IRecordWriter m502(C263 p1, ByteBuffer p2)
     {
-        var bytes = new byte[p2.p20];
-        Buffer.BlockCopy(p2.m28(), 0, bytes, 0, bytes.Length);
+        var bytes = new byte[p2.Length];
+        Buffer.BlockCopy(p2.GetBuffer(), 0, bytes, 0, bytes.Length);
         var aof = new C277(bytes);
-        return aof.m174(p1, null);
+        return aof.CreateWriter(p1, null);
     }
     public C276(C270.C272 p1)
     {
@@ -947,7 +947,7 @@ internal sealed class C276
         }
         if (p2 == null)
         {
-            return f697.m176(p1, C261.f642).m81();
+            return f697.m176(p1, EmptyPayload.Instance).m81();
         }
         var bytes = new byte[p4];
         Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
@@ -982,19 +982,19 @@ internal sealed class C276
 
     internal V m504<V>(Locator p1, Serializer<V> p2) where V : class
     {
-        var s = new C174(m28(p1));
+        var s = new ByteBuffer(m28(p1));
         return (V)p2.Deserialize(s);
     }
 
     public Locator m505<V>(V p1, Serializer<V> p2, IncrementInfo p3, int p4) where V : class
     {
         var b = f697.m488();
-        b.p19 = 0;
+        b.Position = 0;
         var s = b;
         p2.Serialize(s, p1, p3);
-        var length = s.p20;
+        var length = s.Length;
         // A positive p4 sets the minimum length to reserve. Otherwise the length is rounded up by
-        // C62.m173.
+        // RecordSize.WithRoom.
         if (p4 > 0)
         {
             if (p4 > length)
@@ -1004,9 +1004,9 @@ internal sealed class C276
         }
         else
         {
-            length = C62.m173(length);
+            length = RecordSize.WithRoom(length);
         }
-        return m53(length, s.m28(), 0, s.p20);
+        return m53(length, s.GetBuffer(), 0, s.Length);
     }
     //update
     internal Locator m507<V>(Locator p1, V p2, Serializer<V> p3, IncrementInfo p4) where V : class
@@ -1016,25 +1016,25 @@ internal sealed class C276
             return ExceptionHelper.Throw<Locator>();
         }
         var b = f697.m488();
-        b.p19 = 0;
+        b.Position = 0;
         var s = b;
         p3.Serialize(s, p2, p4);
         // The record is overwritten in place only when its reserved length is large enough.
         // Otherwise the old record is deleted and a larger one is allocated, which gives it a new
         // id.
-        if (s.p20 <= p1.Length)
+        if (s.Length <= p1.Length)
         {
-            m108(p1, s.m28(), 0, s.p20);
+            m108(p1, s.GetBuffer(), 0, s.Length);
             return p1;
         }
         else
         {
             m177(p1);
-            var length = C62.m173(s.p20);
-            return m53(length, s.m28(), 0, s.p20);
+            var length = RecordSize.WithRoom(s.Length);
+            return m53(length, s.GetBuffer(), 0, s.Length);
         }
     }
-    internal sealed class C277 : I258
+    internal sealed class C277 : IPayload
     {
         private byte[] f698;
         public bool f699 = false;
@@ -1049,12 +1049,12 @@ internal sealed class C276
             return f698;
         }
 
-        public I259 m174(C263 p1, C174 p2)
+        public IRecordWriter CreateWriter(C263 record, ByteBuffer buffer)
         {
-            return new C279(this, p1.m81());
+            return new C279(this, record.m81());
         }
 
-        private sealed class C279 : I259
+        private sealed class C279 : IRecordWriter
         {
             private C277 f703;
             private Locator f704;
@@ -1064,19 +1064,19 @@ internal sealed class C276
                 f704 = p2;
             }
 
-            public void m72(I253 p1)
+            public void WriteTo(IWriteTarget target)
             {
                 // Writes are capped at the record's reserved length; a longer buffer is cut short.
                 int min = Math.Min(f703.f698.Length, f704.Length);
-                p1.m80(f704.Position, f703.f698, 0, min);
+                target.Write(f704.Position, f703.f698, 0, min);
             }
         }
-        public sealed class C278 : I260
+        public sealed class C278 : IPayloadLoader
         {
             internal static readonly C278 f702 = new C278();
-            public I258 m168(C263 p1)
+            public IPayload Load(C263 record)
             {
-                return new C277(p1.m28());
+                return new C277(record.m28());
             }
         }
 
@@ -1087,25 +1087,25 @@ namespace lanlaNix.E
 {
 public class BoxException : Exception
 {
-    internal BoxException(string p1)
-        : base(p1)
+    internal BoxException(string message)
+        : base(message)
     { }
 
-    internal BoxException(string p1, Exception p2)
-        : base(p1, p2)
+    internal BoxException(string message, Exception inner)
+        : base(message, inner)
     { }
 }
 public sealed class OverLimitedException : BoxException
 {
-    internal OverLimitedException(string p1)
-        : base(p1)
+    internal OverLimitedException(string message)
+        : base(message)
     { }
 }
 
 public class BoxDBVersionException : BoxException
 {
-    internal BoxDBVersionException(string p1)
-        : base(p1)
+    internal BoxDBVersionException(string message)
+        : base(message)
     { }
 
 }
@@ -1113,24 +1113,24 @@ public class BoxDBVersionException : BoxException
 
 public class UnexpectedException : BoxException
 {
-    internal UnexpectedException(string p1, Exception p2)
-        : base(p1, p2)
+    internal UnexpectedException(string message, Exception inner)
+        : base(message, inner)
     { }
 }
 
 
 public class CommitException : BoxException
 {
-    internal CommitException(string p1)
-        : base(p1)
+    internal CommitException(string message)
+        : base(message)
     { }
 }
 
 
 public class DatabaseShutdownException : BoxException
 {
-    internal DatabaseShutdownException(string p1)
-        : base(p1)
+    internal DatabaseShutdownException(string message)
+        : base(message)
     { }
 }
 //for update slave please use commit
@@ -1381,31 +1381,31 @@ internal enum E197 : int
 }
 
 //IWrite
-internal interface I171 : IDisposable
+internal interface IWrite : IDisposable
 {
-    int p19 { get; set; }
+    int Position { get; set; }
 }
 
-internal interface I253
+internal interface IWriteTarget
 {
-    void m80(Int64 p1, byte[] p2, int p3, int p4);
+    void Write(Int64 position, byte[] buffer, int offset, int count);
 }
-internal interface I254
+internal interface IReadSource
 {
-    int m294(Int64 p1, byte[] p2, int p3, int p4);
+    int Read(Int64 position, byte[] buffer, int offset, int count);
 }
 
-internal interface I258
+internal interface IPayload
 {
-    I259 m174(C263 p1, C174 p2);
+    IRecordWriter CreateWriter(C263 record, ByteBuffer buffer);
 }
-internal interface I259
+internal interface IRecordWriter
 {
-    void m72(I253 p1);
+    void WriteTo(IWriteTarget target);
 }
-internal interface I260
+internal interface IPayloadLoader
 {
-    I258 m168(C263 p1);
+    IPayload Load(C263 record);
 }
 
 //for print message
