@@ -438,7 +438,7 @@ namespace lanlaNix.ByteCodes
     {
         public static void Apply(IncrementSystem table, long position, int count)
         {
-            table.m170(IncrementSystem.AutoSlot, count);
+            table.Add(IncrementSystem.AutoSlot, count);
         }
     }
 }

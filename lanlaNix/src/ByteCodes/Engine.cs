@@ -61,159 +61,159 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// One record in the cache or in a pending batch: its place, its payload and its state.
     /// </summary>
-    internal class C263 : IWriteTarget, IRecordWriter
+    internal class RecordEntry : IWriteTarget, IRecordWriter
     {
-        private readonly Locator f;
+        private readonly Locator locator;
         private IPayload payload;
         private IRecordWriter writer;
         private byte[] bytes;
-        internal bool f645;
-        internal bool f646;
-        internal C266 f647;
+        internal bool written;
+        internal bool loadedByHost;
+        internal RecordState state;
 
-        public C263(Locator p1, IRecordWriter p2)
+        public RecordEntry(Locator locator, IRecordWriter writer)
         {
-            f = p1;
-            writer = p2;
+            this.locator = locator;
+            this.writer = writer;
         }
 
-        public C263(Locator p1, IPayload p2)
+        public RecordEntry(Locator locator, IPayload payload)
         {
-            f = p1;
-            payload = p2;
+            this.locator = locator;
+            this.payload = payload;
         }
 
-        public Locator m81()
+        public Locator GetLocator()
         {
-            return f;
+            return locator;
         }
 
-        public byte[] m28()
+        public byte[] GetBytes()
         {
             if (bytes == null)
             {
-                var c = payload as C276.C277;
-                bytes = c != null ? c.m28() : new byte[Math.Max(0, f.Length)];
+                var c = payload as RawStore.BytesPayload;
+                bytes = c != null ? c.GetBytes() : new byte[Math.Max(0, locator.Length)];
             }
             return bytes;
         }
 
-        public void m472(IPayload p1)
+        public void SetPayload(IPayload next)
         {
-            payload = p1;
+            payload = next;
             writer = null;
             bytes = null;
         }
 
-        public virtual IPayload m473(IPayloadLoader p1)
+        public virtual IPayload GetPayload(IPayloadLoader loader)
         {
-            return payload ?? p1.Load(this);
+            return payload ?? loader.Load(this);
         }
 
-        public virtual IRecordWriter m474(ByteBuffer p1)
+        public virtual IRecordWriter GetWriter(ByteBuffer buffer)
         {
             if (payload != null)
             {
-                writer = payload.CreateWriter(this, p1);
+                writer = payload.CreateWriter(this, buffer);
             }
             return writer ?? this;
         }
 
         public virtual void WriteTo(IWriteTarget target)
         {
-            var b = m28();
-            target.Write(f.Position, b, 0, Math.Min(b.Length, f.Length));
+            var b = GetBytes();
+            target.Write(locator.Position, b, 0, Math.Min(b.Length, locator.Length));
         }
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
-            Buffer.BlockCopy(buffer, offset, m28(), (int)(position - f.Position), count);
+            Buffer.BlockCopy(buffer, offset, GetBytes(), (int)(position - locator.Position), count);
         }
     }
 
     /// <summary>
     /// A deleted record: its space is cleared when written, and reading it is an error.
     /// </summary>
-    internal sealed class C264 : C263
+    internal sealed class DeletedRecord : RecordEntry
     {
-        public C264(Locator p1) : base(p1, (IRecordWriter)null)
+        public DeletedRecord(Locator locator) : base(locator, (IRecordWriter)null)
         {
         }
 
-        public override IPayload m473(IPayloadLoader p1)
+        public override IPayload GetPayload(IPayloadLoader loader)
         {
-            return ExceptionHelper.Throw<IPayload>("Deleted " + m81().Position);
+            return ExceptionHelper.Throw<IPayload>("Deleted " + GetLocator().Position);
         }
 
-        public override IRecordWriter m474(ByteBuffer p1)
+        public override IRecordWriter GetWriter(ByteBuffer buffer)
         {
             return this;
         }
 
         public override void WriteTo(IWriteTarget target)
         {
-            target.Write(m81().Position, new byte[m81().Length], 0, m81().Length);
+            target.Write(GetLocator().Position, new byte[GetLocator().Length], 0, GetLocator().Length);
         }
     }
 
     /// <summary>
     /// What an older snapshot sees at a place that was allocated after it began: nothing.
     /// </summary>
-    internal sealed class C265 : C263
+    internal sealed class AbsentRecord : RecordEntry
     {
-        public C265(Locator p1) : base(p1, (IRecordWriter)null)
+        public AbsentRecord(Locator locator) : base(locator, (IRecordWriter)null)
         {
         }
     }
 
-    internal class C266
+    internal class RecordState
     {
-        internal static readonly C266 f652 = new C266();
-        internal static readonly C266 f653 = new C266();
-        internal static readonly C266 f654 = new C266();
-        internal static readonly C266 f655 = new C266();
-        internal static readonly C266 f656 = new C267();
-        internal static readonly C266 f657 = new C267();
-        internal static readonly C266 f658 = new C267();
+        internal static readonly RecordState Loaded = new RecordState();
+        internal static readonly RecordState Superseded = new RecordState();
+        internal static readonly RecordState Deleted = new RecordState();
+        internal static readonly RecordState Updated = new RecordState();
+        internal static readonly RecordState Allocated = new AllocatedState();
+        internal static readonly RecordState Reused = new AllocatedState();
+        internal static readonly RecordState Appended = new AllocatedState();
     }
 
     /// <summary>
     /// States of records allocated by the transaction itself.
     /// </summary>
-    internal sealed class C267 : C266
+    internal sealed class AllocatedState : RecordState
     {
     }
 
     internal sealed class EmptyPayload
     {
-        internal static readonly IPayload Instance = new C276.C277(new byte[0]);
+        internal static readonly IPayload Instance = new RawStore.BytesPayload(new byte[0]);
     }
 
     /// <summary>
     /// The record cache. Pinned while batches wait for their flush; once unpinned and over its
     /// capacity it is emptied.
     /// </summary>
-    internal sealed class C181 : IPerformanceSource
+    internal sealed class RecordCache : IPerformanceSource
     {
         private readonly long capacity;
-        private readonly Dictionary<Locator, C263> map = new Dictionary<Locator, C263>();
+        private readonly Dictionary<Locator, RecordEntry> map = new Dictionary<Locator, RecordEntry>();
         private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();
         private long size;
         private int pins;
 
-        public C181(long p1)
+        public RecordCache(long capacity)
         {
-            capacity = p1;
+            this.capacity = capacity;
         }
 
-        public void m4()
+        public void Pin()
         {
             pins++;
         }
 
-        public void m5(int p1)
+        public void Unpin(int count)
         {
-            pins -= p1;
+            pins -= count;
             if (pins <= 0 && size > capacity)
             {
                 var data = new PerformanceData { Count = map.Count, Size = size };
@@ -226,32 +226,32 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C263 m37(Locator p1)
+        public RecordEntry Get(Locator locator)
         {
-            C263 c;
-            map.TryGetValue(p1, out c);
+            RecordEntry c;
+            map.TryGetValue(locator, out c);
             return c;
         }
 
-        public C263 m350(Locator p1, C263 p2)
+        public RecordEntry GetOrAdd(Locator locator, RecordEntry record)
         {
-            C263 c;
-            if (map.TryGetValue(p1, out c))
+            RecordEntry c;
+            if (map.TryGetValue(locator, out c))
             {
                 return c;
             }
-            map.Add(p1, p2);
-            size += p1.Length;
-            return p2;
+            map.Add(locator, record);
+            size += locator.Length;
+            return record;
         }
 
-        public void m351(Locator p1, C263 p2)
+        public void Put(Locator locator, RecordEntry record)
         {
-            if (!map.ContainsKey(p1))
+            if (!map.ContainsKey(locator))
             {
-                size += p1.Length;
+                size += locator.Length;
             }
-            map[p1] = p2;
+            map[locator] = record;
         }
 
         public void AddHandler(PerformanceHandler handler)
@@ -272,7 +272,7 @@ namespace lanlaNix.ByteCodes
         public object Snapshot;
         internal readonly Socket Socket;
         internal bool Flushed;
-        internal readonly Dictionary<Locator, C263> Records = new Dictionary<Locator, C263>();
+        internal readonly Dictionary<Locator, RecordEntry> Records = new Dictionary<Locator, RecordEntry>();
 
         public CubeArea(Socket socket)
         {
@@ -303,18 +303,18 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// The open file: read slots for the cache and the batch writer.
     /// </summary>
-    internal class C256 : IDisposable, IWriteTarget, IReadSource
+    internal class StoreFile : IDisposable, IWriteTarget, IReadSource
     {
-        protected IBStream f;
+        protected IBStream stream;
         private readonly int readers;
 
-        protected C256(IBStream p1, int p2)
+        protected StoreFile(IBStream stream, int readerCount)
         {
-            f = p1;
-            readers = Math.Max(1, p2);
+            this.stream = stream;
+            readers = Math.Max(1, readerCount);
         }
 
-        public IReadSource[] m464()
+        public IReadSource[] GetReaders()
         {
             var a = new IReadSource[readers];
             for (int i = 0; i < a.Length; i++)
@@ -326,50 +326,50 @@ namespace lanlaNix.ByteCodes
 
         public int Read(long position, byte[] buffer, int offset, int count)
         {
-            lock (f)
+            lock (stream)
             {
-                return f.Read(position, buffer, offset, count);
+                return stream.Read(position, buffer, offset, count);
             }
         }
 
         public void Write(long position, byte[] buffer, int offset, int count)
         {
-            f.Write(position, buffer, offset, count);
+            stream.Write(position, buffer, offset, count);
         }
 
-        public void m466(CubeArea p1)
+        public void WriteBatch(CubeArea batch)
         {
-            var list = new List<C263>(p1.Records.Values);
-            list.Sort((a, b) => Locator.Compare(a.m81(), b.m81()));
+            var list = new List<RecordEntry>(batch.Records.Values);
+            list.Sort((a, b) => Locator.Compare(a.GetLocator(), b.GetLocator()));
             int max = 0;
             foreach (var c in list)
             {
-                max = Math.Max(max, c.m81().Length);
+                max = Math.Max(max, c.GetLocator().Length);
             }
-            lock (f)
+            lock (stream)
             {
-                f.BeginWrite(p1.Socket.SourceAddress, max);
+                stream.BeginWrite(batch.Socket.SourceAddress, max);
                 try
                 {
                     foreach (var c in list)
                     {
-                        c.m474(null).WriteTo(this);
+                        c.GetWriter(null).WriteTo(this);
                     }
                 }
                 finally
                 {
-                    f.EndWrite();
+                    stream.EndWrite();
                 }
             }
         }
 
-        public bool m463(Locator p1)
+        public bool Reserve(Locator locator)
         {
-            lock (f)
+            lock (stream)
             {
-                if (p1.Position + p1.Length > f.Length)
+                if (locator.Position + locator.Length > stream.Length)
                 {
-                    f.SetLength(p1.Position + p1.Length);
+                    stream.SetLength(locator.Position + locator.Length);
                 }
             }
             return true;
@@ -377,11 +377,11 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            f = DisposeTool.Dispose(f);
+            stream = DisposeTool.Dispose(stream);
         }
     }
 
-    internal sealed class StartupConfiguration : C256
+    internal sealed class StartupConfiguration : StoreFile
     {
         /// <summary>
         /// An empty file counts as new, as a truncated side file does.

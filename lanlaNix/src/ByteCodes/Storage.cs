@@ -280,26 +280,26 @@ namespace lanlaNix.ByteCodes
 
     internal sealed class Store
     {
-        internal readonly C276 Raw;
+        internal readonly RawStore Raw;
 
-        public Store(C276 raw)
+        public Store(RawStore raw)
         {
             Raw = raw;
         }
 
         public Locator Insert<V>(V value, Serializer<V> serializer, IncrementInfo increment, int length) where V : class
         {
-            return Raw.m505<V>(value, serializer, increment, length);
+            return Raw.Insert<V>(value, serializer, increment, length);
         }
 
         public Locator Update<V>(Locator locator, V value, Serializer<V> serializer, IncrementInfo increment) where V : class
         {
-            return Raw.m507<V>(locator, value, serializer, increment);
+            return Raw.Update<V>(locator, value, serializer, increment);
         }
 
         public void Delete(Locator locator)
         {
-            Raw.m177(locator);
+            Raw.Delete(locator);
         }
 
         public long GetPosition(Locator locator)
@@ -309,12 +309,12 @@ namespace lanlaNix.ByteCodes
 
         internal V Read<V>(Locator locator) where V : class
         {
-            return Raw.m504<V>(locator, SerializerFactory.Get<V>());
+            return Raw.Read<V>(locator, SerializerFactory.Get<V>());
         }
 
         internal byte[] Bytes(Locator locator)
         {
-            return Raw.m28(locator);
+            return Raw.GetBytes(locator);
         }
     }
 
@@ -399,9 +399,9 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Called while a commit writes its batch: a changed header joins the batch.
         /// </summary>
-        public void m108(C270.C272 p1, bool p2, Dictionary<Locator, C263> p3)
+        public void Save(C270.C272 transaction, bool commit, Dictionary<Locator, RecordEntry> records)
         {
-            if (!p2 || header == null || !header.dirty)
+            if (!commit || header == null || !header.dirty)
             {
                 return;
             }
@@ -415,20 +415,20 @@ namespace lanlaNix.ByteCodes
             WriteLocator(w, header.Reserved);
             w.Flush();
             byte[] bytes = ms.ToArray();
-            C263 pending;
-            if (p3.TryGetValue(At, out pending))
+            RecordEntry pending;
+            if (records.TryGetValue(At, out pending))
             {
-                pending.m472(new C276.C277(bytes));
+                pending.SetPayload(new RawStore.BytesPayload(bytes));
                 return;
             }
-            p1.f682.m108(At, bytes, 0, bytes.Length);
+            transaction.f682.UpdateBytes(At, bytes, 0, bytes.Length);
         }
 
-        public Locator m176(int p1)
+        public Locator TakeFree(int length)
         {
             lock (free)
             {
-                int i = free.FindIndex(c => c.Length == p1);
+                int i = free.FindIndex(c => c.Length == length);
                 if (i < 0)
                 {
                     return Locator.Empty;
@@ -439,11 +439,11 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public void m177(List<Locator> p1)
+        public void AddFree(List<Locator> freed)
         {
             lock (free)
             {
-                free.AddRange(p1);
+                free.AddRange(freed);
             }
         }
 
@@ -480,7 +480,7 @@ namespace lanlaNix.ByteCodes
 
         public Locator Create(StorageArea.Session session)
         {
-            root = m169(Length);
+            root = Allocate(Length);
             return root;
         }
 
@@ -500,24 +500,24 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public long m170(int p1, int p2)
+        public long Add(int slot, int delta)
         {
             lock (slots)
             {
                 dirty = true;
-                return slots[p1] += p2;
+                return slots[slot] += delta;
             }
         }
 
         /// <summary>
-        /// Takes p1 bytes from the end of the used file.
+        /// Takes length bytes from the end of the used file.
         /// </summary>
-        public Locator m169(int p1)
+        public Locator Allocate(int length)
         {
             lock (slots)
             {
-                var at = new Locator(tail, p1);
-                tail += p1;
+                var at = new Locator(tail, length);
+                tail += length;
                 dirty = true;
                 return at;
             }
@@ -526,7 +526,7 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Adds the counters to the committing batch when they changed.
         /// </summary>
-        public void m72(C270.C272 p1)
+        public void Save(C270.C272 transaction)
         {
             byte[] bytes;
             lock (slots)
@@ -543,7 +543,7 @@ namespace lanlaNix.ByteCodes
                     BitConverter.GetBytes(slots[i]).CopyTo(bytes, 8 + i * 8);
                 }
             }
-            p1.f682.m108(root, bytes, 0, bytes.Length);
+            transaction.f682.UpdateBytes(root, bytes, 0, bytes.Length);
         }
     }
 
@@ -581,7 +581,7 @@ namespace lanlaNix.ByteCodes
 
         public Locator Create(StorageArea.Session session)
         {
-            root = session.Store.Raw.m53(PointerLength, new byte[PointerLength], 0, PointerLength);
+            root = session.Store.Raw.InsertBytes(PointerLength, new byte[PointerLength], 0, PointerLength);
             return root;
         }
 
@@ -606,7 +606,7 @@ namespace lanlaNix.ByteCodes
         {
             Stage stage = StageOf(session);
             var stored = new Table(tableName, table.Keys, table.KeyTypes);
-            stored.IndexRoot = session.Store.Raw.m53(PointerLength, new byte[PointerLength], 0, PointerLength);
+            stored.IndexRoot = session.Store.Raw.InsertBytes(PointerLength, new byte[PointerLength], 0, PointerLength);
             stage.Tables[tableName] = stored;
             SaveTables(session, stage);
         }
@@ -621,27 +621,27 @@ namespace lanlaNix.ByteCodes
                 Locator blob = ReadPointer(session, pointer);
                 if (!blob.IsEmpty())
                 {
-                    session.Store.Raw.m177(blob);
+                    session.Store.Raw.Delete(blob);
                 }
-                session.Store.Raw.m177(pointer);
+                session.Store.Raw.Delete(pointer);
                 stage.Tables.Remove(tableName);
                 SaveTables(session, stage);
             }
         }
 
         /// <summary>
-        /// Publishes the tables staged by the committed transaction p1.
+        /// Publishes the tables staged by the committed transaction.
         /// </summary>
-        public void m185(C270.C272 p1)
+        public void Publish(C270.C272 transaction)
         {
             Stage stage;
             lock (staged)
             {
-                if (!staged.TryGetValue(p1, out stage))
+                if (!staged.TryGetValue(transaction, out stage))
                 {
                     return;
                 }
-                staged.Remove(p1);
+                staged.Remove(transaction);
             }
             lock (indexes)
             {
@@ -722,21 +722,21 @@ namespace lanlaNix.ByteCodes
         /// </summary>
         internal static Locator SaveBlob(StorageArea.Session session, Locator pointer, Locator old, byte[] bytes)
         {
-            C276 raw = session.Store.Raw;
+            RawStore raw = session.Store.Raw;
             if (!old.IsEmpty() && bytes.Length <= old.Length)
             {
-                raw.m108(old, bytes, 0, bytes.Length);
+                raw.UpdateBytes(old, bytes, 0, bytes.Length);
                 return old;
             }
             if (!old.IsEmpty())
             {
-                raw.m177(old);
+                raw.Delete(old);
             }
-            Locator at = raw.m53(RecordSize.WithRoom(bytes.Length), bytes, 0, bytes.Length);
+            Locator at = raw.InsertBytes(RecordSize.WithRoom(bytes.Length), bytes, 0, bytes.Length);
             var p = new byte[PointerLength];
             BitConverter.GetBytes(at.Position).CopyTo(p, 0);
             BitConverter.GetBytes(at.Length).CopyTo(p, 8);
-            raw.m108(pointer, p, 0, p.Length);
+            raw.UpdateBytes(pointer, p, 0, p.Length);
             return at;
         }
 

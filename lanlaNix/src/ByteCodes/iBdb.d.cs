@@ -10,26 +10,26 @@ namespace lanlaNix.ByteCodes
 
 internal sealed class C268 : IDisposable
 {
-    internal C256 f660;
+    internal StoreFile f660;
     internal IReadSource[] f661;
-    internal C181 f662;
+    internal RecordCache f662;
     internal readonly bool f663;
     internal readonly C269 f664;
     internal volatile CubeArea[] f665 = new CubeArea[0];
     internal volatile byte f666 = 0;
-    internal C268(C256 p1, Int64 p2, bool p3)
+    internal C268(StoreFile p1, Int64 p2, bool p3)
     {
         f663 = p3;
         f660 = p1;
-        f661 = p1.m464();
+        f661 = p1.GetReaders();
         f664 = new C269(p2, "DatabaseConfig.CacheLength");
-        f662 = new lanlaNix.ByteCodes.C181(p2);
+        f662 = new lanlaNix.ByteCodes.RecordCache(p2);
         f664.m484(f662);
     }
 
     public void Dispose()
     {
-        f660 = DisposeTool.Dispose<C256>(f660);
+        f660 = DisposeTool.Dispose<StoreFile>(f660);
         f661 = null;
         f662 = null;
         f665 = null;
@@ -40,32 +40,32 @@ internal sealed class C268 : IDisposable
         return f665;
     }
 
-    internal C256 m478()
+    internal StoreFile m478()
     {
         return f660;
     }
 
-    private C263 m479(Locator p1)
+    private RecordEntry m479(Locator p1)
     {
         // A negative length marks an invalid record id and raises an internal error rather than
         // reading.
         if (p1.Length < 0)
         {
-            return ExceptionHelper.Throw<C263>();
+            return ExceptionHelper.Throw<RecordEntry>();
         }
-        var os = new C263(p1, (IRecordWriter)null);
+        var os = new RecordEntry(p1, (IRecordWriter)null);
         return m479(os);
     }
-    private C263 m479(C263 p1)
+    private RecordEntry m479(RecordEntry p1)
     {
-        var ioper = p1.m81();
+        var ioper = p1.GetLocator();
         var wp = f661[m480()];
         // Each reader is locked while in use, because two threads can be given the same slot.
         lock (wp)
         {
-            wp.Read(ioper.Position, p1.m28(), 0, ioper.Length);
+            wp.Read(ioper.Position, p1.GetBytes(), 0, ioper.Length);
         }
-        p1.f646 = f663;
+        p1.loadedByHost = f663;
         return p1;
     }
 
@@ -77,41 +77,41 @@ internal sealed class C268 : IDisposable
         return a % f661.Length;
     }
 
-    internal void m481(CubeArea p1, List<Pair<Locator, C263>> p2, C270.C275 p3)
+    internal void m481(CubeArea p1, List<Pair<Locator, RecordEntry>> p2, C270.C275 p3)
     {
         // The capacity has one slot more than the number of records, so a map of Count entries
         // never needs to grow.
-        var s = new Dictionary<Locator, C263>(p2.Count + 1);
+        var s = new Dictionary<Locator, RecordEntry>(p2.Count + 1);
         lock (f662)
         {
             foreach (var x in p2)
             {
-                C263 a;
-                // For a C267 record a fresh C265 is placed in the snapshot. Every other record
-                // keeps the value cached before this commit, so that older snapshots can still
-                // read the previous version.
-                if (x.Value.f647 is C267)
+                RecordEntry a;
+                // For an AllocatedState record a fresh AbsentRecord is placed in the snapshot.
+                // Every other record keeps the value cached before this commit, so that older
+                // snapshots can still read the previous version.
+                if (x.Value.state is AllocatedState)
                 {
-                    a = new C265(x.Key);
+                    a = new AbsentRecord(x.Key);
                 }
                 else
                 {
                     a = m483(x.Key);
                 }
-                a.f647 = C266.f653;
+                a.state = RecordState.Superseded;
                 s.Add(x.Key, a);
             }
             // The old values are pushed into the snapshot chain before the cache is overwritten,
             // so a concurrent reader sees either the old snapshot value or the new cached one, and
             // never a gap.
             p3.m500(s);
-            // The m4 here and the m5(p1.Length) in m482 form a pair: each commit adds one m4, and
-            // each flushed batch releases one through m5.
-            f662.m4();
+            // The Pin here and the Unpin(p1.Length) in m482 form a pair: each commit adds one Pin,
+            // and each flushed batch releases one through Unpin.
+            f662.Pin();
             f665 = ArrayTool.Append<CubeArea>(f665, new CubeArea[] { p1 });
             foreach (var x in p2)
             {
-                f662.m351(x.Key, x.Value);
+                f662.Put(x.Key, x.Value);
             }
         }
     }
@@ -131,30 +131,30 @@ internal sealed class C268 : IDisposable
         lock (f662)
         {
             f665 = ArrayTool.RemoveFirst<CubeArea>(f665, p1.Length);
-            f662.m5(p1.Length);
+            f662.Unpin(p1.Length);
         }
     }
-    internal C263 m483(Locator p1)
+    internal RecordEntry m483(Locator p1)
     {
 
-        C263 c;
+        RecordEntry c;
         lock (f662)
         {
             // On a cache miss the lock is dropped while storage is read, so other keys are not
-            // held up. m350 then sees any entry that another thread inserted in the meantime and
+            // held up. GetOrAdd then sees any entry that another thread inserted in the meantime and
             // keeps whichever one was stored first.
-            c = f662.m37(p1);
+            c = f662.Get(p1);
             if (c != null) { return c; }
-            // m4 and the m5(1) below form a pair that holds the cache entry from being evicted
+            // Pin and the Unpin(1) below form a pair that holds the cache entry from being evicted
             // during the unlocked read.
-            f662.m4();
+            f662.Pin();
         }
         c = m479(p1);
         lock (f662)
         {
-            c.f647 = C266.f652;
-            c = f662.m350(p1, c);
-            f662.m5(1);
+            c.state = RecordState.Loaded;
+            c = f662.GetOrAdd(p1, c);
+            f662.Unpin(1);
             return c;
         }
     }
@@ -192,7 +192,7 @@ internal sealed class C270 : IDisposable
     internal object f675 = new object();
     private object f676 = new object();
 
-    public C270(C256 p1, Database p2)
+    public C270(StoreFile p1, Database p2)
     {
         f670 = p2;
         f672 = new C268(p1, p2.GetConfig().CacheLength, p2.isHost);
@@ -259,9 +259,9 @@ internal sealed class C270 : IDisposable
         private ByteBuffer f679 = null;
         internal Int64 f680 = 0;
         internal bool f681 = false;
-        internal C276 f682;
+        internal RawStore f682;
         private List<Locator> f683 = null;
-        private Dictionary<Locator, C263> f684 = new Dictionary<Locator, C263>();
+        private Dictionary<Locator, RecordEntry> f684 = new Dictionary<Locator, RecordEntry>();
         private C275 f685;
         private C270 f686;
 
@@ -280,7 +280,7 @@ internal sealed class C270 : IDisposable
                 f685.m496();
             }
             Interlocked.Add(ref p1.f677, 1);
-            f682 = new C276(this);
+            f682 = new RawStore(this);
         }
 
         internal void m487(Locator p1)
@@ -367,7 +367,7 @@ internal sealed class C270 : IDisposable
                     f686.f671 = this;
                     try
                     {
-                        // A rollback writes only the coordinator records (C267) as freed.
+                        // A rollback writes only the coordinator records (AllocatedState) as freed.
                         var s = m490(); ts = m492(false, s);
                     }
                     catch (Exception e)
@@ -420,9 +420,9 @@ internal sealed class C270 : IDisposable
                     {
                         foreach (var x in f684)
                         {
-                            // Records of kind C267 are left out of the conflict check; only the
+                            // Records of kind AllocatedState are left out of the conflict check; only the
                             // other changed records are compared against the snapshot.
-                            if (!(x.Value.f647 is C267))
+                            if (!(x.Value.state is AllocatedState))
                             {
                                 if (f685.m501(x.Key))
                                 {
@@ -436,7 +436,7 @@ internal sealed class C270 : IDisposable
                     {
                         // The id is taken only when f681 is set and all conflict checks have
                         // passed.
-                        f680 = m489().f670.GetIncrements().m170(255, 1);
+                        f680 = m489().f670.GetIncrements().Add(255, 1);
                     }
                     f686.f671 = this;
                     if (p3 != null)
@@ -471,7 +471,7 @@ internal sealed class C270 : IDisposable
                             }
                             foreach (var v in f684)
                             {
-                                v.Value.m474(m488());
+                                v.Value.GetWriter(m488());
                             }
                         }
                         catch (lanlaNix.E.OverLimitedException e) //continue,Coordinator
@@ -515,20 +515,20 @@ internal sealed class C270 : IDisposable
             var fdecl = new List<Locator>();
             // The pending set is copied and then cleared, so the writer called below can add fresh
             // entries to f684 without changing the collection being enumerated.
-            var tempTry = new Dictionary<Locator, C263>(f684);
+            var tempTry = new Dictionary<Locator, RecordEntry>(f684);
             f684.Clear();
 
             // Writing a batch can add more records to f684 while it runs, so the loop repeats
-            // until a pass leaves no unwritten entry (f645 still false); a pass that adds nothing
+            // until a pass leaves no unwritten entry (written still false); a pass that adds nothing
             // ends the loop.
             while (tempTry.Count() > 0)
             {
                 foreach (var x in tempTry)
                 {
-                    x.Value.f645 = true;
+                    x.Value.written = true;
                     if (p1)
                     {
-                        if (x.Value is C264)
+                        if (x.Value is DeletedRecord)
                         {
                             //auto load by database config
                             fdecl.Add(x.Key);
@@ -536,14 +536,14 @@ internal sealed class C270 : IDisposable
                     }
                     else
                     {
-                        if (x.Value.f647 is C267)
+                        if (x.Value.state is AllocatedState)
                         {
                             //coordinator
                             fdecl.Add(x.Key);
                         }
                     }
                 }
-                f686.f670.GetHeaders().m108(this, p1, tempTry);
+                f686.f670.GetHeaders().Save(this, p1, tempTry);
                 // From the second pass on, records are always written as a full commit, whatever
                 // p1 was on entry.
                 p1 = true;//call write again
@@ -551,16 +551,16 @@ internal sealed class C270 : IDisposable
                 {
                     foreach (var x in tempTry)
                     {
-                        C263 oif;
-                        // A record marked f656 in this pass passes that mark on to a record of the
-                        // same key that was added later with state f657, so the later one is
+                        RecordEntry oif;
+                        // A record marked Allocated in this pass passes that mark on to a record of the
+                        // same key that was added later with state Reused, so the later one is
                         // handled like the earlier one.
-                        if (x.Value.f647 == C266.f656
+                        if (x.Value.state == RecordState.Allocated
                             && f684.TryGetValue(x.Key, out oif)
-                            && C266.f657 == oif.f647
+                            && RecordState.Reused == oif.state
                             )
                         {
-                            oif.f647 = C266.f656;
+                            oif.state = RecordState.Allocated;
                         }
                     }
                 }
@@ -569,7 +569,7 @@ internal sealed class C270 : IDisposable
                 {
                     foreach (var v in f684)
                     {
-                        if (!v.Value.f645)
+                        if (!v.Value.written)
                         {
                             tempTry.Add(v.Key, v.Value);
                         }
@@ -582,7 +582,7 @@ internal sealed class C270 : IDisposable
             // read them has been released.
             f685.m499(fdecl);
             fdecl = null;
-            f686.f670.GetIncrements().m72(this);
+            f686.f670.GetIncrements().Save(this);
             if (f684.Count() > 0)
             {
                 foreach (var v in f684)
@@ -603,16 +603,16 @@ internal sealed class C270 : IDisposable
             bool loadBuffer = f686.f670.isHost;
             bool copyFromCache = !loadBuffer;
             f684.Clear();
-            var sorted = new List<Pair<Locator, C263>>(64);
+            var sorted = new List<Pair<Locator, RecordEntry>>(64);
             if (p1.Records.Count() > 0)
             {
                 foreach (var x in p1.Records)
                 {
                     if (loadBuffer)
                     {
-                        x.Value.m474(m488());
+                        x.Value.GetWriter(m488());
                     }
-                    sorted.Add(Pair.Of<Locator, C263>(x));
+                    sorted.Add(Pair.Of<Locator, RecordEntry>(x));
                 }
             }
             // Records are sorted by key so every commit reaches the cache and storage in the same
@@ -622,12 +622,12 @@ internal sealed class C270 : IDisposable
             {
                 foreach (var x in sorted)
                 {
-                    C263 cached = f686.f672.m483(x.Key);
-                    int min = Math.Min(cached.m28().Length, x.Value.m28().Length);
+                    RecordEntry cached = f686.f672.m483(x.Key);
+                    int min = Math.Min(cached.GetBytes().Length, x.Value.GetBytes().Length);
                     // Only the shorter of the two lengths is copied, so a cached record longer
                     // than the new buffer can never overrun it.
-                    Buffer.BlockCopy(cached.m28(), 0, x.Value.m28(), 0, min);
-                    x.Value.m474(null).WriteTo(x.Value);
+                    Buffer.BlockCopy(cached.GetBytes(), 0, x.Value.GetBytes(), 0, min);
+                    x.Value.GetWriter(null).WriteTo(x.Value);
                 }
             }
             if (p1.Records.Count() > 0)
@@ -639,7 +639,7 @@ internal sealed class C270 : IDisposable
                 }
                 if (p1.MetadataChanged)
                 {
-                    f686.f670.GetTables().m185(this);
+                    f686.f670.GetTables().Publish(this);
                 }
             }
             if (p1.Records.Count() == 0)
@@ -676,10 +676,10 @@ internal sealed class C270 : IDisposable
                                 if (srTodoia.Count() > 0)
                                 {
                                     var fo = CubeAreas.Merge(srTodoia.ToArray());
-                                    f686.f672.m478().m466(fo);
+                                    f686.f672.m478().WriteBatch(fo);
                                 }
                                 srTodoia.Clear();
-                                f686.f672.m478().m466(v);
+                                f686.f672.m478().WriteBatch(v);
                             }
                             else
                             {
@@ -687,7 +687,7 @@ internal sealed class C270 : IDisposable
                                 if (srTodoia.Count() > 0 && !v.Socket.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].Socket.DestAddress))
                                 {
                                     var fo = CubeAreas.Merge(srTodoia.ToArray());
-                                    f686.f672.m478().m466(fo);
+                                    f686.f672.m478().WriteBatch(fo);
                                     srTodoia.Clear();
                                     srTodoia.Add(v);
                                 }
@@ -700,7 +700,7 @@ internal sealed class C270 : IDisposable
                         if (srTodoia.Count() > 0)
                         {
                             var fo = CubeAreas.Merge(srTodoia.ToArray());
-                            f686.f672.m478().m466(fo);
+                            f686.f672.m478().WriteBatch(fo);
                         }
                         // The flushed prefix is removed from the queue only after all of it has
                         // been written. A new snapshot generation is then started so that readers
@@ -721,63 +721,63 @@ internal sealed class C270 : IDisposable
             };
             return f686.f673.Guard(ia);
         }
-        internal C263 m176(int p1, IPayload p2)
+        internal RecordEntry m176(int p1, IPayload p2)
         {
             p1 = RecordSize.Align(p1);
-            C266 es = C266.f657;
-            Locator ioper = f686.f670.GetHeaders().m176(p1);
+            RecordState es = RecordState.Reused;
+            Locator ioper = f686.f670.GetHeaders().TakeFree(p1);
             // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
-            // it, and the record is marked f658 rather than f657.
+            // it, and the record is marked Appended rather than Reused.
             if (ioper.IsEmpty())
             {
-                es = C266.f658;
+                es = RecordState.Appended;
                 do
                 {
-                    ioper = f686.f670.GetIncrements().m169(p1);
+                    ioper = f686.f670.GetIncrements().Allocate(p1);
                 }
-                while (!f686.f672.m478().m463(ioper));
+                while (!f686.f672.m478().Reserve(ioper));
             }
-            var a = new C263(ioper, p2);
-            a.f647 = es;
+            var a = new RecordEntry(ioper, p2);
+            a.state = es;
             f684.Add(ioper, a);
             return a;
         }
 
         internal void m177(Locator p1)
         {
-            var s = C266.f654;
-            C263 a;
+            var s = RecordState.Deleted;
+            RecordEntry a;
             if (f684.TryGetValue(p1, out a))
             {
                 // Deleting the same key twice inside one transaction raises an internal error.
-                if (a is C264)
+                if (a is DeletedRecord)
                 {
                     ExceptionHelper.Throw();
                 }
-                s = a.f647;
+                s = a.state;
             }
-            var b = new C264(p1);
-            b.f647 = s;
+            var b = new DeletedRecord(p1);
+            b.state = s;
             f684[p1] = b;
         }
         internal void m108(Locator p1, IPayload p2)
         {
-            C263 oif;
+            RecordEntry oif;
             if (f684.TryGetValue(p1, out oif))
             {
-                oif.m472(p2);
+                oif.SetPayload(p2);
             }
             else
             {
-                var v = new C263(p1, p2);
-                v.f647 = C266.f655;
+                var v = new RecordEntry(p1, p2);
+                v.state = RecordState.Updated;
                 f684.Add(p1, v);
             }
         }
 
-        internal C263 m37(Locator p1)
+        internal RecordEntry m37(Locator p1)
         {
-            C263 c;
+            RecordEntry c;
             if (f684.Count() > 0 && f684.TryGetValue(p1, out c))
             {
                 return c;
@@ -790,7 +790,7 @@ internal sealed class C270 : IDisposable
     }
     internal sealed class C275
     {
-        private volatile Dictionary<Locator, C263> f691;
+        private volatile Dictionary<Locator, RecordEntry> f691;
         private C275 f692;
         private C270 f693;
         private List<Locator> f694 = null;
@@ -848,7 +848,7 @@ internal sealed class C270 : IDisposable
             {
                 if (c275.f694 != null)
                 {
-                    f693.f670.GetHeaders().m177(c275.f694);
+                    f693.f670.GetHeaders().AddFree(c275.f694);
                 }
             }
         }
@@ -866,10 +866,10 @@ internal sealed class C270 : IDisposable
             }
         }
 
-        internal C263 m37(Locator p1)
+        internal RecordEntry m37(Locator p1)
         {
-            C263 c263 = f693.f672.m483(p1);
-            C263 is263;
+            RecordEntry c263 = f693.f672.m483(p1);
+            RecordEntry is263;
             if (f691 != null && f691.TryGetValue(p1, out is263))
             {
                 c263 = is263;
@@ -877,11 +877,11 @@ internal sealed class C270 : IDisposable
             return c263;
         }
 
-        internal void m500(Dictionary<Locator, C263> p1)
+        internal void m500(Dictionary<Locator, RecordEntry> p1)
         {
             if (p1 != null && p1.Count() > 0)
             {
-                var n = new Dictionary<Locator, C263>(
+                var n = new Dictionary<Locator, RecordEntry>(
                         ((f691 == null ? p1.Count() : p1.Count() + f691.Count()) * (byte)2)
                     );
                 if (f691 != null)
@@ -892,7 +892,7 @@ internal sealed class C270 : IDisposable
                     }
                 }
                 var oldp1 = p1;
-                p1 = new Dictionary<Locator, C263>(p1.Count());
+                p1 = new Dictionary<Locator, RecordEntry>(p1.Count());
                 foreach (var item in oldp1)
                 {
                     // For each key the value already held is kept, so the snapshot always keeps
@@ -923,160 +923,158 @@ internal sealed class C270 : IDisposable
     }
 }
 
-internal sealed class C276
+internal sealed class RawStore
 {
-    internal readonly C270.C272 f697;
-    internal static IRecordWriter m502(C263 p1, ByteBuffer p2)
+    internal readonly C270.C272 transaction;
+    internal static IRecordWriter CreateWriter(RecordEntry record, ByteBuffer buffer)
     {
-        var bytes = new byte[p2.Length];
-        Buffer.BlockCopy(p2.GetBuffer(), 0, bytes, 0, bytes.Length);
-        var aof = new C277(bytes);
-        return aof.CreateWriter(p1, null);
+        var bytes = new byte[buffer.Length];
+        Buffer.BlockCopy(buffer.GetBuffer(), 0, bytes, 0, bytes.Length);
+        var payload = new BytesPayload(bytes);
+        return payload.CreateWriter(record, null);
     }
-    public C276(C270.C272 p1)
+    public RawStore(C270.C272 owner)
     {
-        f697 = p1;
+        transaction = owner;
     }
 
-    public Locator m53(int p1, byte[] p2, int p3, int p4)
+    public Locator InsertBytes(int length, byte[] buffer, int offset, int count)
     {
         // The payload may not be longer than the space reserved for it.
-        if (p4 > p1)
+        if (count > length)
         {
             ExceptionHelper.Throw();
         }
-        if (p2 == null)
+        if (buffer == null)
         {
-            return f697.m176(p1, EmptyPayload.Instance).m81();
+            return transaction.m176(length, EmptyPayload.Instance).GetLocator();
         }
-        var bytes = new byte[p4];
-        Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
-        var os = new C277(bytes);
-        return f697.m176(p1, os).m81();
+        var bytes = new byte[count];
+        Buffer.BlockCopy(buffer, offset, bytes, 0, bytes.Length);
+        var payload = new BytesPayload(bytes);
+        return transaction.m176(length, payload).GetLocator();
     }
-    public void m108(Locator p1, byte[] p2, int p3, int p4)
+    public void UpdateBytes(Locator locator, byte[] buffer, int offset, int count)
     {
-        if (p4 > p1.Length)
+        if (count > locator.Length)
         {
             //buffer can't just resize
             ExceptionHelper.Throw();
         }
-        var bytes = new byte[p4];
-        Buffer.BlockCopy(p2, p3, bytes, 0, bytes.Length);
-        var os = new C277(bytes);
-        f697.m108(p1, os);
+        var bytes = new byte[count];
+        Buffer.BlockCopy(buffer, offset, bytes, 0, bytes.Length);
+        var payload = new BytesPayload(bytes);
+        transaction.m108(locator, payload);
     }
 
-    public void m177(Locator p1)
+    public void Delete(Locator locator)
     {
-        f697.m177(p1);
+        transaction.m177(locator);
     }
-    public C277 m503(Locator p1)
+    public BytesPayload GetPayload(Locator locator)
     {
-        return (C277)f697.m37(p1).m473(C277.C278.f702);
+        return (BytesPayload)transaction.m37(locator).GetPayload(BytesPayload.Loader.Instance);
     }
-    public byte[] m28(Locator p1)
+    public byte[] GetBytes(Locator locator)
     {
-        return m503(p1).m28();
-    }
-
-    internal V m504<V>(Locator p1, Serializer<V> p2) where V : class
-    {
-        var s = new ByteBuffer(m28(p1));
-        return (V)p2.Deserialize(s);
+        return GetPayload(locator).GetBytes();
     }
 
-    public Locator m505<V>(V p1, Serializer<V> p2, IncrementInfo p3, int p4) where V : class
+    internal V Read<V>(Locator locator, Serializer<V> serializer) where V : class
     {
-        var b = f697.m488();
+        var s = new ByteBuffer(GetBytes(locator));
+        return (V)serializer.Deserialize(s);
+    }
+
+    public Locator Insert<V>(V value, Serializer<V> serializer, IncrementInfo increment, int minLength) where V : class
+    {
+        var b = transaction.m488();
         b.Position = 0;
         var s = b;
-        p2.Serialize(s, p1, p3);
+        serializer.Serialize(s, value, increment);
         var length = s.Length;
-        // A positive p4 sets the minimum length to reserve. Otherwise the length is rounded up by
-        // RecordSize.WithRoom.
-        if (p4 > 0)
+        // A positive minLength sets the minimum length to reserve. Otherwise the length is rounded
+        // up by RecordSize.WithRoom.
+        if (minLength > 0)
         {
-            if (p4 > length)
+            if (minLength > length)
             {
-                length = p4;
+                length = minLength;
             }
         }
         else
         {
             length = RecordSize.WithRoom(length);
         }
-        return m53(length, s.GetBuffer(), 0, s.Length);
+        return InsertBytes(length, s.GetBuffer(), 0, s.Length);
     }
     //update
-    internal Locator m507<V>(Locator p1, V p2, Serializer<V> p3, IncrementInfo p4) where V : class
+    internal Locator Update<V>(Locator locator, V value, Serializer<V> serializer, IncrementInfo increment) where V : class
     {
-        if (p1.IsEmpty())
+        if (locator.IsEmpty())
         {
             return ExceptionHelper.Throw<Locator>();
         }
-        var b = f697.m488();
+        var b = transaction.m488();
         b.Position = 0;
         var s = b;
-        p3.Serialize(s, p2, p4);
+        serializer.Serialize(s, value, increment);
         // The record is overwritten in place only when its reserved length is large enough.
         // Otherwise the old record is deleted and a larger one is allocated, which gives it a new
         // id.
-        if (s.Length <= p1.Length)
+        if (s.Length <= locator.Length)
         {
-            m108(p1, s.GetBuffer(), 0, s.Length);
-            return p1;
+            UpdateBytes(locator, s.GetBuffer(), 0, s.Length);
+            return locator;
         }
         else
         {
-            m177(p1);
+            Delete(locator);
             var length = RecordSize.WithRoom(s.Length);
-            return m53(length, s.GetBuffer(), 0, s.Length);
+            return InsertBytes(length, s.GetBuffer(), 0, s.Length);
         }
     }
-    internal sealed class C277 : IPayload
+    internal sealed class BytesPayload : IPayload
     {
-        private byte[] f698;
-        public bool f699 = false;
-        public object[] f701 = null;
-        public C277(byte[] p1)
+        private byte[] bytes;
+        public BytesPayload(byte[] data)
         {
-            f698 = p1;
+            bytes = data;
         }
 
-        public byte[] m28()
+        public byte[] GetBytes()
         {
-            return f698;
+            return bytes;
         }
 
-        public IRecordWriter CreateWriter(C263 record, ByteBuffer buffer)
+        public IRecordWriter CreateWriter(RecordEntry record, ByteBuffer buffer)
         {
-            return new C279(this, record.m81());
+            return new Writer(this, record.GetLocator());
         }
 
-        private sealed class C279 : IRecordWriter
+        private sealed class Writer : IRecordWriter
         {
-            private C277 f703;
-            private Locator f704;
-            public C279(C277 p1, Locator p2)
+            private BytesPayload payload;
+            private Locator locator;
+            public Writer(BytesPayload source, Locator at)
             {
-                f703 = p1;
-                f704 = p2;
+                payload = source;
+                locator = at;
             }
 
             public void WriteTo(IWriteTarget target)
             {
                 // Writes are capped at the record's reserved length; a longer buffer is cut short.
-                int min = Math.Min(f703.f698.Length, f704.Length);
-                target.Write(f704.Position, f703.f698, 0, min);
+                int min = Math.Min(payload.bytes.Length, locator.Length);
+                target.Write(locator.Position, payload.bytes, 0, min);
             }
         }
-        public sealed class C278 : IPayloadLoader
+        public sealed class Loader : IPayloadLoader
         {
-            internal static readonly C278 f702 = new C278();
-            public IPayload Load(C263 record)
+            internal static readonly Loader Instance = new Loader();
+            public IPayload Load(RecordEntry record)
             {
-                return new C277(record.m28());
+                return new BytesPayload(record.GetBytes());
             }
         }
 
@@ -1397,7 +1395,7 @@ internal interface IReadSource
 
 internal interface IPayload
 {
-    IRecordWriter CreateWriter(C263 record, ByteBuffer buffer);
+    IRecordWriter CreateWriter(RecordEntry record, ByteBuffer buffer);
 }
 internal interface IRecordWriter
 {
@@ -1405,7 +1403,7 @@ internal interface IRecordWriter
 }
 internal interface IPayloadLoader
 {
-    IPayload Load(C263 record);
+    IPayload Load(RecordEntry record);
 }
 
 //for print message
