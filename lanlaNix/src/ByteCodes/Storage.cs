@@ -185,18 +185,18 @@ namespace lanlaNix.ByteCodes
     {
         public delegate EResultCode Validator();
 
-        private C270 engine;
+        private StorageEngine engine;
         private readonly Database db;
 
         public StorageArea(StartupConfiguration startup, Database db)
         {
             this.db = db;
-            engine = new C270(startup, db);
+            engine = new StorageEngine(startup, db);
         }
 
         public Session Begin(Socket socket)
         {
-            return new Session(engine.m486(socket), db);
+            return new Session(engine.Begin(socket), db);
         }
 
         public void Dispose()
@@ -206,21 +206,21 @@ namespace lanlaNix.ByteCodes
 
         internal sealed class Session : IDisposable
         {
-            internal C270.C272 engine;
+            internal StorageEngine.Transaction engine;
             private readonly Database db;
             public readonly Store Store;
             private List<Action> validated;
 
-            public Session(C270.C272 engine, Database db)
+            public Session(StorageEngine.Transaction engine, Database db)
             {
                 this.engine = engine;
                 this.db = db;
-                Store = new Store(engine.f682);
+                Store = new Store(engine.store);
             }
 
             public Socket Socket
             {
-                get { return engine.f687; }
+                get { return engine.socket; }
             }
 
             public IncrementSystem IncrementTable
@@ -230,12 +230,12 @@ namespace lanlaNix.ByteCodes
 
             public bool IncrementChanged
             {
-                set { engine.f681 = value; }
+                set { engine.incrementChanged = value; }
             }
 
             public CubeArea CreateArea()
             {
-                return engine.m490();
+                return engine.CreateArea();
             }
 
             /// <summary>
@@ -268,7 +268,7 @@ namespace lanlaNix.ByteCodes
                         return code;
                     };
                 }
-                return engine.m101(area, check, callback);
+                return engine.Commit(area, check, callback);
             }
 
             public void Dispose()
@@ -399,7 +399,7 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Called while a commit writes its batch: a changed header joins the batch.
         /// </summary>
-        public void Save(C270.C272 transaction, bool commit, Dictionary<Locator, RecordEntry> records)
+        public void Save(StorageEngine.Transaction transaction, bool commit, Dictionary<Locator, RecordEntry> records)
         {
             if (!commit || header == null || !header.dirty)
             {
@@ -421,7 +421,7 @@ namespace lanlaNix.ByteCodes
                 pending.SetPayload(new RawStore.BytesPayload(bytes));
                 return;
             }
-            transaction.f682.UpdateBytes(At, bytes, 0, bytes.Length);
+            transaction.store.UpdateBytes(At, bytes, 0, bytes.Length);
         }
 
         public Locator TakeFree(int length)
@@ -526,7 +526,7 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Adds the counters to the committing batch when they changed.
         /// </summary>
-        public void Save(C270.C272 transaction)
+        public void Save(StorageEngine.Transaction transaction)
         {
             byte[] bytes;
             lock (slots)
@@ -543,7 +543,7 @@ namespace lanlaNix.ByteCodes
                     BitConverter.GetBytes(slots[i]).CopyTo(bytes, 8 + i * 8);
                 }
             }
-            transaction.f682.UpdateBytes(root, bytes, 0, bytes.Length);
+            transaction.store.UpdateBytes(root, bytes, 0, bytes.Length);
         }
     }
 
@@ -558,7 +558,7 @@ namespace lanlaNix.ByteCodes
         private StorageMetadata metadata;
         private Locator root;
         private Locator listAt = Locator.Empty;
-        private readonly Dictionary<C270.C272, Stage> staged = new Dictionary<C270.C272, Stage>();
+        private readonly Dictionary<StorageEngine.Transaction, Stage> staged = new Dictionary<StorageEngine.Transaction, Stage>();
         private readonly Dictionary<string, IndexState> indexes = new Dictionary<string, IndexState>();
 
         private sealed class Stage
@@ -632,7 +632,7 @@ namespace lanlaNix.ByteCodes
         /// <summary>
         /// Publishes the tables staged by the committed transaction.
         /// </summary>
-        public void Publish(C270.C272 transaction)
+        public void Publish(StorageEngine.Transaction transaction)
         {
             Stage stage;
             lock (staged)

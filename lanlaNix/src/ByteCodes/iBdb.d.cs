@@ -8,83 +8,83 @@ namespace lanlaNix.ByteCodes
 
 
 
-internal sealed class C268 : IDisposable
+internal sealed class FileCache : IDisposable
 {
-    internal StoreFile f660;
-    internal IReadSource[] f661;
-    internal RecordCache f662;
-    internal readonly bool f663;
-    internal readonly C269 f664;
-    internal volatile CubeArea[] f665 = new CubeArea[0];
-    internal volatile byte f666 = 0;
-    internal C268(StoreFile p1, Int64 p2, bool p3)
+    internal StoreFile file;
+    internal IReadSource[] readers;
+    internal RecordCache cache;
+    internal readonly bool isHost;
+    internal readonly CacheWatch watch;
+    internal volatile CubeArea[] queue = new CubeArea[0];
+    internal volatile byte readCount = 0;
+    internal FileCache(StoreFile store, Int64 cacheLength, bool host)
     {
-        f663 = p3;
-        f660 = p1;
-        f661 = p1.GetReaders();
-        f664 = new C269(p2, "DatabaseConfig.CacheLength");
-        f662 = new lanlaNix.ByteCodes.RecordCache(p2);
-        f664.m484(f662);
+        isHost = host;
+        file = store;
+        readers = store.GetReaders();
+        watch = new CacheWatch(cacheLength, "DatabaseConfig.CacheLength");
+        cache = new lanlaNix.ByteCodes.RecordCache(cacheLength);
+        watch.Attach(cache);
     }
 
     public void Dispose()
     {
-        f660 = DisposeTool.Dispose<StoreFile>(f660);
-        f661 = null;
-        f662 = null;
-        f665 = null;
+        file = DisposeTool.Dispose<StoreFile>(file);
+        readers = null;
+        cache = null;
+        queue = null;
     }
 
-    internal CubeArea[] m477()
+    internal CubeArea[] GetQueue()
     {
-        return f665;
+        return queue;
     }
 
-    internal StoreFile m478()
+    internal StoreFile GetFile()
     {
-        return f660;
+        return file;
     }
 
-    private RecordEntry m479(Locator p1)
+    private RecordEntry Read(Locator locator)
     {
         // A negative length marks an invalid record id and raises an internal error rather than
         // reading.
-        if (p1.Length < 0)
+        if (locator.Length < 0)
         {
             return ExceptionHelper.Throw<RecordEntry>();
         }
-        var os = new RecordEntry(p1, (IRecordWriter)null);
-        return m479(os);
+        var record = new RecordEntry(locator, (IRecordWriter)null);
+        return Read(record);
     }
-    private RecordEntry m479(RecordEntry p1)
+    private RecordEntry Read(RecordEntry record)
     {
-        var ioper = p1.GetLocator();
-        var wp = f661[m480()];
+        var locator = record.GetLocator();
+        var reader = readers[NextReader()];
         // Each reader is locked while in use, because two threads can be given the same slot.
-        lock (wp)
+        lock (reader)
         {
-            wp.Read(ioper.Position, p1.GetBytes(), 0, ioper.Length);
+            reader.Read(locator.Position, record.GetBytes(), 0, locator.Length);
         }
-        p1.loadedByHost = f663;
-        return p1;
+        record.loadedByHost = isHost;
+        return record;
     }
 
-    private int m480()
+    private int NextReader()
     {
-        // Incrementing a byte wraps from 255 to 0, so the reader index cycles through f661. For
+        // Incrementing a byte wraps from 255 to 0, so the reader index cycles through readers. For
         // example, with 3 readers the values 1, 2, 3, 4 map to slots 1, 2, 0, 1.
-        var a = (byte)(++f666);
-        return a % f661.Length;
+        var a = (byte)(++readCount);
+        return a % readers.Length;
     }
 
-    internal void m481(CubeArea p1, List<Pair<Locator, RecordEntry>> p2, C270.C275 p3)
+    internal void Publish(CubeArea batch, List<Pair<Locator, RecordEntry>> records, StorageEngine.Snapshot snapshot)
     {
         // The capacity has one slot more than the number of records, so a map of Count entries
         // never needs to grow.
-        var s = new Dictionary<Locator, RecordEntry>(p2.Count + 1);
-        lock (f662)
+        var s = new Dictionary<Locator, RecordEntry>(records.Count + 1);
+        lock (cache)
         {
-            foreach (var x in p2)
+            foreach (var x in records)
             {
                 RecordEntry a;
                 // For an AllocatedState record a fresh AbsentRecord is placed in the snapshot.
@@ -96,7 +96,7 @@ internal sealed class C268 : IDisposable
                 }
                 else
                 {
-                    a = m483(x.Key);
+                    a = Get(x.Key);
                 }
                 a.state = RecordState.Superseded;
                 s.Add(x.Key, a);
@@ -104,146 +104,146 @@ internal sealed class C268 : IDisposable
             // The old values are pushed into the snapshot chain before the cache is overwritten,
             // so a concurrent reader sees either the old snapshot value or the new cached one, and
             // never a gap.
-            p3.m500(s);
-            // The Pin here and the Unpin(p1.Length) in m482 form a pair: each commit adds one Pin,
-            // and each flushed batch releases one through Unpin.
-            f662.Pin();
-            f665 = ArrayTool.Append<CubeArea>(f665, new CubeArea[] { p1 });
-            foreach (var x in p2)
+            snapshot.Preserve(s);
+            // The Pin here and the Unpin(batches.Length) in Release form a pair: each commit adds
+            // one Pin, and each flushed batch releases one through Unpin.
+            cache.Pin();
+            queue = ArrayTool.Append<CubeArea>(queue, new CubeArea[] { batch });
+            foreach (var x in records)
             {
-                f662.Put(x.Key, x.Value);
+                cache.Put(x.Key, x.Value);
             }
         }
     }
 
-    internal void m482(CubeArea[] p1)
+    internal void Release(CubeArea[] batches)
     {
-        for (int i = 0; i < p1.Length; i++)    //check first
+        for (int i = 0; i < batches.Length; i++)    //check first
         {
             // Every batch being released must be the same object, in the same position, as the
             // head of the queue; any mismatch means the queue order has broken and raises an
             // internal error.
-            if (p1[i] != f665[i])
+            if (batches[i] != queue[i])
             {
                 ExceptionHelper.Throw();
             }
         }
-        lock (f662)
+        lock (cache)
         {
-            f665 = ArrayTool.RemoveFirst<CubeArea>(f665, p1.Length);
-            f662.Unpin(p1.Length);
+            queue = ArrayTool.RemoveFirst<CubeArea>(queue, batches.Length);
+            cache.Unpin(batches.Length);
         }
     }
-    internal RecordEntry m483(Locator p1)
+    internal RecordEntry Get(Locator locator)
     {
 
         RecordEntry c;
-        lock (f662)
+        lock (cache)
         {
-            // On a cache miss the lock is dropped while storage is read, so other keys are not
-            // held up. GetOrAdd then sees any entry that another thread inserted in the meantime and
+            // On a cache miss the lock is dropped while storage is read, so other keys are not held
+            // up. GetOrAdd then sees any entry that another thread inserted in the meantime and
             // keeps whichever one was stored first.
-            c = f662.Get(p1);
+            c = cache.Get(locator);
             if (c != null) { return c; }
             // Pin and the Unpin(1) below form a pair that holds the cache entry from being evicted
             // during the unlocked read.
-            f662.Pin();
+            cache.Pin();
         }
-        c = m479(p1);
-        lock (f662)
+        c = Read(locator);
+        lock (cache)
         {
             c.state = RecordState.Loaded;
-            c = f662.GetOrAdd(p1, c);
-            f662.Unpin(1);
+            c = cache.GetOrAdd(locator, c);
+            cache.Unpin(1);
             return c;
         }
     }
 
-    internal sealed class C269
+    internal sealed class CacheWatch
     {
-        private Int64 f667;//CacheLength
-        private String f668;//DatabaseConfig.CacheLength
-        public C269(Int64 p1, String p2)
+        private Int64 cacheLength;//CacheLength
+        private String name;//DatabaseConfig.CacheLength
+        public CacheWatch(Int64 length, String label)
         {
-            f667 = p1;
-            f668 = p2;
+            cacheLength = length;
+            name = label;
         }
 
-        public void m484(IPerformanceSource p1)
+        public void Attach(IPerformanceSource source)
         {
-            PerformanceWatch.Watch(p1, f668, f667, null);
+            PerformanceWatch.Watch(source, name, cacheLength, null);
         }
     }
 
 }
-internal sealed class C270 : IDisposable
+internal sealed class StorageEngine : IDisposable
 {
 
-    internal volatile C275 f669;
-    private Database f670;
-    private C272 f671;
+    internal volatile Snapshot current;
+    private Database database;
+    private Transaction committing;
 
-    internal C268 f672;
-    private FlushGate f673 = new FlushGate();
+    internal FileCache fileCache;
+    private FlushGate flushGate = new FlushGate();
 
-    internal int f677 = 0;
-    internal volatile Exception f678 = null;
-    private object f674 = new object();
-    internal object f675 = new object();
-    private object f676 = new object();
+    internal int transactionCount = 0;
+    internal volatile Exception failure = null;
+    private object flushLock = new object();
+    internal object commitLock = new object();
+    private object snapshotLock = new object();
 
-    public C270(StoreFile p1, Database p2)
+    public StorageEngine(StoreFile store, Database db)
     {
-        f670 = p2;
-        f672 = new C268(p1, p2.GetConfig().CacheLength, p2.isHost);
-        lock (f676)
+        database = db;
+        fileCache = new FileCache(store, db.GetConfig().CacheLength, db.isHost);
+        lock (snapshotLock)
         {
-            f669 = new C275(null, this);
-            f669.m496();
+            current = new Snapshot(null, this);
+            current.Pin();
         }
     }
 
     public void Dispose()
     {
-        lock (f674)
+        lock (flushLock)
         {
             // Any later commit attempt will throw this shutdown exception, unless an earlier
             // commit failure has already been stored.
-            if (f678 == null)
+            if (failure == null)
             {
-                f678 = new lanlaNix.E.DatabaseShutdownException("CD");
+                failure = new lanlaNix.E.DatabaseShutdownException("CD");
             }
-            f672 = DisposeTool.Dispose<C268>(f672);
-            lock (f676)
+            fileCache = DisposeTool.Dispose<FileCache>(fileCache);
+            lock (snapshotLock)
             {
-                f669.m497();
+                current.Release();
             }
-            f673 = DisposeTool.Dispose<FlushGate>(f673);
-            f669 = null;
-            f670 = null;
-            f675 = null;
-            f674 = null;
-            f676 = null;
+            flushGate = DisposeTool.Dispose<FlushGate>(flushGate);
+            current = null;
+            database = null;
+            commitLock = null;
+            flushLock = null;
+            snapshotLock = null;
         }
     }
 
 
-    private void m485()
+    private void NextSnapshot()
     {
-        lock (f676)
+        lock (snapshotLock)
         {
-            var a = f669;
+            var a = current;
             // The new generation is referenced before the old one is released, so there is always
             // a current snapshot that has a nonzero count.
-            f669 = new C275(f669, this);
-            f669.m496();
-            a.m497();
+            current = new Snapshot(current, this);
+            current.Pin();
+            a.Release();
         }
     }
 
-    public C272 m486(lanlaNix.LocalServer.Replication.Socket p1)
+    public Transaction Begin(lanlaNix.LocalServer.Replication.Socket socket)
     {
-        return new C272(this, p1);
+        return new Transaction(this, socket);
     }
 
     private static void Invoke(Func<CubeArea> act)
@@ -254,60 +254,60 @@ internal sealed class C270 : IDisposable
         }
     }
 
-    internal sealed class C272 : IDisposable
+    internal sealed class Transaction : IDisposable
     {
-        private ByteBuffer f679 = null;
-        internal Int64 f680 = 0;
-        internal bool f681 = false;
-        internal RawStore f682;
-        private List<Locator> f683 = null;
-        private Dictionary<Locator, RecordEntry> f684 = new Dictionary<Locator, RecordEntry>();
-        private C275 f685;
-        private C270 f686;
+        private ByteBuffer buffer = null;
+        internal Int64 revision = 0;
+        internal bool incrementChanged = false;
+        internal RawStore store;
+        private List<Locator> readKeys = null;
+        private Dictionary<Locator, RecordEntry> pending = new Dictionary<Locator, RecordEntry>();
+        private Snapshot snapshot;
+        private StorageEngine engine;
 
-        internal readonly lanlaNix.LocalServer.Replication.Socket f687;
-        private bool f688 = false;
+        internal readonly lanlaNix.LocalServer.Replication.Socket socket;
+        private bool finished = false;
 
-        internal C272(C270 p1, lanlaNix.LocalServer.Replication.Socket p2)
+        internal Transaction(StorageEngine owner, lanlaNix.LocalServer.Replication.Socket clientSocket)
         {
-            f686 = p1;
-            f687 = p2;
-            lock (p1.f676)
+            engine = owner;
+            socket = clientSocket;
+            lock (owner.snapshotLock)
             {
-                f685 = p1.f669;
+                snapshot = owner.current;
                 // Each transaction pins the snapshot that was current when it started, and
                 // releases it in Dispose.
-                f685.m496();
+                snapshot.Pin();
             }
-            Interlocked.Add(ref p1.f677, 1);
-            f682 = new RawStore(this);
+            Interlocked.Add(ref owner.transactionCount, 1);
+            store = new RawStore(this);
         }
 
-        internal void m487(Locator p1)
+        internal void TrackRead(Locator locator)
         {
-            if (f683 == null)
+            if (readKeys == null)
             {
-                f683 = new List<Locator>();
+                readKeys = new List<Locator>();
             }
-            f683.Add(p1);
+            readKeys.Add(locator);
         }
 
-        internal ByteBuffer m488()
+        internal ByteBuffer GetBuffer()
         {
-            if (f679 == null)
+            if (buffer == null)
             {
-                f679 = SwapMemoryBuffer.Create(f686.f670.GetConfig().SwapMemoryBuffer);
+                buffer = SwapMemoryBuffer.Create(engine.database.GetConfig().SwapMemoryBuffer);
             }
-            return f679;
+            return buffer;
         }
 
-        ~C272()
+        ~Transaction()
         {
             // The finalizer only logs when a transaction was never disposed; it checks first
             // whether the engine had already shut down.
-            var m = f686 != null && f686.f678 != null;
+            var shutDown = engine != null && engine.failure != null;
             Dispose(false);
-            LogMessage.WarningCallDispose.Log(f687.ID + " " + (m ? " CD " : ""));
+            LogMessage.WarningCallDispose.Log(socket.ID + " " + (shutDown ? " CD " : ""));
         }
 
         public void Dispose()
@@ -315,223 +315,223 @@ internal sealed class C270 : IDisposable
             Dispose(true);
         }
 
-        private void Dispose(bool inuser)
+        private void Dispose(bool disposing)
         {
             // After shutdown, or once the snapshot is released, only the counters and references
             // are cleared; no rollback is attempted.
-            if (f685 != null && f686.f678 == null)
+            if (snapshot != null && engine.failure == null)
             {
-                if (!f688) { m491(); }
-                if (f685 != null)
+                if (!finished) { Rollback(); }
+                if (snapshot != null)
                 {
-                    lock (f686.f676)
+                    lock (engine.snapshotLock)
                     {
-                        f685.m497();
-                        f685 = null;
+                        snapshot.Release();
+                        snapshot = null;
                     }
                 }
-                if (inuser) { System.GC.SuppressFinalize(this); }
+                if (disposing) { System.GC.SuppressFinalize(this); }
             }
-            if (f686 != null) { Interlocked.Add(ref f686.f677, -1); }
-            f686 = null;
-            f685 = null;
-            f684 = null;
-            f679 = null;
-            f682 = null;
+            if (engine != null) { Interlocked.Add(ref engine.transactionCount, -1); }
+            engine = null;
+            snapshot = null;
+            pending = null;
+            buffer = null;
+            store = null;
         }
 
-        internal C270 m489()
+        internal StorageEngine GetEngine()
         {
-            return f686;
+            return engine;
         }
 
-        internal CubeArea m490()
+        internal CubeArea CreateArea()
         {
-            return new CubeArea(f687);
+            return new CubeArea(socket);
         }
 
-        internal void m491()
+        internal void Rollback()
         {
-            f688 = true;
+            finished = true;
             // Rollback does nothing when isHost is off.
-            if (!f686.f670.isHost)
+            if (!engine.database.isHost)
             {
                 return;
             }
-            Func<CubeArea> ts = null;
-            if (f684.Count() > 0)
+            Func<CubeArea> flush = null;
+            if (pending.Count() > 0)
             {
-                lock (f686.f675)
+                lock (engine.commitLock)
                 {
-                    if (f686.f678 != null) { throw f686.f678; }
-                    f686.f671 = this;
+                    if (engine.failure != null) { throw engine.failure; }
+                    engine.committing = this;
                     try
                     {
                         // A rollback writes only the coordinator records (AllocatedState) as freed.
-                        var s = m490(); ts = m492(false, s);
+                        var s = CreateArea(); flush = BuildBatch(false, s);
                     }
                     catch (Exception e)
                     {
-                        f686.f678 = e; throw;
+                        engine.failure = e; throw;
                     }
                     finally
                     {
-                        f686.f671 = null;
+                        engine.committing = null;
                     }
                 }
             }
-            Invoke(ts);
-            f684 = null;// to throw exception
+            Invoke(flush);
+            pending = null;// to throw exception
         }
         //the caller can't catch Exception
-        public EResultCode m101(CubeArea p1, StorageArea.Validator p2, Callback p3)
+        public EResultCode Commit(CubeArea area, StorageArea.Validator validator, Callback callback)
         {
             // When isHost is off, commit is rejected with Rejected and nothing is written.
-            if (!f686.f670.isHost)
+            if (!engine.database.isHost)
             {
                 return EResultCode.Rejected;
             }
-            f688 = true;
-            Func<CubeArea> ts = null;
-            lock (f686.f675)
+            finished = true;
+            Func<CubeArea> flush = null;
+            lock (engine.commitLock)
             {
                 // Once any commit has failed, the stored exception is thrown again for every later
                 // commit, so the engine stops accepting writes after its first failure.
-                if (f686.f678 != null) { throw f686.f678; }
+                if (engine.failure != null) { throw engine.failure; }
                 try
                 {
 
-                    if (f683 != null)
+                    if (readKeys != null)
                     {
-                        foreach (var x in f683)
+                        foreach (var x in readKeys)
                         {
                             // Conflict check: a key this transaction read or touched counts as a
                             // conflict if the snapshot chain from its start already holds a newer
                             // committed record for it; on a conflict the transaction is rolled
                             // back and Failed is returned.
-                            if (f685.m501(x))
+                            if (snapshot.HasNewer(x))
                             {
-                                m491();
+                                Rollback();
                                 return EResultCode.Failed;
                             }
                         }
                     }
-                    if (f684.Count() > 0)
+                    if (pending.Count() > 0)
                     {
-                        foreach (var x in f684)
+                        foreach (var x in pending)
                         {
-                            // Records of kind AllocatedState are left out of the conflict check; only the
-                            // other changed records are compared against the snapshot.
+                            // Records of kind AllocatedState are left out of the conflict check;
+                            // only the other changed records are compared against the snapshot.
                             if (!(x.Value.state is AllocatedState))
                             {
-                                if (f685.m501(x.Key))
+                                if (snapshot.HasNewer(x.Key))
                                 {
-                                    m491();
+                                    Rollback();
                                     return EResultCode.Failed;
                                 }
                             }
                         }
                     }
-                    if (f681)
+                    if (incrementChanged)
                     {
-                        // The id is taken only when f681 is set and all conflict checks have
-                        // passed.
-                        f680 = m489().f670.GetIncrements().Add(255, 1);
+                        // The id is taken only when incrementChanged is set and all conflict checks
+                        // have passed.
+                        revision = GetEngine().database.GetIncrements().Add(255, 1);
                     }
-                    f686.f671 = this;
-                    if (p3 != null)
+                    engine.committing = this;
+                    if (callback != null)
                     {
                         try
                         {
-                            p3.Invoke();
-                            p3 = null;
+                            callback.Invoke();
+                            callback = null;
                         }
                         catch (Exception e)
                         {
                             // The callback's exception is not rethrown: its message is stored on
                             // the batch, the transaction is rolled back and Rejected is returned.
-                            p1.ErrorMessage = e.Message;//for unity
-                            m491();
+                            area.ErrorMessage = e.Message;//for unity
+                            Rollback();
                             return EResultCode.Rejected;
                         }
                     }
-                    if (p2 != null)
+                    if (validator != null)
                     {
                         try
                         {
-                            var rt = p2.Invoke();
-                            p2 = null;
-                            // Any result other than Successful from the callback aborts the commit; the
-                            // transaction is rolled back and that result is passed back to the
+                            var result = validator.Invoke();
+                            validator = null;
+                            // Any result other than Successful from the callback aborts the commit;
+                            // the transaction is rolled back and that result is passed back to the
                             // caller.
-                            if (rt != EResultCode.Successful)
+                            if (result != EResultCode.Successful)
                             {
-                                m491();
-                                return rt;
+                                Rollback();
+                                return result;
                             }
-                            foreach (var v in f684)
+                            foreach (var v in pending)
                             {
-                                v.Value.GetWriter(m488());
+                                v.Value.GetWriter(GetBuffer());
                             }
                         }
                         catch (lanlaNix.E.OverLimitedException e) //continue,Coordinator
                         {
-                            p1.ErrorMessage = e.Message;
-                            m491();
+                            area.ErrorMessage = e.Message;
+                            Rollback();
                             return EResultCode.OverLimited;
                         }
                     }
-                    ts = m492(true, p1);
+                    flush = BuildBatch(true, area);
                 }
                 catch (Exception e)
                 {
-                    // Any exception escaping the commit is stored in f678 before it is rethrown,
+                    // Any exception escaping the commit is stored in failure before it is rethrown,
                     // which blocks all further commits and flushes.
-                    f686.f678 = e; throw;
+                    engine.failure = e; throw;
                 }
                 finally
                 {
-                    f686.f671 = null;
+                    engine.committing = null;
                 }
             }
             // The flush delegate is invoked outside the commit lock, so storage I/O does not hold
             // up other transactions that are starting a commit.
-            Invoke(ts);
+            Invoke(flush);
             // Setting the pending map to null makes any later use of this transaction fail with an
             // exception instead of silently writing again.
-            f684 = null;// to throw exception
+            pending = null;// to throw exception
             return EResultCode.Successful;
         }
-        private Func<CubeArea> m492(bool p1, CubeArea p2)
+        private Func<CubeArea> BuildBatch(bool commit, CubeArea batch)
         {
-            if (p1 && f684.Count() > 0)
+            if (commit && pending.Count() > 0)
             {
-                foreach (var x in f684)
+                foreach (var x in pending)
                 {
-                    p2.Records.Add(x.Key, x.Value);
+                    batch.Records.Add(x.Key, x.Value);
                 }
             }
 
-            var fdecl = new List<Locator>();
+            var freed = new List<Locator>();
             // The pending set is copied and then cleared, so the writer called below can add fresh
-            // entries to f684 without changing the collection being enumerated.
-            var tempTry = new Dictionary<Locator, RecordEntry>(f684);
-            f684.Clear();
+            // entries to pending without changing the collection being enumerated.
+            var toWrite = new Dictionary<Locator, RecordEntry>(pending);
+            pending.Clear();
 
-            // Writing a batch can add more records to f684 while it runs, so the loop repeats
-            // until a pass leaves no unwritten entry (written still false); a pass that adds nothing
-            // ends the loop.
-            while (tempTry.Count() > 0)
+            // Writing a batch can add more records to pending while it runs, so the loop repeats
+            // until a pass leaves no unwritten entry (written still false); a pass that adds
+            // nothing ends the loop.
+            while (toWrite.Count() > 0)
             {
-                foreach (var x in tempTry)
+                foreach (var x in toWrite)
                 {
                     x.Value.written = true;
-                    if (p1)
+                    if (commit)
                     {
                         if (x.Value is DeletedRecord)
                         {
                             //auto load by database config
-                            fdecl.Add(x.Key);
+                            freed.Add(x.Key);
                         }
                     }
                     else
@@ -539,39 +539,39 @@ internal sealed class C270 : IDisposable
                         if (x.Value.state is AllocatedState)
                         {
                             //coordinator
-                            fdecl.Add(x.Key);
+                            freed.Add(x.Key);
                         }
                     }
                 }
-                f686.f670.GetHeaders().Save(this, p1, tempTry);
+                engine.database.GetHeaders().Save(this, commit, toWrite);
                 // From the second pass on, records are always written as a full commit, whatever
-                // p1 was on entry.
-                p1 = true;//call write again
-                if (f684.Count() > 0)
+                // commit was on entry.
+                commit = true;//call write again
+                if (pending.Count() > 0)
                 {
-                    foreach (var x in tempTry)
+                    foreach (var x in toWrite)
                     {
-                        RecordEntry oif;
-                        // A record marked Allocated in this pass passes that mark on to a record of the
-                        // same key that was added later with state Reused, so the later one is
+                        RecordEntry later;
+                        // A record marked Allocated in this pass passes that mark on to a record of
+                        // the same key that was added later with state Reused, so the later one is
                         // handled like the earlier one.
                         if (x.Value.state == RecordState.Allocated
-                            && f684.TryGetValue(x.Key, out oif)
-                            && RecordState.Reused == oif.state
+                            && pending.TryGetValue(x.Key, out later)
+                            && RecordState.Reused == later.state
                             )
                         {
-                            oif.state = RecordState.Allocated;
+                            later.state = RecordState.Allocated;
                         }
                     }
                 }
-                tempTry.Clear();
-                if (f684.Count() > 0)
+                toWrite.Clear();
+                if (pending.Count() > 0)
                 {
-                    foreach (var v in f684)
+                    foreach (var v in pending)
                     {
                         if (!v.Value.written)
                         {
-                            tempTry.Add(v.Key, v.Value);
+                            toWrite.Add(v.Key, v.Value);
                         }
                     }
                 }
@@ -580,37 +580,37 @@ internal sealed class C270 : IDisposable
             // Keys that were freed or deleted are recorded in the transaction's starting snapshot.
             // They are handed on to the storage layer only when every snapshot that might still
             // read them has been released.
-            f685.m499(fdecl);
-            fdecl = null;
-            f686.f670.GetIncrements().Save(this);
-            if (f684.Count() > 0)
+            snapshot.AddFreed(freed);
+            freed = null;
+            engine.database.GetIncrements().Save(this);
+            if (pending.Count() > 0)
             {
-                foreach (var v in f684)
+                foreach (var v in pending)
                 {
-                    p2.Records.Add(v.Key, v.Value);
+                    batch.Records.Add(v.Key, v.Value);
                 }
             }
             // When isHost is off, any pending records at this point mean the internal state is
             // inconsistent.
-            if (!f686.f670.isHost && p2.Records.Count() > 0)
+            if (!engine.database.isHost && batch.Records.Count() > 0)
             {
                 ExceptionHelper.Throw("!EMST");
             }
-            return m493(p2);
+            return PublishBatch(batch);
         }
-        private Func<CubeArea> m493(CubeArea p1)
+        private Func<CubeArea> PublishBatch(CubeArea batch)
         {
-            bool loadBuffer = f686.f670.isHost;
+            bool loadBuffer = engine.database.isHost;
             bool copyFromCache = !loadBuffer;
-            f684.Clear();
+            pending.Clear();
             var sorted = new List<Pair<Locator, RecordEntry>>(64);
-            if (p1.Records.Count() > 0)
+            if (batch.Records.Count() > 0)
             {
-                foreach (var x in p1.Records)
+                foreach (var x in batch.Records)
                 {
                     if (loadBuffer)
                     {
-                        x.Value.GetWriter(m488());
+                        x.Value.GetWriter(GetBuffer());
                     }
                     sorted.Add(Pair.Of<Locator, RecordEntry>(x));
                 }
@@ -622,7 +622,7 @@ internal sealed class C270 : IDisposable
             {
                 foreach (var x in sorted)
                 {
-                    RecordEntry cached = f686.f672.m483(x.Key);
+                    RecordEntry cached = engine.fileCache.Get(x.Key);
                     int min = Math.Min(cached.GetBytes().Length, x.Value.GetBytes().Length);
                     // Only the shorter of the two lengths is copied, so a cached record longer
                     // than the new buffer can never overrun it.
@@ -630,42 +630,42 @@ internal sealed class C270 : IDisposable
                     x.Value.GetWriter(null).WriteTo(x.Value);
                 }
             }
-            if (p1.Records.Count() > 0)
+            if (batch.Records.Count() > 0)
             {
-                lock (f686.f676)
+                lock (engine.snapshotLock)
                 {
-                    var current = f686.f669;
-                    f686.f672.m481(p1, sorted, current);
+                    var current = engine.current;
+                    engine.fileCache.Publish(batch, sorted, current);
                 }
-                if (p1.MetadataChanged)
+                if (batch.MetadataChanged)
                 {
-                    f686.f670.GetTables().Publish(this);
+                    engine.database.GetTables().Publish(this);
                 }
             }
-            if (p1.Records.Count() == 0)
+            if (batch.Records.Count() == 0)
             {
                 return null;
             }
-            // The flush delegate writes every queued batch under f674. A batch already flushed by
-            // an earlier call (Flushed true) returns right away, so running the delegate twice is
-            // harmless.
-            Func<CubeArea> ia = delegate()
+            // The flush delegate writes every queued batch under flushLock. A batch already flushed
+            // by an earlier call (Flushed true) returns right away, so running the delegate twice
+            // is harmless.
+            Func<CubeArea> flush = delegate()
             {
-                lock (f686.f674)
+                lock (engine.flushLock)
                 {
-                    if (p1.Flushed)
+                    if (batch.Flushed)
                     {
-                        return p1;
+                        return batch;
                     }
-                    if (f686.f678 != null)
+                    if (engine.failure != null)
                     {
-                        throw f686.f678;
+                        throw engine.failure;
                     }
                     try
                     {
-                        var os = f686.f672.m477();
-                        var srTodoia = new List<CubeArea>();
-                        foreach (var v in os)
+                        var queued = engine.fileCache.GetQueue();
+                        var run = new List<CubeArea>();
+                        foreach (var v in queued)
                         {
                             // A batch that is flagged MetadataChanged, has DestAddress equal to
                             // Int64.MaxValue, or carries a Tag is written on its own. Any run of
@@ -673,81 +673,81 @@ internal sealed class C270 : IDisposable
                             // is kept.
                             if (v.MetadataChanged || v.Socket.DestAddress.Equals(Int64.MaxValue) || v.Socket.Tag != null)
                             {
-                                if (srTodoia.Count() > 0)
+                                if (run.Count() > 0)
                                 {
-                                    var fo = CubeAreas.Merge(srTodoia.ToArray());
-                                    f686.f672.m478().WriteBatch(fo);
+                                    var merged = CubeAreas.Merge(run.ToArray());
+                                    engine.fileCache.GetFile().WriteBatch(merged);
                                 }
-                                srTodoia.Clear();
-                                f686.f672.m478().WriteBatch(v);
+                                run.Clear();
+                                engine.fileCache.GetFile().WriteBatch(v);
                             }
                             else
                             {
                                 //-- invoke for database
-                                if (srTodoia.Count() > 0 && !v.Socket.DestAddress.Equals(srTodoia[srTodoia.Count() - 1].Socket.DestAddress))
+                                if (run.Count() > 0 && !v.Socket.DestAddress.Equals(run[run.Count() - 1].Socket.DestAddress))
                                 {
-                                    var fo = CubeAreas.Merge(srTodoia.ToArray());
-                                    f686.f672.m478().WriteBatch(fo);
-                                    srTodoia.Clear();
-                                    srTodoia.Add(v);
+                                    var merged = CubeAreas.Merge(run.ToArray());
+                                    engine.fileCache.GetFile().WriteBatch(merged);
+                                    run.Clear();
+                                    run.Add(v);
                                 }
                                 else
                                 {
-                                    srTodoia.Add(v);
+                                    run.Add(v);
                                 }
                             }
                         }
-                        if (srTodoia.Count() > 0)
+                        if (run.Count() > 0)
                         {
-                            var fo = CubeAreas.Merge(srTodoia.ToArray());
-                            f686.f672.m478().WriteBatch(fo);
+                            var merged = CubeAreas.Merge(run.ToArray());
+                            engine.fileCache.GetFile().WriteBatch(merged);
                         }
                         // The flushed prefix is removed from the queue only after all of it has
                         // been written. A new snapshot generation is then started so that readers
                         // stop holding the older one.
-                        f686.f672.m482(os);
-                        f686.m485();
-                        foreach (var f in os)
+                        engine.fileCache.Release(queued);
+                        engine.NextSnapshot();
+                        foreach (var f in queued)
                         {
                             f.Flushed = true;
                         }
-                        return p1;
+                        return batch;
                     }
                     catch (Exception e)
                     {
-                        f686.f678 = e; throw;
+                        engine.failure = e; throw;
                     }
                 }
             };
-            return f686.f673.Guard(ia);
+            return engine.flushGate.Guard(flush);
         }
-        internal RecordEntry m176(int p1, IPayload p2)
+        internal RecordEntry Allocate(int length, IPayload payload)
         {
-            p1 = RecordSize.Align(p1);
-            RecordState es = RecordState.Reused;
-            Locator ioper = f686.f670.GetHeaders().TakeFree(p1);
+            length = RecordSize.Align(length);
+            RecordState state = RecordState.Reused;
+            Locator locator = engine.database.GetHeaders().TakeFree(length);
             // For this kind of id a fresh one is drawn repeatedly until the storage layer accepts
             // it, and the record is marked Appended rather than Reused.
-            if (ioper.IsEmpty())
+            if (locator.IsEmpty())
             {
-                es = RecordState.Appended;
+                state = RecordState.Appended;
                 do
                 {
-                    ioper = f686.f670.GetIncrements().Allocate(p1);
+                    locator = engine.database.GetIncrements().Allocate(length);
                 }
-                while (!f686.f672.m478().Reserve(ioper));
+                while (!engine.fileCache.GetFile().Reserve(locator));
             }
-            var a = new RecordEntry(ioper, p2);
-            a.state = es;
-            f684.Add(ioper, a);
+            var a = new RecordEntry(locator, payload);
+            a.state = state;
+            pending.Add(locator, a);
             return a;
         }
 
-        internal void m177(Locator p1)
+        internal void Delete(Locator locator)
         {
             var s = RecordState.Deleted;
             RecordEntry a;
-            if (f684.TryGetValue(p1, out a))
+            if (pending.TryGetValue(locator, out a))
             {
                 // Deleting the same key twice inside one transaction raises an internal error.
                 if (a is DeletedRecord)
@@ -756,144 +756,144 @@ internal sealed class C270 : IDisposable
                 }
                 s = a.state;
             }
-            var b = new DeletedRecord(p1);
+            var b = new DeletedRecord(locator);
             b.state = s;
-            f684[p1] = b;
+            pending[locator] = b;
         }
-        internal void m108(Locator p1, IPayload p2)
+        internal void Update(Locator locator, IPayload payload)
         {
-            RecordEntry oif;
-            if (f684.TryGetValue(p1, out oif))
+            RecordEntry existing;
+            if (pending.TryGetValue(locator, out existing))
             {
-                oif.SetPayload(p2);
+                existing.SetPayload(payload);
             }
             else
             {
-                var v = new RecordEntry(p1, p2);
+                var v = new RecordEntry(locator, payload);
                 v.state = RecordState.Updated;
-                f684.Add(p1, v);
+                pending.Add(locator, v);
             }
         }
 
-        internal RecordEntry m37(Locator p1)
+        internal RecordEntry Get(Locator locator)
         {
             RecordEntry c;
-            if (f684.Count() > 0 && f684.TryGetValue(p1, out c))
+            if (pending.Count() > 0 && pending.TryGetValue(locator, out c))
             {
                 return c;
             }
             // The committing transaction reads straight from the shared cache, because its own
             // snapshot may already be out of date. Any other transaction reads through the
             // snapshot it pinned.
-            return f686.f671 == this ? f686.f672.m483(p1) : f685.m37(p1);
+            return engine.committing == this ? engine.fileCache.Get(locator) : snapshot.Get(locator);
         }
     }
-    internal sealed class C275
+    internal sealed class Snapshot
     {
-        private volatile Dictionary<Locator, RecordEntry> f691;
-        private C275 f692;
-        private C270 f693;
-        private List<Locator> f694 = null;
-        private int f695;
-        internal Callback f696;
-        public C275(C275 p1, C270 p2)
+        private volatile Dictionary<Locator, RecordEntry> preserved;
+        private Snapshot older;
+        private StorageEngine engine;
+        private List<Locator> freed = null;
+        private int pins;
+        internal Callback onReleased;
+        public Snapshot(Snapshot prior, StorageEngine owner)
         {
-            f692 = p1;
-            f693 = p2;
-            if (p1 != null)
+            older = prior;
+            engine = owner;
+            if (prior != null)
             {//2nd < 1st
-                p1.f696 = m498;
+                prior.onReleased = SkipOlder;
             }
         }
 
-        internal int m496()
+        internal int Pin()
         {
-            int af = Interlocked.Add(ref f695, 1);
-            return af;
+            int count = Interlocked.Add(ref pins, 1);
+            return count;
         }
-        internal int m497()
+        internal int Release()
         {
-            int af = Interlocked.Add(ref f695, -1);
+            int count = Interlocked.Add(ref pins, -1);
             // A negative count means a snapshot was released more times than it was taken.
-            if (af < 0)
+            if (count < 0)
             {
                 ExceptionHelper.Throw();
             }
-            if (af == 0)
+            if (count == 0)
             {
-                if (f696 != null) { f696.Invoke(); }
-                f696 = null;
-                f693 = null;
-                f692 = null;
-                f691 = null;
-                f694 = null;
+                if (onReleased != null) { onReleased.Invoke(); }
+                onReleased = null;
+                engine = null;
+                older = null;
+                preserved = null;
+                freed = null;
             }
-            return af;
+            return count;
         }
 
         /// <summary>
         /// This skips the released predecessor. Its freed-key list moves down to the next older
         /// snapshot, and when there is none, to storage.
         /// </summary>
-        private void m498()
+        private void SkipOlder()
         {
-            C275 c275 = f692;
-            f692 = c275.f692;
-            if (f692 != null)
+            Snapshot released = older;
+            older = released.older;
+            if (older != null)
             {
-                f692.f696 = m498;
-                f692.m499(c275.f694);
+                older.onReleased = SkipOlder;
+                older.AddFreed(released.freed);
             }
             else
             {
-                if (c275.f694 != null)
+                if (released.freed != null)
                 {
-                    f693.f670.GetHeaders().AddFree(c275.f694);
+                    engine.database.GetHeaders().AddFree(released.freed);
                 }
             }
         }
-        internal void m499(List<Locator> p1)
+        internal void AddFreed(List<Locator> keys)
         {
             lock (this) {
-                if (p1 != null && p1.Count() > 0)
+                if (keys != null && keys.Count() > 0)
                 {
-                    if (f694 == null)
+                    if (freed == null)
                     {
-                        f694 = new List<Locator>();
+                        freed = new List<Locator>();
                     }
-                    f694.AddRange(p1);
+                    freed.AddRange(keys);
                 }
             }
         }
 
-        internal RecordEntry m37(Locator p1)
+        internal RecordEntry Get(Locator locator)
         {
-            RecordEntry c263 = f693.f672.m483(p1);
-            RecordEntry is263;
-            if (f691 != null && f691.TryGetValue(p1, out is263))
+            RecordEntry record = engine.fileCache.Get(locator);
+            RecordEntry old;
+            if (preserved != null && preserved.TryGetValue(locator, out old))
             {
-                c263 = is263;
+                record = old;
             }
-            return c263;
+            return record;
         }
 
-        internal void m500(Dictionary<Locator, RecordEntry> p1)
+        internal void Preserve(Dictionary<Locator, RecordEntry> records)
         {
-            if (p1 != null && p1.Count() > 0)
+            if (records != null && records.Count() > 0)
             {
                 var n = new Dictionary<Locator, RecordEntry>(
-                        ((f691 == null ? p1.Count() : p1.Count() + f691.Count()) * (byte)2)
+                        ((preserved == null ? records.Count() : records.Count() + preserved.Count()) * (byte)2)
                     );
-                if (f691 != null)
+                if (preserved != null)
                 {
-                    foreach (var item in f691)
+                    foreach (var item in preserved)
                     {
                         n.Add(item.Key, item.Value);
                     }
                 }
-                var oldp1 = p1;
-                p1 = new Dictionary<Locator, RecordEntry>(p1.Count());
-                foreach (var item in oldp1)
+                var incoming = records;
+                records = new Dictionary<Locator, RecordEntry>(records.Count());
+                foreach (var item in incoming)
                 {
                     // For each key the value already held is kept, so the snapshot always keeps
                     // the earliest pre-commit version. Only the keys newly added are passed on to
@@ -901,31 +901,31 @@ internal sealed class C270 : IDisposable
                     if (!n.ContainsKey(item.Key))
                     {
                         n.Add(item.Key, item.Value);
-                        p1.Add(item.Key, item.Value);
+                        records.Add(item.Key, item.Value);
                     }
                 }
-                f691 = n;
-                if (f692 != null)
+                preserved = n;
+                if (older != null)
                 {
-                    f692.m500(p1);
+                    older.Preserve(records);
                 }
             }
         }
 
-        internal bool m501(Locator p1)
+        internal bool HasNewer(Locator locator)
         {
-            if (f691 == null)
+            if (preserved == null)
             {
                 return false;
             }
-            return f691.ContainsKey(p1);
+            return preserved.ContainsKey(locator);
         }
     }
 }
 
 internal sealed class RawStore
 {
-    internal readonly C270.C272 transaction;
+    internal readonly StorageEngine.Transaction transaction;
     internal static IRecordWriter CreateWriter(RecordEntry record, ByteBuffer buffer)
     {
         var bytes = new byte[buffer.Length];
@@ -933,7 +933,7 @@ internal sealed class RawStore
         var payload = new BytesPayload(bytes);
         return payload.CreateWriter(record, null);
     }
-    public RawStore(C270.C272 owner)
+    public RawStore(StorageEngine.Transaction owner)
     {
         transaction = owner;
     }
@@ -947,12 +947,12 @@ internal sealed class RawStore
         }
         if (buffer == null)
         {
-            return transaction.m176(length, EmptyPayload.Instance).GetLocator();
+            return transaction.Allocate(length, EmptyPayload.Instance).GetLocator();
         }
         var bytes = new byte[count];
         Buffer.BlockCopy(buffer, offset, bytes, 0, bytes.Length);
         var payload = new BytesPayload(bytes);
-        return transaction.m176(length, payload).GetLocator();
+        return transaction.Allocate(length, payload).GetLocator();
     }
     public void UpdateBytes(Locator locator, byte[] buffer, int offset, int count)
     {
@@ -964,16 +964,16 @@ internal sealed class RawStore
         var bytes = new byte[count];
         Buffer.BlockCopy(buffer, offset, bytes, 0, bytes.Length);
         var payload = new BytesPayload(bytes);
-        transaction.m108(locator, payload);
+        transaction.Update(locator, payload);
     }
 
     public void Delete(Locator locator)
     {
-        transaction.m177(locator);
+        transaction.Delete(locator);
     }
     public BytesPayload GetPayload(Locator locator)
     {
-        return (BytesPayload)transaction.m37(locator).GetPayload(BytesPayload.Loader.Instance);
+        return (BytesPayload)transaction.Get(locator).GetPayload(BytesPayload.Loader.Instance);
     }
     public byte[] GetBytes(Locator locator)
     {
@@ -988,7 +988,7 @@ internal sealed class RawStore
 
     public Locator Insert<V>(V value, Serializer<V> serializer, IncrementInfo increment, int minLength) where V : class
     {
-        var b = transaction.m488();
+        var b = transaction.GetBuffer();
         b.Position = 0;
         var s = b;
         serializer.Serialize(s, value, increment);
@@ -1015,7 +1015,7 @@ internal sealed class RawStore
         {
             return ExceptionHelper.Throw<Locator>();
         }
-        var b = transaction.m488();
+        var b = transaction.GetBuffer();
         b.Position = 0;
         var s = b;
         serializer.Serialize(s, value, increment);
