@@ -206,21 +206,21 @@ namespace lanlaNix.ByteCodes
 
         internal sealed class Session : IDisposable
         {
-            internal StorageEngine.Transaction engine;
+            internal StorageEngine.Transaction transaction;
             private readonly Database db;
             public readonly Store Store;
             private List<Action> validated;
 
-            public Session(StorageEngine.Transaction engine, Database db)
+            public Session(StorageEngine.Transaction transaction, Database db)
             {
-                this.engine = engine;
+                this.transaction = transaction;
                 this.db = db;
-                Store = new Store(engine.store);
+                Store = new Store(transaction.store);
             }
 
             public Socket Socket
             {
-                get { return engine.socket; }
+                get { return transaction.socket; }
             }
 
             public IncrementSystem IncrementTable
@@ -230,12 +230,12 @@ namespace lanlaNix.ByteCodes
 
             public bool IncrementChanged
             {
-                set { engine.incrementChanged = value; }
+                set { transaction.incrementChanged = value; }
             }
 
             public CubeArea CreateArea()
             {
-                return engine.CreateArea();
+                return transaction.CreateArea();
             }
 
             /// <summary>
@@ -268,12 +268,12 @@ namespace lanlaNix.ByteCodes
                         return code;
                     };
                 }
-                return engine.Commit(area, check, callback);
+                return transaction.Commit(area, check, callback);
             }
 
             public void Dispose()
             {
-                engine = DisposeTool.Dispose(engine);
+                transaction = DisposeTool.Dispose(transaction);
             }
         }
     }
@@ -656,10 +656,10 @@ namespace lanlaNix.ByteCodes
             lock (staged)
             {
                 Stage stage;
-                if (!staged.TryGetValue(session.engine, out stage))
+                if (!staged.TryGetValue(session.transaction, out stage))
                 {
                     stage = new Stage { Tables = new Metadata(metadata), ListAt = listAt };
-                    staged.Add(session.engine, stage);
+                    staged.Add(session.transaction, stage);
                 }
                 return stage;
             }

@@ -23,7 +23,7 @@ internal sealed class FileCache : IDisposable
         file = store;
         readers = store.GetReaders();
         watch = new CacheWatch(cacheLength, "DatabaseConfig.CacheLength");
-        cache = new lanlaNix.ByteCodes.RecordCache(cacheLength);
+        cache = new RecordCache(cacheLength);
         watch.Attach(cache);
     }
 
@@ -882,7 +882,7 @@ internal sealed class StorageEngine : IDisposable
             if (records != null && records.Count() > 0)
             {
                 var n = new Dictionary<Locator, RecordEntry>(
-                        ((preserved == null ? records.Count() : records.Count() + preserved.Count()) * (byte)2)
+                        ((preserved == null ? records.Count() : records.Count() + preserved.Count()) * 2)
                     );
                 if (preserved != null)
                 {
