@@ -52,7 +52,7 @@ namespace lanlaNix.ByteCodes
             byte tag;
             if (!tags.TryGetValue(t, out tag))
             {
-                return C280.f737.m509<byte>(type.FullName);
+                return LogMessage.NotSupportedType.Throw<byte>(type.FullName);
             }
             return tag;
         }
@@ -175,7 +175,7 @@ namespace lanlaNix.ByteCodes
                     }
                     return a;
                 default:
-                    return C280.f708.m509<object>(tag);
+                    return LogMessage.StreamQueueFileFormatError.Throw<object>(tag);
             }
         }
 
@@ -233,25 +233,18 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal abstract class C102<V>
-    {
-        public abstract void m161(C174 p1, V p2, C94 p3);
-
-        public abstract object m162(C174 p1);
-    }
-
-    internal sealed class Serializer<V> : C102<V>
+    internal sealed class Serializer<V>
     {
         public static readonly Serializer<V> Instance = new Serializer<V>();
 
-        public override void m161(C174 p1, V p2, C94 p3)
+        public void Serialize(ByteBuffer buffer, V value, IncrementInfo increment)
         {
-            p1.Write(Codec.Encode(p2));
+            buffer.Write(Codec.Encode(value));
         }
 
-        public override object m162(C174 p1)
+        public object Deserialize(ByteBuffer buffer)
         {
-            return Codec.Decode(typeof(V), p1.m28(), 0);
+            return Codec.Decode(typeof(V), buffer.GetBuffer(), 0);
         }
     }
 
@@ -349,58 +342,58 @@ namespace lanlaNix.ByteCodes
     }
 
     /// <summary>
-    /// A growable write buffer: p19 is the write position, p20 the bytes written.
+    /// A growable write buffer: Position is the write position, Length the bytes written.
     /// </summary>
-    internal class C174 : I171
+    internal class ByteBuffer : IWrite
     {
-        private byte[] f;
+        private byte[] buffer;
         private int length;
 
-        public C174(byte[] p1)
+        public ByteBuffer(byte[] bytes)
         {
-            f = p1;
-            length = p1.Length;
+            buffer = bytes;
+            length = bytes.Length;
         }
 
-        public int p19 { get; set; }
+        public int Position { get; set; }
 
-        public int p20
+        public int Length
         {
             get { return length; }
         }
 
-        public byte[] m28()
+        public byte[] GetBuffer()
         {
-            return f;
+            return buffer;
         }
 
         public void Write(byte[] bytes)
         {
-            if (p19 == 0)
+            if (Position == 0)
             {
                 length = 0;
             }
-            if (p19 + bytes.Length > f.Length)
+            if (Position + bytes.Length > buffer.Length)
             {
-                Grow(p19 + bytes.Length);
+                Grow(Position + bytes.Length);
             }
-            Buffer.BlockCopy(bytes, 0, f, p19, bytes.Length);
-            p19 += bytes.Length;
-            length = Math.Max(length, p19);
+            Buffer.BlockCopy(bytes, 0, buffer, Position, bytes.Length);
+            Position += bytes.Length;
+            length = Math.Max(length, Position);
         }
 
         protected virtual void Grow(int size)
         {
-            Array.Resize(ref f, Math.Max(size, f.Length * 2));
+            Array.Resize(ref buffer, Math.Max(size, buffer.Length * 2));
         }
 
         public void Dispose()
         {
-            f = null;
+            buffer = null;
         }
     }
 
-    internal sealed class BufferPool : C174, IPerformanceSource
+    internal sealed class BufferPool : ByteBuffer, IPerformanceSource
     {
         private readonly int size;
         private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();
@@ -413,11 +406,6 @@ namespace lanlaNix.ByteCodes
         public void AddHandler(PerformanceHandler handler)
         {
             handlers.Add(handler);
-        }
-
-        public void m130(D41 p1)
-        {
-            AddHandler((target, data, message) => p1(this, new C43 { f = data }, message));
         }
 
         /// <summary>
@@ -434,11 +422,7 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal class C94
-    {
-    }
-
-    internal sealed class IncrementInfo : C94
+    internal sealed class IncrementInfo
     {
         public readonly object AutoIncrement;
         public long Position;
@@ -454,7 +438,7 @@ namespace lanlaNix.ByteCodes
     {
         public static void Apply(IncrementSystem table, long position, int count)
         {
-            table.m170(IncrementSystem.AutoSlot, count);
+            table.Add(IncrementSystem.AutoSlot, count);
         }
     }
 }

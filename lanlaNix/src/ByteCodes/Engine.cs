@@ -15,7 +15,7 @@ namespace lanlaNix.ByteCodes
         public readonly long Position;
         public readonly int Length;
 
-        protected Locator(long position, int length)
+        internal Locator(long position, int length)
         {
             Position = position;
             Length = length;
@@ -26,13 +26,20 @@ namespace lanlaNix.ByteCodes
             get { return Position; }
         }
 
-        public static readonly Locator Empty = new C72(0, 0);
+        internal bool IsEmpty()
+        {
+            return Position == 0 && Length == 0;
+        }
 
-        public static readonly Locator Skip = new C72(long.MaxValue, 0);
+        internal static readonly Comparison<Locator> Compare = (a, b) => a.Position != b.Position ? a.Position.CompareTo(b.Position) : a.Length.CompareTo(b.Length);
+
+        public static readonly Locator Empty = new Locator(0, 0);
+
+        public static readonly Locator Skip = new Locator(long.MaxValue, 0);
 
         public static Locator Create(long position, int length)
         {
-            return new C72(position, length);
+            return new Locator(position, length);
         }
 
         public bool Equals(Locator other)
@@ -51,186 +58,162 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C72 : Locator
-    {
-        internal C72(long p1, int p2) : base(p1, p2)
-        {
-        }
-
-        internal long f209
-        {
-            get { return Position; }
-        }
-
-        internal int f210
-        {
-            get { return Length; }
-        }
-
-        internal bool m187()
-        {
-            return Position == 0 && Length == 0;
-        }
-
-        internal static readonly Comparison<C72> f211 = (a, b) => a.Position != b.Position ? a.Position.CompareTo(b.Position) : a.Length.CompareTo(b.Length);
-    }
-
     /// <summary>
     /// One record in the cache or in a pending batch: its place, its payload and its state.
     /// </summary>
-    internal class C263 : I253, I259
+    internal class RecordEntry : IWriteTarget, IRecordWriter
     {
-        private readonly C72 f;
-        private I258 payload;
-        private I259 writer;
+        private readonly Locator locator;
+        private IPayload payload;
+        private IRecordWriter writer;
         private byte[] bytes;
-        internal bool f645;
-        internal bool f646;
-        internal C266 f647;
+        internal bool written;
+        internal bool loadedByHost;
+        internal RecordState state;
 
-        public C263(C72 p1, I259 p2)
+        public RecordEntry(Locator locator, IRecordWriter writer)
         {
-            f = p1;
-            writer = p2;
+            this.locator = locator;
+            this.writer = writer;
         }
 
-        public C263(C72 p1, I258 p2)
+        public RecordEntry(Locator locator, IPayload payload)
         {
-            f = p1;
-            payload = p2;
+            this.locator = locator;
+            this.payload = payload;
         }
 
-        public C72 m81()
+        public Locator GetLocator()
         {
-            return f;
+            return locator;
         }
 
-        public byte[] m28()
+        public byte[] GetBytes()
         {
             if (bytes == null)
             {
-                var c = payload as C276.C277;
-                bytes = c != null ? c.m28() : new byte[Math.Max(0, f.f210)];
+                var c = payload as RawStore.BytesPayload;
+                bytes = c != null ? c.GetBytes() : new byte[Math.Max(0, locator.Length)];
             }
             return bytes;
         }
 
-        public void m472(I258 p1)
+        public void SetPayload(IPayload next)
         {
-            payload = p1;
+            payload = next;
             writer = null;
             bytes = null;
         }
 
-        public virtual I258 m473(I260 p1)
+        public virtual IPayload GetPayload(IPayloadLoader loader)
         {
-            return payload ?? p1.m168(this);
+            return payload ?? loader.Load(this);
         }
 
-        public virtual I259 m474(C174 p1)
+        public virtual IRecordWriter GetWriter(ByteBuffer buffer)
         {
             if (payload != null)
             {
-                writer = payload.m174(this, p1);
+                writer = payload.CreateWriter(this, buffer);
             }
             return writer ?? this;
         }
 
-        public virtual void m72(I253 p1)
+        public virtual void WriteTo(IWriteTarget target)
         {
-            var b = m28();
-            p1.m80(f.f209, b, 0, Math.Min(b.Length, f.f210));
+            var b = GetBytes();
+            target.Write(locator.Position, b, 0, Math.Min(b.Length, locator.Length));
         }
 
-        public void m80(long p1, byte[] p2, int p3, int p4)
+        public void Write(long position, byte[] buffer, int offset, int count)
         {
-            Buffer.BlockCopy(p2, p3, m28(), (int)(p1 - f.f209), p4);
+            Buffer.BlockCopy(buffer, offset, GetBytes(), (int)(position - locator.Position), count);
         }
     }
 
     /// <summary>
     /// A deleted record: its space is cleared when written, and reading it is an error.
     /// </summary>
-    internal sealed class C264 : C263
+    internal sealed class DeletedRecord : RecordEntry
     {
-        public C264(C72 p1) : base(p1, (I259)null)
+        public DeletedRecord(Locator locator) : base(locator, (IRecordWriter)null)
         {
         }
 
-        public override I258 m473(I260 p1)
+        public override IPayload GetPayload(IPayloadLoader loader)
         {
-            return C281.m514<I258>("Deleted " + m81().f209);
+            return ExceptionHelper.Throw<IPayload>("Deleted " + GetLocator().Position);
         }
 
-        public override I259 m474(C174 p1)
+        public override IRecordWriter GetWriter(ByteBuffer buffer)
         {
             return this;
         }
 
-        public override void m72(I253 p1)
+        public override void WriteTo(IWriteTarget target)
         {
-            p1.m80(m81().f209, new byte[m81().f210], 0, m81().f210);
+            target.Write(GetLocator().Position, new byte[GetLocator().Length], 0, GetLocator().Length);
         }
     }
 
     /// <summary>
     /// What an older snapshot sees at a place that was allocated after it began: nothing.
     /// </summary>
-    internal sealed class C265 : C263
+    internal sealed class AbsentRecord : RecordEntry
     {
-        public C265(C72 p1) : base(p1, (I259)null)
+        public AbsentRecord(Locator locator) : base(locator, (IRecordWriter)null)
         {
         }
     }
 
-    internal class C266
+    internal class RecordState
     {
-        internal static readonly C266 f652 = new C266();
-        internal static readonly C266 f653 = new C266();
-        internal static readonly C266 f654 = new C266();
-        internal static readonly C266 f655 = new C266();
-        internal static readonly C266 f656 = new C267();
-        internal static readonly C266 f657 = new C267();
-        internal static readonly C266 f658 = new C267();
+        internal static readonly RecordState Loaded = new RecordState();
+        internal static readonly RecordState Superseded = new RecordState();
+        internal static readonly RecordState Deleted = new RecordState();
+        internal static readonly RecordState Updated = new RecordState();
+        internal static readonly RecordState Allocated = new AllocatedState();
+        internal static readonly RecordState Reused = new AllocatedState();
+        internal static readonly RecordState Appended = new AllocatedState();
     }
 
     /// <summary>
     /// States of records allocated by the transaction itself.
     /// </summary>
-    internal sealed class C267 : C266
+    internal sealed class AllocatedState : RecordState
     {
     }
 
-    internal sealed class C261
+    internal sealed class EmptyPayload
     {
-        internal static readonly I258 f642 = new C276.C277(new byte[0]);
+        internal static readonly IPayload Instance = new RawStore.BytesPayload(new byte[0]);
     }
 
     /// <summary>
     /// The record cache. Pinned while batches wait for their flush; once unpinned and over its
     /// capacity it is emptied.
     /// </summary>
-    internal sealed class C181 : IPerformanceSource
+    internal sealed class RecordCache : IPerformanceSource
     {
         private readonly long capacity;
-        private readonly Dictionary<C72, C263> map = new Dictionary<C72, C263>();
+        private readonly Dictionary<Locator, RecordEntry> map = new Dictionary<Locator, RecordEntry>();
         private readonly List<PerformanceHandler> handlers = new List<PerformanceHandler>();
         private long size;
         private int pins;
 
-        public C181(long p1)
+        public RecordCache(long capacity)
         {
-            capacity = p1;
+            this.capacity = capacity;
         }
 
-        public void m4()
+        public void Pin()
         {
             pins++;
         }
 
-        public void m5(int p1)
+        public void Unpin(int count)
         {
-            pins -= p1;
+            pins -= count;
             if (pins <= 0 && size > capacity)
             {
                 var data = new PerformanceData { Count = map.Count, Size = size };
@@ -243,45 +226,43 @@ namespace lanlaNix.ByteCodes
             }
         }
 
-        public C263 m37(C72 p1)
+        public RecordEntry Get(Locator locator)
         {
-            C263 c;
-            map.TryGetValue(p1, out c);
+            RecordEntry c;
+            map.TryGetValue(locator, out c);
             return c;
         }
 
-        public C263 m350(C72 p1, C263 p2)
+        public RecordEntry GetOrAdd(Locator locator, RecordEntry record)
         {
-            C263 c;
-            if (map.TryGetValue(p1, out c))
+            RecordEntry c;
+            if (map.TryGetValue(locator, out c))
             {
                 return c;
             }
-            map.Add(p1, p2);
-            size += p1.f210;
-            return p2;
+            map.Add(locator, record);
+            size += locator.Length;
+            return record;
         }
 
-        public void m351(C72 p1, C263 p2)
+        public void Put(Locator locator, RecordEntry record)
         {
-            if (!map.ContainsKey(p1))
+            if (!map.ContainsKey(locator))
             {
-                size += p1.f210;
+                size += locator.Length;
             }
-            map[p1] = p2;
+            map[locator] = record;
         }
 
         public void AddHandler(PerformanceHandler handler)
         {
             handlers.Add(handler);
         }
-
-        public void m130(D41 p1)
-        {
-            AddHandler((target, data, message) => p1(this, new C43 { f = data }, message));
-        }
     }
 
+    /// <summary>
+    /// A transaction's batch: the records it writes, by place.
+    /// </summary>
     internal class CubeArea
     {
         public bool MetadataChanged;
@@ -289,50 +270,31 @@ namespace lanlaNix.ByteCodes
         public object LocalCache;
         public object KeyCache;
         public object Snapshot;
-    }
+        internal readonly Socket Socket;
+        internal bool Flushed;
+        internal readonly Dictionary<Locator, RecordEntry> Records = new Dictionary<Locator, RecordEntry>();
 
-    /// <summary>
-    /// A transaction's batch: the records it writes, by place.
-    /// </summary>
-    internal sealed class C19 : CubeArea
-    {
-        internal readonly Socket f78;
-        internal bool f76;
-        internal readonly Dictionary<C72, C263> f80 = new Dictionary<C72, C263>();
-
-        public C19(Socket p1)
+        public CubeArea(Socket socket)
         {
-            f78 = p1;
-        }
-
-        internal string f75
-        {
-            get { return ErrorMessage; }
-            set { ErrorMessage = value; }
-        }
-
-        internal bool f79
-        {
-            get { return MetadataChanged; }
-            set { MetadataChanged = value; }
+            Socket = socket;
         }
     }
 
-    internal sealed class C23
+    internal sealed class CubeAreas
     {
         /// <summary>
         /// Later batches win where two write the same place.
         /// </summary>
-        public static C19 m76(C19[] p1)
+        public static CubeArea Merge(CubeArea[] areas)
         {
-            var merged = new C19(p1[0].f78);
-            foreach (var b in p1)
+            var merged = new CubeArea(areas[0].Socket);
+            foreach (var b in areas)
             {
-                foreach (var kv in b.f80)
+                foreach (var kv in b.Records)
                 {
-                    merged.f80[kv.Key] = kv.Value;
+                    merged.Records[kv.Key] = kv.Value;
                 }
-                merged.f79 |= b.f79;
+                merged.MetadataChanged |= b.MetadataChanged;
             }
             return merged;
         }
@@ -341,20 +303,20 @@ namespace lanlaNix.ByteCodes
     /// <summary>
     /// The open file: read slots for the cache and the batch writer.
     /// </summary>
-    internal class C256 : IDisposable, I253, I254
+    internal class StoreFile : IDisposable, IWriteTarget, IReadSource
     {
-        protected IBStream f;
+        protected IBStream stream;
         private readonly int readers;
 
-        protected C256(IBStream p1, int p2)
+        protected StoreFile(IBStream stream, int readerCount)
         {
-            f = p1;
-            readers = Math.Max(1, p2);
+            this.stream = stream;
+            readers = Math.Max(1, readerCount);
         }
 
-        public I254[] m464()
+        public IReadSource[] GetReaders()
         {
-            var a = new I254[readers];
+            var a = new IReadSource[readers];
             for (int i = 0; i < a.Length; i++)
             {
                 a[i] = this;
@@ -362,52 +324,52 @@ namespace lanlaNix.ByteCodes
             return a;
         }
 
-        public int m294(long p1, byte[] p2, int p3, int p4)
+        public int Read(long position, byte[] buffer, int offset, int count)
         {
-            lock (f)
+            lock (stream)
             {
-                return f.Read(p1, p2, p3, p4);
+                return stream.Read(position, buffer, offset, count);
             }
         }
 
-        public void m80(long p1, byte[] p2, int p3, int p4)
+        public void Write(long position, byte[] buffer, int offset, int count)
         {
-            f.Write(p1, p2, p3, p4);
+            stream.Write(position, buffer, offset, count);
         }
 
-        public void m466(C19 p1)
+        public void WriteBatch(CubeArea batch)
         {
-            var list = new List<C263>(p1.f80.Values);
-            list.Sort((a, b) => C72.f211(a.m81(), b.m81()));
+            var list = new List<RecordEntry>(batch.Records.Values);
+            list.Sort((a, b) => Locator.Compare(a.GetLocator(), b.GetLocator()));
             int max = 0;
             foreach (var c in list)
             {
-                max = Math.Max(max, c.m81().f210);
+                max = Math.Max(max, c.GetLocator().Length);
             }
-            lock (f)
+            lock (stream)
             {
-                f.BeginWrite(p1.f78.SourceAddress, max);
+                stream.BeginWrite(batch.Socket.SourceAddress, max);
                 try
                 {
                     foreach (var c in list)
                     {
-                        c.m474(null).m72(this);
+                        c.GetWriter(null).WriteTo(this);
                     }
                 }
                 finally
                 {
-                    f.EndWrite();
+                    stream.EndWrite();
                 }
             }
         }
 
-        public bool m463(C72 p1)
+        public bool Reserve(Locator locator)
         {
-            lock (f)
+            lock (stream)
             {
-                if (p1.f209 + p1.f210 > f.Length)
+                if (locator.Position + locator.Length > stream.Length)
                 {
-                    f.SetLength(p1.f209 + p1.f210);
+                    stream.SetLength(locator.Position + locator.Length);
                 }
             }
             return true;
@@ -415,11 +377,11 @@ namespace lanlaNix.ByteCodes
 
         public void Dispose()
         {
-            f = DisposeTool.Dispose(f);
+            stream = DisposeTool.Dispose(stream);
         }
     }
 
-    internal sealed class StartupConfiguration : C256
+    internal sealed class StartupConfiguration : StoreFile
     {
         /// <summary>
         /// An empty file counts as new, as a truncated side file does.
@@ -438,54 +400,19 @@ namespace lanlaNix.ByteCodes
     }
 
     /// <summary>
-    /// The engine's view of its Database: host flag, config, tables, counters and free space.
-    /// </summary>
-    internal sealed class C33
-    {
-        private readonly Database db;
-        internal readonly bool f124;
-
-        public C33(Database p1)
-        {
-            db = p1;
-            f124 = p1.isHost;
-        }
-
-        public DatabaseConfig m125()
-        {
-            return db.GetConfig();
-        }
-
-        public TableSystem m122()
-        {
-            return db.GetTables();
-        }
-
-        public IncrementSystem m123()
-        {
-            return db.GetIncrements();
-        }
-
-        public HeaderSystem m124()
-        {
-            return db.GetHeaders();
-        }
-    }
-
-    /// <summary>
     /// Runs flushes one at a time; after Dispose nothing more is flushed.
     /// </summary>
-    internal sealed class C158 : IDisposable
+    internal sealed class FlushGate : IDisposable
     {
         private bool closed;
 
-        public D3<C19> m55(D3<C19> p1)
+        public Func<CubeArea> Guard(Func<CubeArea> flush)
         {
             return delegate()
             {
                 lock (this)
                 {
-                    return closed ? null : p1();
+                    return closed ? null : flush();
                 }
             };
         }
@@ -499,97 +426,42 @@ namespace lanlaNix.ByteCodes
         }
     }
 
-    internal sealed class C170
+    internal sealed class ArrayTool
     {
-        public static int m71(ref int p1, int p2)
+        public static T[] Append<T>(T[] first, T[] second)
         {
-            return Interlocked.Add(ref p1, p2);
-        }
-    }
-
-    internal sealed class C177
-    {
-        public static T[] m347<T>(T[] p1, T[] p2)
-        {
-            var a = new T[p1.Length + p2.Length];
-            Array.Copy(p1, a, p1.Length);
-            Array.Copy(p2, 0, a, p1.Length, p2.Length);
+            var a = new T[first.Length + second.Length];
+            Array.Copy(first, a, first.Length);
+            Array.Copy(second, 0, a, first.Length, second.Length);
             return a;
         }
 
-        public static T[] m346<T>(T[] p1, int p2)
+        public static T[] RemoveFirst<T>(T[] array, int count)
         {
-            var a = new T[p1.Length - p2];
-            Array.Copy(p1, p2, a, 0, a.Length);
+            var a = new T[array.Length - count];
+            Array.Copy(array, count, a, 0, a.Length);
             return a;
         }
     }
 
-    internal sealed class C40<K, V>
-    {
-        internal K f137;
-        internal V f138;
-    }
-
-    internal sealed class C39
-    {
-        public static C40<K, V> m129<K, V>(KeyValuePair<K, V> p1) where K : class where V : class
-        {
-            var pair = Pair.Of(p1);
-            return new C40<K, V> { f137 = pair.Key, f138 = pair.Value };
-        }
-    }
-
-    internal sealed class C62
+    internal sealed class RecordSize
     {
         /// <summary>
         /// Space is handed out in 16-byte steps.
         /// </summary>
-        public static int m172(int p1)
+        public static int Align(int length)
         {
-            return Math.Max(16, (p1 + 15) & ~15);
+            return Math.Max(16, (length + 15) & ~15);
         }
 
         /// <summary>
         /// Room to grow: a quarter more, so small updates stay in place.
         /// </summary>
-        public static int m173(int p1)
+        public static int WithRoom(int length)
         {
-            return m172(p1 + p1 / 4 + 8);
+            return Align(length + length / 4 + 8);
         }
     }
-
-    internal sealed class C44
-    {
-        public static void m131(I42 p1, string p2, long p3, Callback p4)
-        {
-            var source = p1 as IPerformanceSource;
-            if (source != null)
-            {
-                PerformanceWatch.Watch(source, p2, p3, p4);
-            }
-        }
-    }
-
-    internal sealed class C46
-    {
-        public static C174 m134(int p1)
-        {
-            return SwapMemoryBuffer.Create(p1);
-        }
-    }
-
-    internal sealed class C43
-    {
-        internal PerformanceData f;
-    }
-
-    internal interface IPerformanceSource : I42
-    {
-        void AddHandler(PerformanceHandler handler);
-    }
-
-    internal delegate void PerformanceHandler(object target, PerformanceData data, string message);
 
     internal enum NType
     {

@@ -305,7 +305,7 @@ namespace lanlaNix.ByteCodes
 
         private void Fail()
         {
-            C280.f707.m509(ql);
+            LogMessage.QuerySyntax.Throw(ql);
         }
     }
 
@@ -343,10 +343,10 @@ namespace lanlaNix.ByteCodes
     {
         private readonly IndexTable index;
         public readonly object KeyValue;
-        private readonly C72 at;
+        private readonly Locator at;
         private Dictionary<string, object> doc;
 
-        public Node(IndexTable index, object key, C72 at)
+        public Node(IndexTable index, object key, Locator at)
         {
             this.index = index;
             KeyValue = key;
@@ -388,7 +388,7 @@ namespace lanlaNix.ByteCodes
 
         public int Length()
         {
-            return at.f210;
+            return at.Length;
         }
 
         public V ToEntity<V>(Serializer<V> mapping, Store box) where V : class
@@ -397,7 +397,7 @@ namespace lanlaNix.ByteCodes
             {
                 return KeyValue as V;
             }
-            return (V)mapping.m162(new C174(box.Bytes(at)));
+            return (V)mapping.Deserialize(new ByteBuffer(box.Bytes(at)));
         }
     }
 
@@ -873,7 +873,7 @@ namespace lanlaNix.ByteCodes
 
     internal sealed partial class EnumeratorEnumerable<T>
     {
-        internal sealed class C168 : IEnumerator<T>
+        internal sealed class EmptyEnumerator : IEnumerator<T>
         {
             public T Current
             {
