@@ -1037,6 +1037,8 @@ internal sealed class RawStore
     internal sealed class BytesPayload : IPayload
     {
         private byte[] bytes;
+        public bool f699 = false;
+        public object[] f701 = null;
         public BytesPayload(byte[] data)
         {
             bytes = data;
