@@ -82,7 +82,7 @@ namespace lanlaNix.ByteCodes
                     // raise, rather than read from altered data.
                     if (this.version != this.parentCube.Version)
                     {
-                        return LEC.CubeVersion.Raise<bool>();
+                        return LEC.CubeVersion.Throw<bool>();
                     }
                     bool next = this.enumerator.MoveNext();
                     return next;

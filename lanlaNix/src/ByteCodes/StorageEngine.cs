@@ -1165,10 +1165,6 @@ internal class LogMessage
     {
         return ExceptionHelper.Throw<T>(Format(args));
     }
-    public T Raise<T>(params object[] args)
-    {
-        return Throw<T>(args);
-    }
     public String Format(params object[] args)
     {
         return LocalServer.BoxSystem.MessageFormat(Text, args);

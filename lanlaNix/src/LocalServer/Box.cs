@@ -284,7 +284,7 @@ namespace lanlaNix.LocalServer
             // Dictionaries other than IDictionary<string, object> are refused with an error.
             if (v is System.Collections.IDictionary && !(v is System.Collections.Generic.IDictionary<string, object>))
             {
-                return Runtime.Error.Raise<DirectRef>(new object[] { "use DB.Convert(obj) to Convert " + typeof(V).FullName });
+                return Runtime.Error.Throw<DirectRef>(new object[] { "use DB.Convert(obj) to Convert " + typeof(V).FullName });
             }
             return LogAndLocate(tableName, ActionType.Insert, reflect.Insert<V>(tableName, v, fixedLength));
         }
